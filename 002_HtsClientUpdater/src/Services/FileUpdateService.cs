@@ -12,7 +12,8 @@ namespace HtsClientUpdater.Services;
 
 public static class FileUpdateService
 {
-    const string BaseUrl = "http://203.0.113.10:8080";
+    static readonly string BaseUrl =
+        Environment.GetEnvironmentVariable("HTS_SERVER_URL") ?? "http://203.0.113.10:8080";
 
     static readonly HttpClient _http = new()
     {

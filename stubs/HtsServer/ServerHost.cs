@@ -1,0 +1,20 @@
+// Stand-in for the maker's back-end servers: one in-memory process on 127.0.0.1 that serves what the
+// client and the updater call. Settings (configuration keys, also read from the environment):
+//   HTS_SERVER_URL  address to listen on (default http://127.0.0.1:8080)
+//   HTS_UPDATES_DIR folder of update files: {dir}/{product}/{version}/... (default ./updates)
+namespace HtsServer;
+
+public static class ServerHost
+{
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var url = builder.Configuration["HTS_SERVER_URL"] ?? "http://127.0.0.1:8080";
+        builder.WebHost.UseUrls(url);
+
+        var app = builder.Build();
+        UpdateEndpoints.Map(app, app.Configuration["HTS_UPDATES_DIR"]
+            ?? Path.Combine(AppContext.BaseDirectory, "updates"));
+        return app;
+    }
+}
