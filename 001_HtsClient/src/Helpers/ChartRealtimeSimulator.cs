@@ -18,7 +18,6 @@ namespace HtsClient.Helpers
         private double _high;
         private double _low;
         private double _volume;
-        private double _money;
 
         public ChartRealtimeSimulator(Action<StockPriceTickItem> onTick)
         {
@@ -35,7 +34,6 @@ namespace HtsClient.Helpers
             if (price <= 0) return;
             _previousClose = _price = _high = _low = price;
             _volume = 0;
-            _money = 0;
             _timer.Start();
         }
 
@@ -50,21 +48,22 @@ namespace HtsClient.Helpers
             _high = Math.Max(_high, _price);
             _low = Math.Min(_low, _price);
 
-            // 체결량은 부호로 매수(+)/매도(-)를 나타내고, Volume/Money는 당일 누적이다.
+            // 체결량(NowVol)은 부호로 매수(+)/매도(-)를 나타낸다. Volume은 당일 누적, Money는 이번 체결 대금.
             double nowVol = _random.Next(1, 101) * (_random.Next(2) == 0 ? 1 : -1);
             _volume += Math.Abs(nowVol);
-            _money += _price * Math.Abs(nowVol);
 
             return new StockPriceTickItem
             {
                 DateTime = DateTime.Now,
                 Open = _previousClose,
                 High = _high,
+                HighLimit = _previousClose * 1.3,
                 Low = _low,
+                LowLimit = _previousClose * 0.7,
                 Close = _price,
                 Volume = _volume,
                 NowVol = nowVol,
-                Money = _money,
+                Money = _price * Math.Abs(nowVol),
                 Diff = _price - _previousClose,
                 Rate = (_price - _previousClose) / _previousClose * 100.0,
                 PreviousClose = _previousClose

@@ -202,6 +202,7 @@ namespace HtsClient.ViewModels
                     }
 
                     StockChartVM.OnFullUpdateTicks(ticks);
+                    if (!res.Item1) _simulator?.Start(ticks.Last().Close); // 실시간 시세 등록 실패 시: 마지막 종가에서 틱 시뮬레이터
                 }
             })).Item1)
             {

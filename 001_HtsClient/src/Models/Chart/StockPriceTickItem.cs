@@ -19,5 +19,8 @@ namespace HtsClient.Models.Chart
         public double Diff { get; set; }
         public double Rate { get; set; }
         public double PreviousClose { get; set; }
+
+        /// <summary>같은 값의 새 항목 — 패널마다 자기 봉을 고치도록 복사해 둔다</summary>
+        public StockPriceTickItem Clone() => (StockPriceTickItem)MemberwiseClone();
     }
 }

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HtsClient.Models.Chart;
-using SciChart.Charting;
 using SciChart.Charting.Model.ChartSeries;
 using SciChart.Charting.Model.DataSeries;
-using SciChart.Charting.Visuals.Axes;
 using SciChart.Data.Model;
 using System.Windows.Media;
 using System.Windows;
@@ -190,7 +188,7 @@ namespace HtsClient.ViewModels.Chart
         public void OnFullUpdateTicks(List<StockPriceTickItem> ticks)
         {
             _ticks.Clear();
-            _ticks.AddRange(ticks);
+            _ticks.AddRange(ticks.Select(t => t.Clone()));
             // The list is copied, so later changes to the caller's list do not reach this pane.
             Rebuild();
         }
@@ -229,15 +227,15 @@ namespace HtsClient.ViewModels.Chart
         public void OnPartialUpdateTicks(StockPriceTickItem tick)
         {
             // A tick whose time matches an existing candle is merged into it. Only Close moves
-            // High and Low, and volume accumulates, so the tick's Volume is read as the amount
-            // added since the last tick.
+            // High and Low, and volume accumulates by the size of this trade (NowVol, signed by
+            // side).
             var existing = _ticks.FindIndex(t => t.DateTime == tick.DateTime);
             if (existing >= 0)
             {
                 _ticks[existing].Close = tick.Close;
                 _ticks[existing].High = Math.Max(_ticks[existing].High, tick.Close);
                 _ticks[existing].Low = Math.Min(_ticks[existing].Low, tick.Close);
-                _ticks[existing].Volume += tick.Volume;
+                _ticks[existing].Volume += Math.Abs(tick.NowVol);
             }
             else
             {
@@ -251,7 +249,7 @@ namespace HtsClient.ViewModels.Chart
                     High = tick.Close,
                     Low = tick.Close,
                     Close = tick.Close,
-                    Volume = tick.Volume,
+                    Volume = Math.Abs(tick.NowVol),
                 });
             }
 

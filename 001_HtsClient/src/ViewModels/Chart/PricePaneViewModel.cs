@@ -241,7 +241,7 @@ namespace HtsClient.ViewModels.Chart
                             _priceTicks[idx].Low = low;
                             _priceTicks[idx].Close = tick.Close;
                             // Volume and money accumulate per tick, while the prices overwrite.
-                            _priceTicks[idx].Volume += tick.Volume;
+                            _priceTicks[idx].Volume += Math.Abs(tick.NowVol);
                             _priceTicks[idx].Money += tick.Money;
                         }
                         UpdateSmaAtIndex(idx);
@@ -287,7 +287,7 @@ namespace HtsClient.ViewModels.Chart
                 High = tick.Close,
                 Low = tick.Close,
                 Close = tick.Close,
-                Volume = tick.Volume,
+                Volume = Math.Abs(tick.NowVol),
                 Money = tick.Money,
             });
             // Index Count-1 is the candle just appended. Indicators use OhlcSeries closes, so the
@@ -308,7 +308,7 @@ namespace HtsClient.ViewModels.Chart
         {
             HoverTooltipData = null;
             _priceTicks.Clear();
-            _priceTicks.AddRange(ticks);
+            _priceTicks.AddRange(ticks.Select(t => t.Clone()));
             using (OhlcSeries.SuspendUpdates())
             {
                 OhlcSeries.Clear(suppressEvent: false);

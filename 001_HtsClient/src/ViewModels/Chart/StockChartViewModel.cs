@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Input;
 
 using SciChart.Charting.ViewportManagers;
-using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals.Events;
 using SciChart.Data.Model;
 
@@ -15,8 +14,6 @@ using HtsClient.Enums;
 using HtsClient.Helpers;
 
 using HtsClient.Models.Chart;
-using HtsClient.Models.Realtime;
-using SciChart.Charting.Visuals.Annotations;
 using HtsClient.Models.Strategy;
 using System.Windows.Media;
 
@@ -321,6 +318,10 @@ public class StockChartViewModel : ObservableObject
             else if (pane is VolumePaneViewModel)
             {
                 ((VolumePaneViewModel)pane).Clear();
+            }
+            else if (pane is OscillatorPaneViewModel osc)
+            {
+                osc.OnFullUpdateTicks(new List<StockPriceTickItem>());
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HtsClient.Geometry;
 using HtsClient.Models.Chart;
 using HtsClient.Provider;
 using SciChart.Charting.Model.ChartSeries;
@@ -99,7 +98,7 @@ namespace HtsClient.ViewModels.Chart;
                         if (UseDailyVolume && tick.Volume > 0)
                             newVol = tick.Volume;                          // 당일 누적값 직접 사용
                         else
-                            newVol = _priceTicks[currentIndex].Volume + tick.NowVol;  // NowVol 누적(fallback)
+                            newVol = _priceTicks[currentIndex].Volume + Math.Abs(tick.NowVol);  // NowVol 누적(fallback)
 
                         // Overseas volume is stored in thousands, so 4,200 becomes 4.2. The stored
                         // bar already holds the scaled value, and in the fallback branch the sum
@@ -117,7 +116,7 @@ namespace HtsClient.ViewModels.Chart;
                 }
                 else if (tick.DateTime > currentDt)
                 {
-                    double newVol = tick.NowVol;
+                    double newVol = Math.Abs(tick.NowVol);
                     var volume = IsOverseas ? newVol / 1000 : newVol;
 
                     lock (_tickLocker)
@@ -142,7 +141,7 @@ namespace HtsClient.ViewModels.Chart;
             {
                 // The first bar of an empty pane is not divided by 1000, even when IsOverseas is
                 // set.
-                double newVol = tick.NowVol;
+                double newVol = Math.Abs(tick.NowVol);
 
                 
                 lock (_tickLocker)
@@ -171,7 +170,7 @@ namespace HtsClient.ViewModels.Chart;
         lock (_tickLocker)
         {
             _priceTicks.Clear();
-            _priceTicks.AddRange(ticks);
+            _priceTicks.AddRange(ticks.Select(t => t.Clone()));
 
             using (VolumnSeries.SuspendUpdates())
             {
