@@ -131,10 +131,10 @@ namespace HtsClient.Globals
             // Same three-group precondition as SyncFromExecution.
             if (OrderGroups.Count < 3) return;
 
-            // Only SellUpDown and SellUpOnly use the sell layout; every other BidAsk value is
+            // Only sell strategies (NewBid, ModBid) use the sell layout; every other BidAsk value is
             // synced as buy, stop-loss and take-profit.
-            if (item.BidAsk is HtsClient.Enums.StrategyBidAsk.SellUpDown
-                            or HtsClient.Enums.StrategyBidAsk.SellUpOnly)
+            if (item.BidAsk is StrategyBidAsk.NewBid
+                            or StrategyBidAsk.ModBid)
             {
                 SyncGroupFromWatch(OrderGroups[0].Items, item.SellUpSlots);      // 상단매도 → 그룹0
                 SyncGroupFromWatch(OrderGroups[1].Items, item.StopLossSlots);    // 손절 → 그룹1
@@ -405,11 +405,11 @@ namespace HtsClient.Globals
         {
             // Local copy of the same mapping as the public ToOrderStatus: Filled gives Completed,
             // Ordered and Watching give Watching, and anything else gives Waiting.
-            OrderStatus ToOrderStatus(HtsClient.Enums.SplitStatus s) => s switch
+            OrderStatus ToOrderStatus(SplitStatus s) => s switch
             {
-                HtsClient.Enums.SplitStatus.Filled => OrderStatus.Completed,
-                HtsClient.Enums.SplitStatus.Ordered => OrderStatus.Watching,
-                HtsClient.Enums.SplitStatus.Watching => OrderStatus.Watching,
+                SplitStatus.Filled => OrderStatus.Completed,
+                SplitStatus.Ordered => OrderStatus.Watching,
+                SplitStatus.Watching => OrderStatus.Watching,
                 _ => OrderStatus.Waiting
             };
 
@@ -419,15 +419,15 @@ namespace HtsClient.Globals
 
             var buyGroup = new OrderLevelGroup { Title = $"매수 {buySlots.Count}분할", BadgeBackground = redBrush, BadgeForeground = new SolidColorBrush(Colors.White) };
             foreach (var sl in buySlots)
-                buyGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = redBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                buyGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = redBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             var stopGroup = new OrderLevelGroup { Title = $"손절 {stopLossSlots.Count}분할", BadgeBackground = blueBrush, BadgeForeground = new SolidColorBrush(Colors.White) };
             foreach (var sl in stopLossSlots)
-                stopGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = blueBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                stopGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = blueBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             var profitGroup = new OrderLevelGroup { Title = $"익절 {takeProfitSlots.Count}분할", BadgeBackground = new SolidColorBrush(Color.FromArgb(32, 22, 163, 74)), BadgeForeground = greenBrush };
             foreach (var sl in takeProfitSlots)
-                profitGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = greenBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                profitGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = greenBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             lock (_lock)
             {
@@ -454,11 +454,11 @@ namespace HtsClient.Globals
             // the three-argument overload.
             if (!isSellStrategy) return;
 
-            OrderStatus ToOrderStatus(HtsClient.Enums.SplitStatus s) => s switch
+            OrderStatus ToOrderStatus(SplitStatus s) => s switch
             {
-                HtsClient.Enums.SplitStatus.Filled => OrderStatus.Completed,
-                HtsClient.Enums.SplitStatus.Ordered => OrderStatus.Watching,
-                HtsClient.Enums.SplitStatus.Watching => OrderStatus.Watching,
+                SplitStatus.Filled => OrderStatus.Completed,
+                SplitStatus.Ordered => OrderStatus.Watching,
+                SplitStatus.Watching => OrderStatus.Watching,
                 _ => OrderStatus.Waiting
             };
 
@@ -470,15 +470,15 @@ namespace HtsClient.Globals
             // reuses the take-profit styling at index 2.
             var sellUpGroup = new OrderLevelGroup { Title = $"상단매도 {sellUpSlots.Count}분할", BadgeBackground = redBrush, BadgeForeground = new SolidColorBrush(Colors.White) };
             foreach (var sl in sellUpSlots)
-                sellUpGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = redBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                sellUpGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = redBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             var stopGroup = new OrderLevelGroup { Title = $"손절 {stopLossSlots.Count}분할", BadgeBackground = blueBrush, BadgeForeground = new SolidColorBrush(Colors.White) };
             foreach (var sl in stopLossSlots)
-                stopGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = blueBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                stopGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = blueBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             var sellDnGroup = new OrderLevelGroup { Title = $"하단매도 {sellDnSlots.Count}분할", BadgeBackground = new SolidColorBrush(Color.FromArgb(32, 22, 163, 74)), BadgeForeground = greenBrush };
             foreach (var sl in sellDnSlots)
-                sellDnGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = greenBrush, IsMarket = sl.ValueType == HtsClient.Enums.SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
+                sellDnGroup.Items.Add(new OrderLevelItem { Label = $"{sl.Index + 1}차", AccentBrush = greenBrush, IsMarket = sl.ValueType == SplitValueType.Market, Price = sl.FilledPrice > 0 ? sl.FilledPrice : sl.Price, Status = ToOrderStatus(sl.Status) });
 
             lock (_lock)
             {

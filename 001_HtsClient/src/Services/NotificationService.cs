@@ -23,27 +23,27 @@ namespace HtsClient.Services
         }
 
         /// <summary>전략 상태 변경 알림</summary>
-        public static void NotifyStrategyState(string stockName, Enums.StrategyStep step, int slotOrder = 0)
+        public static void NotifyStrategyState(string stockName, StrategyStep step, int slotOrder = 0)
         {
             // Steps without a case here show no toast at all.
             switch (step)
             {
-                case Enums.StrategyStep.WaitBuy:
+                case StrategyStep.WaitBuy:
                     Show("매수 감시 시작", $"{stockName} 매수 조건 감시 중", Views.ToastType.Info);
                     break;
-                case Enums.StrategyStep.BuyEnd:
+                case StrategyStep.BuyEnd:
                     Show("매수 완료", $"{stockName} 전략 매수가 완료되었습니다", Views.ToastType.Success);
                     break;
-                case Enums.StrategyStep.SellEnd:
+                case StrategyStep.SellEnd:
                     Show("매도 완료", $"{stockName} 전략 매도가 완료되었습니다", Views.ToastType.Info);
                     break;
-                case Enums.StrategyStep.Stop:
+                case StrategyStep.Stop:
                     // A slot order of 0 or less drops the ordinal, so slot 2 reads "2차 손절 발동" and
                     // slot 0 reads "손절 발동".
                     string stopLabel = slotOrder > 0 ? $"{slotOrder}차 손절 발동" : "손절 발동";
                     Show(stopLabel, $"{stockName} 손절 조건이 충족되었습니다", Views.ToastType.Info);
                     break;
-                case Enums.StrategyStep.Profit:
+                case StrategyStep.Profit:
                     string profitLabel = slotOrder > 0 ? $"{slotOrder}차 익절 달성" : "익절 달성";
                     Show(profitLabel, $"{stockName} 익절 목표가에 도달했습니다", Views.ToastType.Success);
                     break;

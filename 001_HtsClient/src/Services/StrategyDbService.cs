@@ -118,8 +118,8 @@ public class StrategyDbService : IDisposable
 
                 // The new broadcast item takes over the subscription state so the list shows it as
                 // subscribed.
-                if (existing.Status == Enums.StrategyStatus.Subscribed ||
-                    existing.Status == Enums.StrategyStatus.AlertFired)
+                if (existing.Status == StrategyStatus.Subscribed ||
+                    existing.Status == StrategyStatus.AlertFired)
                 {
                     item.Status = existing.Status;
                     item.SubscribedAt = existing.SubscribedAt;
@@ -246,8 +246,8 @@ public class StrategyDbService : IDisposable
             // ServerVersion is updated for any status, while the pending flag below applies only
             // to subscribed or alerted strategies.
             existingAll.ServerVersion = row.Version;
-            if (existingAll.Status == Enums.StrategyStatus.Subscribed ||
-                existingAll.Status == Enums.StrategyStatus.AlertFired)
+            if (existingAll.Status == StrategyStatus.Subscribed ||
+                existingAll.Status == StrategyStatus.AlertFired)
             {
                 // existingBroadcast is null for a strategy that was just added above, so the
                 // subscription fields are copied only onto an entry that was already listed.
@@ -455,10 +455,10 @@ public class StrategyDbService : IDisposable
             {
                 // Unknown Market or BidAsk text falls back to KOSPI or HighBreak, so one bad row
                 // does not drop the list.
-                if (!Enum.TryParse<MarketType>(s.Market, out var market)) market = MarketType.KOSPI;
-                if (!Enum.TryParse<StrategyBidAsk>(s.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.HighBreak;
+                if (!Enum.TryParse<MarketType>(s.Market, out var market)) market = MarketType.Domestic;
+                if (!Enum.TryParse<StrategyBidAsk>(s.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.NewAsk;
                 // Any status other than "Draft" is shown as Published.
-                var status = s.Status == "Draft" ? Enums.StrategyStatus.Draft : Enums.StrategyStatus.Published;
+                var status = s.Status == "Draft" ? StrategyStatus.Draft : StrategyStatus.Published;
 
                 var item = new StrategyItem
                 {
@@ -471,7 +471,7 @@ public class StrategyDbService : IDisposable
                     BidAsk = bidAsk,
                     Reason = s.Reason ?? "",
                     Status = status,
-                    StrategyItemKind = ViewModels.StrategyKind.System,
+                    StrategyItemKind = StrategyKind.System,
                     CreatedAt = s.CreatedAt,
                     ExpiryAt = s.ExpiryAt
                 };
@@ -622,7 +622,7 @@ public class StrategyDbService : IDisposable
         // An unparsed Market leaves the enum's default value, unlike BidAsk, which falls back to
         // HighBreak.
         Enum.TryParse<MarketType>(row.Market, out var market);
-        if (!Enum.TryParse<StrategyBidAsk>(row.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.HighBreak;
+        if (!Enum.TryParse<StrategyBidAsk>(row.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.NewAsk;
         var item = new StrategyItem
         {
             StrategyId = row.Id,
@@ -632,8 +632,8 @@ public class StrategyDbService : IDisposable
             Kind = row.Kind,
             BidAsk = bidAsk,
             Reason = row.Reason,
-            Status = Enums.StrategyStatus.Published,
-            StrategyItemKind = ViewModels.StrategyKind.System,
+            Status = StrategyStatus.Published,
+            StrategyItemKind = StrategyKind.System,
             CreatedAt = row.CreatedAt,
             ExpiryAt = row.ExpiryAt,
             Version = row.Version,

@@ -88,19 +88,19 @@ namespace HtsClient.Services
                     var all            = strategies.ToList();
                     // 국내 조건검색 (SCREEN + Domestic)
                     var domesticScreen = all.Where(s =>
-                        s.StrategyItemKind == StrategyItemKind.ConditionScreen &&
+                        s.StrategyItemKind == StrategyKind.System &&
                         s.Market != MarketType.Overseas).ToList();
                     // 해외 조건검색 (SCREEN + Overseas)
                     var overseasScreen = all.Where(s =>
-                        s.StrategyItemKind == StrategyItemKind.ConditionScreen &&
+                        s.StrategyItemKind == StrategyKind.System &&
                         s.Market == MarketType.Overseas).ToList();
                     // 국내 자체 전략 (CUSTOM + Domestic)
                     var domesticSelf   = all.Where(s =>
-                        s.StrategyItemKind != StrategyItemKind.ConditionScreen &&
+                        s.StrategyItemKind != StrategyKind.System &&
                         s.Market != MarketType.Overseas).ToList();
                     // 해외 자체 전략 (CUSTOM + Overseas)
                     var overseasSelf   = all.Where(s =>
-                        s.StrategyItemKind != StrategyItemKind.ConditionScreen &&
+                        s.StrategyItemKind != StrategyKind.System &&
                         s.Market == MarketType.Overseas).ToList();
                     // Each file is written separately. If a later write throws, the earlier files
                     // are already replaced and the rest keep their old contents, so the four files
@@ -164,7 +164,7 @@ namespace HtsClient.Services
                 try
                 {
                     var domestic = StrategyContext.AllStrategies
-                        .Where(s => s.StrategyItemKind != StrategyItemKind.ConditionScreen
+                        .Where(s => s.StrategyItemKind != StrategyKind.System
                                  && s.Market != MarketType.Overseas)
                         .ToList();
                     WriteFileAtomic(DomesticSelfStrategiesFile, domestic);
@@ -181,7 +181,7 @@ namespace HtsClient.Services
                 try
                 {
                     var overseas = StrategyContext.AllStrategies
-                        .Where(s => s.StrategyItemKind != StrategyItemKind.ConditionScreen
+                        .Where(s => s.StrategyItemKind != StrategyKind.System
                                  && s.Market == MarketType.Overseas)
                         .ToList();
                     WriteFileAtomic(OverseasSelfStrategiesFile, overseas);

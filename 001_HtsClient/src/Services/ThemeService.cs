@@ -11,6 +11,8 @@ namespace HtsClient.Services;
 /// </summary>
 public static class ThemeService
 {
+    public enum AppTheme { Light, Dark }
+
     public static AppTheme CurrentTheme { get; private set; }
 
     public static void ApplyTheme(AppTheme theme)

@@ -78,7 +78,7 @@ namespace HtsClient.ViewModels
             if (account == null) return false;
 
             // 유안타 시세 구독 VTS 대체서비스 이용 약정 체결 체크
-            var appaaaResult = _yuantaService.IsSubscribeContents(account.AccountID);
+            var appaaaResult = _yuantaService.IsSubscribeContents(account.AccountNumber);
             return appaaaResult.Item1;
         }
 

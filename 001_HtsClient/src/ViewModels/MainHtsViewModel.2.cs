@@ -291,7 +291,7 @@ public partial class MainHtsViewModel : ObservableObject
                 ? null
                 : StrategyContext.AllStrategies.FirstOrDefault(s =>
                     s.StockCode == code
-                    && s.StrategyItemKind == StrategyKind.Watch
+                    && s.StrategyItemKind == StrategyKind.System
                     && (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
         }
 
@@ -342,7 +342,7 @@ public partial class MainHtsViewModel : ObservableObject
         // stock.
         var watch = StrategyContext.AllStrategies.FirstOrDefault(s =>
             s.StockCode == code
-            && s.StrategyItemKind == StrategyKind.Watch
+            && s.StrategyItemKind == StrategyKind.System
             && (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
 
         if (watch != null)
@@ -405,8 +405,8 @@ public partial class MainHtsViewModel : ObservableObject
         }
 
         // Both Ask and AskStopLoss count as sell strategies.
-        bool isSell = selfItem.BidAsk == StrategyBidAsk.Ask
-                    || selfItem.BidAsk == StrategyBidAsk.AskStopLoss;
+        bool isSell = selfItem.BidAsk == StrategyBidAsk.NewBid
+                    || selfItem.BidAsk == StrategyBidAsk.ModBid;
         SelfStrategyType = isSell ? "매도" : "매수";
         RefreshCanConvertToSell();
     }
@@ -520,7 +520,7 @@ public partial class MainHtsViewModel : ObservableObject
                     exec.SellDnSlots,
                     isSell: true);
             }
-            else if (item.BidAsk == StrategyBidAsk.Ask || item.BidAsk == StrategyBidAsk.AskStopLoss)
+            else if (item.BidAsk == StrategyBidAsk.NewBid || item.BidAsk == StrategyBidAsk.ModBid)
             {
                 OrderLevelContext.LoadSellFromPriceSlots(
                     item.SellUpSlots, item.StopLossSlots, item.SellDnSlots, false);
@@ -551,10 +551,10 @@ public partial class MainHtsViewModel : ObservableObject
         }
         else
         {
-            bool isWatchingState = item.StrategyItemKind == StrategyKind.Watch
+            bool isWatchingState = item.StrategyItemKind == StrategyKind.System
                 && (item.Status == StrategyStatus.Subscribed || item.Status == StrategyStatus.AlertFired);
 
-            if (item.BidAsk == StrategyBidAsk.Ask || item.BidAsk == StrategyBidAsk.AskStopLoss)
+            if (item.BidAsk == StrategyBidAsk.NewBid || item.BidAsk == StrategyBidAsk.ModBid)
             {
                 OrderLevelContext.LoadSellFromPriceSlots(item.SellUpSlots, item.StopLossSlots, item.SellDnSlots, isWatchingState);
             }
@@ -571,7 +571,7 @@ public partial class MainHtsViewModel : ObservableObject
                 StockCode = item.StockCode,
                 CreatedAtText = item.CreatedAtShort,
                 StrategyKind = item.StrategyItemKind,
-                AllocatedAmount = isSelfStrategy ? 0 : (IsUSA ? PortfolioContext.UsdPerStockAmount : PortfolioContext.PerStockAmount),
+                AllocatedAmount = isSelfStrategy ? 0 : (IsUSA ? PortfolioContext.OverseasPerStockAmount : PortfolioContext.DomesticPerStockAmount),
                 PurchasedAmount = 0
             };
         }
@@ -586,10 +586,10 @@ public partial class MainHtsViewModel : ObservableObject
         {
             var pending = item.PendingUpdate;
 
-            bool pendingIsSell = pending.BidAsk == StrategyBidAsk.Ask
-                              || pending.BidAsk == StrategyBidAsk.AskStopLoss;
-            bool currentIsSell = item.BidAsk == StrategyBidAsk.Ask
-                              || item.BidAsk == StrategyBidAsk.AskStopLoss;
+            bool pendingIsSell = pending.BidAsk == StrategyBidAsk.NewBid
+                              || pending.BidAsk == StrategyBidAsk.ModBid;
+            bool currentIsSell = item.BidAsk == StrategyBidAsk.NewBid
+                              || item.BidAsk == StrategyBidAsk.ModBid;
             // isSideZero and sideSwitch are the same comparison. Pending levels are marked
             // sideZero when the side flips.
             bool isSideZero = pendingIsSell != currentIsSell;

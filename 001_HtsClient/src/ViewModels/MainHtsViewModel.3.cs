@@ -8,9 +8,7 @@ using HtsClient.Enums;
 using HtsClient.Helpers;
 using HtsClient.Models;
 using HtsClient.Models.Account;
-using HtsClient.Models.Execution;
 using HtsClient.Models.Strategy;
-using HtsClient.Navigation;
 using HtsClient.Operations;
 using HtsClient.Services;
 using HtsClient.Views;
@@ -532,7 +530,7 @@ public partial class MainHtsViewModel : ObservableObject
             Status = StrategyStatus.Pending,
             StrategyItemKind = StrategyKind.Self,
             ExpiryAt = DateTime.UtcNow.AddHours(6),
-            Market = IsUSA ? MarketType.USA : MarketType.KRX
+            Market = IsUSA ? MarketType.Overseas : MarketType.Domestic
         };
 
         // 기본 슬롯: 매수 1차(시장가), 2차(지정가)
@@ -591,7 +589,7 @@ public partial class MainHtsViewModel : ObservableObject
         }
 
         // 주문 방식 추론
-        bool isSell = item.BidAsk is StrategyBidAsk.BidUp or StrategyBidAsk.BidDn;
+        bool isSell = item.BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModBid;
         bool isMarketMode = isSell
             ? item.SellUpSlots.Concat(item.SellDnSlots).Any(s => s.IsMarket)
             : item.BuySlots.Any(s => s.IsMarket);
@@ -602,7 +600,7 @@ public partial class MainHtsViewModel : ObservableObject
             StockCode = item.StockCode,
             StockName = item.StockName,
             Kind = item.StrategyItemKind,
-            Method = isMarketMode ? StrategyMethod.Market : StrategyMethod.Limit,
+            Method = isMarketMode ? StrategyMethod.RealTime : StrategyMethod.PriceWatch,
             BidAsk = item.BidAsk,
             ExpiryAt = item.ExpiryAt,
             Description = item.Reason,

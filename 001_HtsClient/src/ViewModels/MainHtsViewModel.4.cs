@@ -396,7 +396,7 @@ namespace HtsClient.ViewModels
                 if (exec != null && exec.IsRunning)
                 {
                     if (Engine == null) return;
-                    bool pendingIsSell = pending.BidAsk == StrategyBidAsk.Ask || pending.BidAsk == StrategyBidAsk.DoubleAsk;
+                    bool pendingIsSell = pending.BidAsk == StrategyBidAsk.NewBid || pending.BidAsk == StrategyBidAsk.ModBid;
                     (bool success, string message) result;
 
                     // A pending sell layout on a running buy execution is a structure switch, not

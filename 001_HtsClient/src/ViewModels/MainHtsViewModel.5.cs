@@ -3,7 +3,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows.Threading;
-using HtsClient.Commands;
 using HtsClient.Enums;
 using HtsClient.Globals;
 using HtsClient.Helpers;
@@ -11,11 +10,7 @@ using HtsClient.Models;
 using HtsClient.Models.Account;
 using HtsClient.Services;
 using HtsClient.ViewModels.Chart;
-using HtsClient.ViewModels.Conditions;
 using HtsClient.ViewModels.Hoga;
-using HtsClient.ViewModels.Modals;
-using HtsClient.ViewModels.Pos;
-using HtsClient.Windows;
 
 namespace HtsClient.ViewModels
 {

@@ -321,11 +321,11 @@ public partial class MainHtsViewModel : ObservableObject
         }, param =>
         {
             if (param is not MyBalance item || string.IsNullOrEmpty(item.code)) return false;
-            // Enabled only when this code has an execution whose step is WaitingPrepay or
-            // BuyOrderClosed; any other step, or no execution, disables the command.
+            // Enabled only when this code has an execution whose step is WaitBuy or
+            // Buying; any other step, or no execution, disables the command.
             var exec = StrategyContext.GetExecution(item.code);
             return exec != null
-                && exec.Step is StrategyStep.WaitingPrepay or StrategyStep.BuyOrderClosed;
+                && exec.Step is StrategyStep.WaitBuy or StrategyStep.Buying;
         });
 
         HoldingResetStrategyCommand = new RelayCommand<MyBalance>(item =>
@@ -366,7 +366,7 @@ public partial class MainHtsViewModel : ObservableObject
             var strategy = StrategyContext.AllStrategies.FirstOrDefault(s =>
                 s.StockCode == item.code
                 && s.StrategyItemKind == StrategyKind.Self
-                && (s.Status == Enums.StrategyStatus.Subscribed || s.Status == Enums.StrategyStatus.AlertFired));
+                && (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
             if (strategy == null) return;
             if (!HtsClient.Views.ConfirmDialog.ShowConfirm(
                 $"[{item.codename}] 종목의 감시 구독을 종료합니다.\n\n" +
@@ -378,7 +378,7 @@ public partial class MainHtsViewModel : ObservableObject
             // The watch service is told before the status changes, so it still sees the strategy
             // as subscribed.
             Services.StrategyWatchAlertService.Current?.OnStrategyUnsubscribed(strategy);
-            strategy.Status = Enums.StrategyStatus.Published;
+            strategy.Status = StrategyStatus.Published;
             strategy.SubscribedAt = null;
             strategy.HasPendingUpdate = false;
 
@@ -397,7 +397,7 @@ public partial class MainHtsViewModel : ObservableObject
                 .FirstOrDefault(s => s.StrategyId == strategy.StrategyId);
             if (broadcast != null)
             {
-                broadcast.Status = Enums.StrategyStatus.Published;
+                broadcast.Status = StrategyStatus.Published;
                 broadcast.SubscribedAt = null;
                 broadcast.HasPendingUpdate = false;
             }
@@ -472,9 +472,9 @@ public partial class MainHtsViewModel : ObservableObject
                     }
                     else
                     {
-                        // For a buy strategy at or past OrderClosed, every buy slot is locked.
+                        // For a buy strategy at or past BuyEnd, every buy slot is locked.
                         // Before that, only the filled buy slots are locked.
-                        if (execution.Step >= StrategyStep.OrderClosed)
+                        if (execution.Step >= StrategyStep.BuyEnd)
                         {
                             foreach (var slot in EditBuySlots)
                                 slot.IsLocked = true;
@@ -569,7 +569,7 @@ public partial class MainHtsViewModel : ObservableObject
                     _selectedSelfStrategy.BidAsk = StrategyBidAsk.NewAsk;
                 }
 
-                bool isSellType = _selectedSelfStrategy.BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModifyBid;
+                bool isSellType = _selectedSelfStrategy.BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModBid;
 
                 if (Engine != null)
                 {

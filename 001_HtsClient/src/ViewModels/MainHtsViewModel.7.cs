@@ -9,8 +9,6 @@ using HtsClient.Models;
 using HtsClient.Models.Account;
 using HtsClient.Models.Chart;
 using HtsClient.Models.Order;
-using HtsClient.Models.PageContext;
-using HtsClient.Models.Package;
 using HtsClient.Models.Strategy;
 using HtsClient.Operations;
 using HtsClient.Services;

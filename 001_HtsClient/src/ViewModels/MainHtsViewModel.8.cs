@@ -344,7 +344,7 @@ namespace HtsClient.ViewModels
             // An explicit value overrides the check. Otherwise only Strategy-kind items that are
             // Subscribed or AlertFired count.
             balance.IsSystemSubscribed = subscribed ?? StrategyContext.AllStrategies.Any(s =>
-                s.StockCode == code && s.StrategyItemKind == StrategyItemKind.Strategy &&
+                s.StockCode == code && s.StrategyItemKind == StrategyKind.System &&
                 (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
         }
 
@@ -422,9 +422,8 @@ namespace HtsClient.ViewModels
         /// </summary>
         private static string ValidateStrategyFeasibility(StrategyItem item)
         {
-            // None/WatchCondition 또는 매수 슬롯 없음 → 검증 생략
+            // None 또는 매수 슬롯 없음 → 검증 생략
             if (item.BidAsk == StrategyBidAsk.None ||
-                item.BidAsk == StrategyBidAsk.WatchCondition ||
                 item.BuySlots.Count == 0)
                 return string.Empty;
 
@@ -444,7 +443,7 @@ namespace HtsClient.ViewModels
                     // The remaining port count is floored at 1, which keeps the division nonzero
                     // even when used ports reach the maximum. With 10,000,000 cash, a ratio of 0.2
                     // and 4 ports left, this gives 2,000,000.
-                    int maxRemainPort = Math.Max(1, PortfolioContext.DomesticPortMaxCount - PortfolioContext.UsedPortCount);
+                    int maxRemainPort = Math.Max(1, PortfolioContext.DomesticPortMaxCount - PortfolioContext.DomesticUsedPortCount);
                     perStockAmount = (long)(cash * (1.0 - PortfolioContext.DomesticCashRatio)) / maxRemainPort;
                 }
             }

@@ -27,9 +27,9 @@ public partial class MainHtsViewModel : ObservableObject
     {
         error = string.Empty;
 
-        // Wait states (BuyWait, SellWait) check the sell ladders. Every other state checks the
+        // Sell strategies (NewBid, ModBid) check the sell ladders. Every other state checks the
         // buy, take-profit and stop-loss ladders.
-        if (item.BidAsk is not (HtsClient.Enums.StrategyBidAsk.BuyWait or HtsClient.Enums.StrategyBidAsk.SellWait))
+        if (item.BidAsk is not (StrategyBidAsk.NewBid or StrategyBidAsk.ModBid))
         {
             // 매수 슬롯 순서 검증 (BuySlots[0] 높음 → BuySlots[N-1] 낮음)
             var buyPrices = item.BuySlots.Where(s => !s.IsMarket && s.Price > 0).Select(s => s.Price).ToList();

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Input;
-using HtsClient.Configuration;
 using HtsClient.Enums;
 using HtsClient.Globals;
 using HtsClient.Helpers;
@@ -264,8 +263,8 @@ namespace HtsClient.ViewModels
                 if (exec?.IsRunning == true)
                 {
                     mb.byStrategy = true;
-                    mb.StockBuyType = exec.Kind == StrategyKind.Buy
-                        ? StockBuyType.StrategyBuy : StockBuyType.StrategySell;
+                    mb.StockBuyType = exec.Kind == StrategyKind.System
+                        ? StockBuyType.SystemStrategy : StockBuyType.COW;
                     mb.StrategyStepText = exec.StepText;
                 }
             }
@@ -347,7 +346,7 @@ namespace HtsClient.ViewModels
 
                 _strategyDbService.NewStrategyReceived += async item =>
                 {
-                    var dir = item.BidAsk is StrategyBidAsk.Sell or StrategyBidAsk.SellBuy ? "매도" : "매수";
+                    var dir = item.BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModBid ? "매도" : "매수";
                     NotificationService.Show(
                         $"신규 전략: {item.StockName}({item.StockCode})",
                         $"{item.Kind} {dir}",

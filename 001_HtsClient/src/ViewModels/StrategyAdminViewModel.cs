@@ -1041,17 +1041,17 @@ public class StrategyAdminViewModel : ObservableObject
         // 익절, 손절, 상단매도: 미실행 상태만 수정 반영
         for (int i = 0; i < updated.TakeProfitSlots.Count && i < activeExec.TakeProfitSlots.Count; i++)
         {
-            if (activeExec.TakeProfitSlots[i].Status == SlotStatus.Pending)
+            if (activeExec.TakeProfitSlots[i].Status == SplitStatus.Waiting)
                 activeExec.TakeProfitSlots[i].Price = updated.TakeProfitSlots[i].Price;
         }
         for (int i = 0; i < updated.StopLossSlots.Count && i < activeExec.StopLossSlots.Count; i++)
         {
-            if (activeExec.StopLossSlots[i].Status == SlotStatus.Pending)
+            if (activeExec.StopLossSlots[i].Status == SplitStatus.Waiting)
                 activeExec.StopLossSlots[i].Price = updated.StopLossSlots[i].Price;
         }
         for (int i = 0; i < updated.SellUpSlots.Count && i < activeExec.SellUpSlots.Count; i++)
         {
-            if (activeExec.SellUpSlots[i].Status == SlotStatus.Pending)
+            if (activeExec.SellUpSlots[i].Status == SplitStatus.Waiting)
                 activeExec.SellUpSlots[i].Price = updated.SellUpSlots[i].Price;
         }
     }

@@ -188,8 +188,8 @@ namespace HtsClient.ViewModels
         // PortfolioContext 계산값 위임
         public long PendingMoney => PortfolioContext.PendingMoney;
         public long AvailableMoney => PortfolioContext.AvailableMoney;
-        public int UsedPortCount => PortfolioContext.UsedPortCount;
-        public long PerStockAmount => PortfolioContext.PerStockAmount;
+        public int UsedPortCount => PortfolioContext.DomesticUsedPortCount;
+        public long PerStockAmount => PortfolioContext.DomesticPerStockAmount;
 
         /// <summary>
         /// These texts always use won formatting, even though overseas settings exist alongside
@@ -246,28 +246,28 @@ namespace HtsClient.ViewModels
             // Sell-side items copy only their sell-up and sell-down slots. Buy-side items copy
             // buy, take-profit and sell-up slots. Stop-loss slots are copied in both cases, after
             // the branch.
-            bool isSell = item.BidAsk is StrategyBidAsk.SellUp or StrategyBidAsk.SellDn;
+            bool isSell = item.BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModBid;
 
             // Each slot is converted with the split type of the list it lands in, so a slot's list
             // and its SplitType always agree.
             if (isSell)
             {
                 foreach (var slot in item.SellUpSlots)
-                    exec.SellUpSlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.SellUpSplit));
+                    exec.SellUpSlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.SellUpSplit));
                 foreach (var slot in item.SellDnSlots)
-                    exec.SellDnSlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.SellDnSplit));
+                    exec.SellDnSlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.SellDnSplit));
             }
             else
             {
                 foreach (var slot in item.BuySlots)
-                    exec.BuySlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.BuySplit));
+                    exec.BuySlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.BuySplit));
                 foreach (var slot in item.TakeProfitSlots)
-                    exec.TakeProfitSlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.Profit));
+                    exec.TakeProfitSlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.Profit));
                 foreach (var slot in item.SellUpSlots)
-                    exec.SellUpSlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.SellUpSplit));
+                    exec.SellUpSlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.SellUpSplit));
             }
             foreach (var slot in item.StopLossSlots)
-                exec.StopLossSlots.Add(ExecutionSlot.FromPriceSlot(slot, Enums.SplitType.Stop));
+                exec.StopLossSlots.Add(ExecutionSlot.FromPriceSlot(slot, SplitType.Stop));
 
             var (ok, _) = _engine.StartStrategy(exec);
         }
@@ -388,7 +388,7 @@ namespace HtsClient.ViewModels
             foreach (StrategyItem incoming in e.NewItems)
             {
                 // 로그인 직후 시스템전략이 도착하면 해당 종목이 이미 실행 중인지 확인
-                if (incoming.StrategyItemKind == EStrategyItemKind.System)
+                if (incoming.StrategyItemKind == StrategyKind.System)
                 {
                     bool alreadyRunning = StrategyContext.IsRunning(incoming.StockCode);
                 }

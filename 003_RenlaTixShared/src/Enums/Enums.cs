@@ -109,7 +109,8 @@ public enum StrategyBidAsk
 public enum StrategyKind
 {
     System,   // 시스템 관리 전략
-    Self      // 자력 투자 전략 (사용자 수동 진입/청산)
+    Self,     // 자력 투자 전략 (사용자 수동 진입/청산)
+    None      // 전략 없음 (빈 카드, 미지정 실행)
 }
 
 /// <summary>

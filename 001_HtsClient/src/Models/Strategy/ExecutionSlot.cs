@@ -68,7 +68,7 @@ namespace HtsClient.Models.Strategy
         {
             Index = slot.Index - 1,
             SplitType = splitType,
-            ValueType = slot.IsMarket ? SplitValueType.Mkt : SplitValueType.Price,
+            ValueType = slot.IsMarket ? SplitValueType.Market : SplitValueType.Price,
             Price = slot.Price,
             Status = SplitStatus.Waiting
         };

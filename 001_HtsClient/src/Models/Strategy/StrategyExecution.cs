@@ -149,7 +149,7 @@ namespace HtsClient.Models.Strategy
         public bool IsRunning => Step is not (StrategyStep.None or StrategyStep.End or StrategyStep.Cancel or StrategyStep.Stop or StrategyStep.Profit or StrategyStep.SellEnd);
 
         [JsonIgnore]
-        public bool IsSellStrategy => BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ConBid;
+        public bool IsSellStrategy => BidAsk is StrategyBidAsk.NewBid or StrategyBidAsk.ModBid;
 
         /// <summary>
         /// Status text that takes slot states into account; BuyEnd is refined by

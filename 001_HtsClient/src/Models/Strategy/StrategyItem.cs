@@ -165,8 +165,8 @@ namespace HtsClient.Models.Strategy
         /// </summary>
         public string SplitCountText => BidAsk switch
         {
-            StrategyBidAsk.NewAsk or StrategyBidAsk.AddAsk => $"매수 {BuySlots.Count}분할",
-            StrategyBidAsk.NewBid or StrategyBidAsk.AddBid => $"매도 {SellUpSlots.Count + SellDnSlots.Count}분할",
+            StrategyBidAsk.NewAsk or StrategyBidAsk.ModAsk => $"매수 {BuySlots.Count}분할",
+            StrategyBidAsk.NewBid or StrategyBidAsk.ModBid => $"매도 {SellUpSlots.Count + SellDnSlots.Count}분할",
             _ => "-"
         };
 

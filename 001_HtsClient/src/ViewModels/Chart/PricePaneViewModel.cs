@@ -751,9 +751,9 @@ namespace HtsClient.ViewModels.Chart
         {
             StrategyLines.Clear();
             if (string.IsNullOrEmpty(stockCode)) return;
-            // 시스템트레이딩 항목은 Alerting/Ordering 상태가 아니면 라인 표시 안 함
+            // 시스템트레이딩 항목은 Subscribed/AlertFired 상태가 아니면 라인 표시 안 함
             if (selectedItem != null && selectedItem.StrategyItemKind == StrategyKind.System
-                && selectedItem.Status != StrategyStatus.Alerting && selectedItem.Status != StrategyStatus.Ordering) return;
+                && selectedItem.Status != StrategyStatus.Subscribed && selectedItem.Status != StrategyStatus.AlertFired) return;
             // A selected item always uses its stored slots. A running execution is consulted only
             // when nothing is selected.
             var exec = selectedItem == null ? StrategyContext.GetExecution(stockCode) : null;
@@ -761,11 +761,11 @@ namespace HtsClient.ViewModels.Chart
             {
                 // 선택 항목이 있으면 그것을 target으로, 없으면 Subscribed/AlertFired 전략
                 var target = selectedItem ?? StrategyContext.AllStrategies.FirstOrDefault(s =>
-                    s.StockCode == stockCode && s.StrategyItemKind == StrategyKind.Strategy
+                    s.StockCode == stockCode && s.StrategyItemKind == StrategyKind.System
                     && (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
                 if (target == null) return;
 
-                if (target.BidAsk == StrategyBidAsk.Ask || target.BidAsk == StrategyBidAsk.AskOrBid)
+                if (target.BidAsk == StrategyBidAsk.NewBid || target.BidAsk == StrategyBidAsk.ModBid)
                 {
                     // 매도: 상단매도(슬롯) + 손절(슬롯) + 하단매도(슬롯)
                     foreach (var ps in target.SellUpSlots.Where(s => !s.IsMarket && s.Price > 0))
