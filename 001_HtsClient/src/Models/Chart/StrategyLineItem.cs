@@ -1,5 +1,3 @@
-using RenlaTix.Shared.Enums;
-
 namespace HtsClient.Models.Chart
 {
     /// <summary>
