@@ -817,7 +817,7 @@ namespace HtsClient.Services
                 using var httpClient = new HttpClient();
                 var json = JsonSerializer.Serialize(results);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var url = $"https://relay.example/api/stocks/{ClientId}";
+                var url = $"{ServerConfig.RelayUrl}/api/stocks/{ClientId}";
                 var res = await httpClient.PostAsync(url, content);
                 AppLogger.Mobile($"GetStockList HTTP upload: {res.StatusCode} ({results.Count}건)");
                 if (!res.IsSuccessStatusCode)
@@ -982,7 +982,7 @@ namespace HtsClient.Services
                     UsdProfitRate = usdProfitRate,
                     UsdToKrwRate = null,
                 };
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.Account, RenlaTix.Shared.Enums.EventPriority.Normal, summary);
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.AccountData, RenlaTix.Shared.Enums.EventPriority.Normal, summary);
                 return (true, "계좌 정보 전송");
             }
             catch (Exception ex) { return (false, ex.Message); }
@@ -1010,7 +1010,7 @@ namespace HtsClient.Services
                     StrategyStep = StrategyContext.GetExecution(h.code) is { IsRunning: true } execution
                         ? execution.Step : (RenlaTix.Shared.Enums.StrategyStep?)null
                 }).ToList();
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.Holdings, RenlaTix.Shared.Enums.EventPriority.Normal, holdings);
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.HoldingsData, RenlaTix.Shared.Enums.EventPriority.Normal, holdings);
                 return (true, $"보유종목 {holdings.Count}건");
             }
             catch (Exception ex) { return (false, ex.Message); }
@@ -1041,7 +1041,7 @@ namespace HtsClient.Services
                         StopLossSlots = e.StopLossSlots.Select(MobileBridgeService.MapSlot).ToList(),
                         TakeProfitSlots = e.TakeProfitSlots.Select(MobileBridgeService.MapSlot).ToList()
                     }).ToList();
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.Strategies, RenlaTix.Shared.Enums.EventPriority.Normal, strategies);
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.StrategiesData, RenlaTix.Shared.Enums.EventPriority.Normal, strategies);
                 return (true, $"전략 {strategies.Count}건");
             }
             catch (Exception ex) { return (false, ex.Message); }
@@ -1065,7 +1065,7 @@ namespace HtsClient.Services
                         Qty = (int)o.orderCount,
                         UnfilledQty = (int)o.micheCount
                     }).ToList();
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.Orders, RenlaTix.Shared.Enums.EventPriority.Normal, orders);
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.OrdersData, RenlaTix.Shared.Enums.EventPriority.Normal, orders);
                 return (true, $"미체결 {orders.Count}건");
             }
             catch (Exception ex) { return (false, ex.Message); }
@@ -1086,7 +1086,7 @@ namespace HtsClient.Services
                         Market = Helpers.MarketHelper.IsOverseas(w.Code) ? "overseas" : "domestic"
                     };
                 }).ToList();
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.Watchlist, RenlaTix.Shared.Enums.EventPriority.Normal, watchlist);
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.WatchlistData, RenlaTix.Shared.Enums.EventPriority.Normal, watchlist);
                 return (true, $"관심종목 {watchlist.Count}건");
             }
             catch (Exception ex) { return (false, ex.Message); }
@@ -1203,7 +1203,7 @@ namespace HtsClient.Services
                         sellDnSlots = s.SellDnSlots.Select(ToSlotObject).ToList()
                     };
                 }).ToList();
-                await _sendEvent(RenlaTix.Shared.Enums.EventType.PublishedStrategies, RenlaTix.Shared.Enums.EventPriority.Normal, new { strategies = mapped });
+                await _sendEvent(RenlaTix.Shared.Enums.EventType.PublishedStrategiesList, RenlaTix.Shared.Enums.EventPriority.Normal, new { strategies = mapped });
                 return (true, $"전략 수신 {mapped.Count}개 전송");
             }
             catch (Exception ex) { return (false, ex.Message); }

@@ -69,3 +69,25 @@ public record StrategyEditRequest
     public double? StopLossPrice    { get; init; }
     public double? TakeProfitPrice  { get; init; }
 }
+
+/// <summary>
+/// 수동 매수/매도 주문 요청 페이로드.
+/// </summary>
+public record ManualOrderRequest
+{
+    public string StockCode { get; init; } = "";
+    public bool   IsMarket  { get; init; }
+    public double Price     { get; init; }
+    public int    Quantity  { get; init; }
+    public bool   IsBuy     { get; init; }
+}
+
+/// <summary>
+/// 미체결 주문 취소 요청 페이로드.
+/// </summary>
+public record CancelOrderRequest
+{
+    public string StockCode { get; init; } = "";
+    public string OrderNo   { get; init; } = "";
+    public int    Quantity  { get; init; }
+}

@@ -85,6 +85,9 @@ public enum EventType
     OrdersData,
     WatchlistData,
     SessionKicked,
+    StrategyNew,
+    StrategyUpdated,
+    StrategyWithdrawn,
 }
 
 public enum MarketType
