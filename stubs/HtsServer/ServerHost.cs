@@ -2,6 +2,7 @@
 // client and the updater call. Settings (configuration keys, also read from the environment):
 //   HTS_SERVER_URL  address to listen on (default http://127.0.0.1:8080)
 //   HTS_UPDATES_DIR folder of update files: {dir}/{product}/{version}/... (default ./updates)
+// The mobile relay (RelayEndpoints, RelayHub) is served by the same process: point HTS_RELAY_URL here.
 namespace HtsServer;
 
 public static class ServerHost
@@ -11,10 +12,12 @@ public static class ServerHost
         var builder = WebApplication.CreateBuilder(args);
         var url = builder.Configuration["HTS_SERVER_URL"] ?? "http://127.0.0.1:8080";
         builder.WebHost.UseUrls(url);
+        builder.Services.AddSignalR();
 
         var app = builder.Build();
         UpdateEndpoints.Map(app, app.Configuration["HTS_UPDATES_DIR"]
             ?? Path.Combine(AppContext.BaseDirectory, "updates"));
+        RelayEndpoints.Map(app);
         return app;
     }
 }

@@ -23,6 +23,7 @@ public sealed class ServerFixture : IAsyncLifetime
         await _app.StartAsync();
         Url = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("HTS_SERVER_URL", Url);
+        Environment.SetEnvironmentVariable("HTS_RELAY_URL", Url);
     }
 
     public async Task DisposeAsync()
