@@ -113,7 +113,7 @@ namespace HtsClient.ViewModels
                 // On success and on failure alike, the code and flags are cleared afterwards, so
                 // each code can be approved or rejected at most once.
                 var result = await _pairingService.ApproveAsync(PairingCode, approved, true);
-                if (result?.Success == true)
+                if (approved && result?.Success == true)
                 {
                     StatusMessage = "페어링이 완료되었습니다!";
                     IsWaitingApproval = false;
@@ -125,8 +125,8 @@ namespace HtsClient.ViewModels
                 }
                 else
                 {
-                    // A reject also takes this branch unless the service reports Success, so "거부
-                    // 완료" is shown whatever the rejection result was.
+                    // A reject always takes this branch, so "거부 완료" is shown whatever the
+                    // rejection result was.
                     StatusMessage = approved
                         ? $"승인 실패: {result?.Message ?? "알 수 없는 오류"}"
                         : "거부 완료";
