@@ -15,6 +15,7 @@ public static class ServerHost
         var app = builder.Build();
         UpdateEndpoints.Map(app, app.Configuration["HTS_UPDATES_DIR"]
             ?? Path.Combine(AppContext.BaseDirectory, "updates"));
+        AccountEndpoints.Map(app);
         return app;
     }
 }
