@@ -18,6 +18,7 @@ public static class ServerHost
         UpdateEndpoints.Map(app, app.Configuration["HTS_UPDATES_DIR"]
             ?? Path.Combine(AppContext.BaseDirectory, "updates"));
         RelayEndpoints.Map(app);
+        AccountEndpoints.Map(app);
         return app;
     }
 }
