@@ -15,8 +15,6 @@ namespace SciChart.Charting.Model.DataSeries
     /// <summary>Any data series, as a renderable series holds it.</summary>
     public interface IDataSeries
     {
-        string? SeriesName { get; set; }
-        int Count { get; }
     }
 
     /// <summary>Extra data attached to a point; handed to palette providers.</summary>

@@ -30,7 +30,6 @@ namespace SciChart.Charting.Model.ChartSeries
     /// <summary>A series of a pane: its data and how it looks.</summary>
     public interface IRenderableSeriesViewModel
     {
-        IDataSeries? DataSeries { get; }
     }
 
     public class LineRenderableSeriesViewModel : IRenderableSeriesViewModel

@@ -6,6 +6,7 @@ namespace HtsClient.Helpers
     /// <summary>
     /// 틱 수신 시뮬레이터: 시작 가격에서 무작위로 움직이는 체결 틱을 1초마다 만들어 콜백으로 넘긴다.
     /// 만든 스레드(UI)의 DispatcherTimer로 돌므로 콜백도 그 스레드에서 불린다.
+    /// MainHtsViewModel은 실시간 시세 등록이 거절된 종목에서 차트를 받은 뒤 마지막 종가로 시작하고, 종목을 바꿀 때 멈춘다.
     /// </summary>
     public class ChartRealtimeSimulator
     {
