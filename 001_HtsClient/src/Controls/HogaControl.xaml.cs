@@ -21,7 +21,7 @@ public partial class HogaControl : System.Windows.Controls.UserControl
     }
 
     /// <summary>
-    /// Each Border's DataContext is the row item from the Asks or Bids template.
+    /// Each Border's DataContext is the row item from the AskRows or BidRows template.
     /// </summary>
     private void PriceCell_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
