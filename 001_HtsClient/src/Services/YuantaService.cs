@@ -100,10 +100,7 @@ public class YuantaService
         {
             int count = _com.YOA_GetAccountCount();
             for (int i = 0; i < count; i++)
-            {
-                var no = _com.YOA_GetAccount(i);
-                accounts.Add(new AccountInfo { AccountNumber = no, AccountName = _com.YOA_GetAccountInfo(0, no) });
-            }
+                accounts.Add(new AccountInfo { AccountNumber = _com.YOA_GetAccount(i) });
         }
         RunOnUi(() =>
         {
@@ -147,12 +144,8 @@ public class YuantaService
             }
         }
         if (items.Count == 0) return false;
-        RunOnUi(() =>
-        {
-            foreach (var old in StockContext.StockItems.Where(s => s.IsOverseas == overseas).ToList())
-                StockContext.StockItems.Remove(old);
-            foreach (var item in items) StockContext.StockItems.Add(item);
-        });
+        StockContext.StockItems.RemoveAll(s => s.IsOverseas == overseas);
+        StockContext.StockItems.AddRange(items);
         return true;
     }
 
@@ -236,16 +229,7 @@ public class YuantaService
         {
             var rows = new List<ChegyolBalance>();
             for (int i = 0, n = Rows(TR_CHEGYOL, "OutBlock2"); i < n; i++)
-                rows.Add(new ChegyolBalance
-                {
-                    orderNo = Str("orderno", i),
-                    code = Str("jongcode", i),
-                    codename = Str("jongname", i),
-                    bidask = (int)Lng("bidask", i),
-                    chePrice = Dbl("cheprice", i),
-                    cheCount = Lng("cheqty", i),
-                    cheTime = Str("chetime", i),
-                });
+                rows.Add(new ChegyolBalance { orderNo = Str("orderno", i), code = Str("jongcode", i) });
             return () => Replace(AccountContext.ChegyolBalance, r => r.code, rows, overseas);
         }, nextReqId);
 
@@ -521,8 +505,8 @@ public class YuantaService
 
     private static Dictionary<string, string> AccountInput(AccountInfo account, string currency) => new()
     {
-        ["accountno"] = account.AccountNumber ?? string.Empty,
-        ["password"] = account.AccountPassword ?? string.Empty,
+        ["accountno"] = account.AccountNumber,
+        ["password"] = account.AccountPassword,
         ["currency"] = currency,
     };
 
