@@ -70,10 +70,8 @@ internal class Market
     private readonly Random _rnd = new();
     private long _orderNo = 10000, _cheNo;
 
-    public Market()
-    {
-        foreach (var s in Stocks) Requote(s);
-    }
+    /// <summary>장이 이미 열려 한 번씩 체결된 상태로 시작한다.</summary>
+    public Market() => Tick();
 
     public Stock? Find(string code) => Stocks.FirstOrDefault(s => s.Code == code);
 
