@@ -2,6 +2,7 @@
 // client and the updater call. Settings (configuration keys, also read from the environment):
 //   HTS_SERVER_URL  address to listen on (default http://127.0.0.1:8080)
 //   HTS_UPDATES_DIR folder of update files: {dir}/{product}/{version}/... (default ./updates)
+//   HTS_PUSH_PORT   port of the strategy push listener on 127.0.0.1 (default 9090; 0 takes a free port, written back here)
 namespace HtsServer;
 
 public static class ServerHost
@@ -15,6 +16,7 @@ public static class ServerHost
         var app = builder.Build();
         UpdateEndpoints.Map(app, app.Configuration["HTS_UPDATES_DIR"]
             ?? Path.Combine(AppContext.BaseDirectory, "updates"));
+        StrategyEndpoints.Map(app, int.TryParse(app.Configuration["HTS_PUSH_PORT"], out var pushPort) ? pushPort : 9090);
         return app;
     }
 }

@@ -19,10 +19,11 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _app = ServerHost.Build(["--HTS_SERVER_URL=http://127.0.0.1:0", $"--HTS_UPDATES_DIR={UpdatesDir}"]);
+        _app = ServerHost.Build(["--HTS_SERVER_URL=http://127.0.0.1:0", $"--HTS_UPDATES_DIR={UpdatesDir}", "--HTS_PUSH_PORT=0"]);
         await _app.StartAsync();
         Url = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("HTS_SERVER_URL", Url);
+        Environment.SetEnvironmentVariable("HTS_PUSH_PORT", _app.Configuration["HTS_PUSH_PORT"]);
     }
 
     public async Task DisposeAsync()
