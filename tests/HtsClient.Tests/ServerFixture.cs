@@ -24,6 +24,7 @@ public sealed class ServerFixture : IAsyncLifetime
         Url = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Environment.SetEnvironmentVariable("HTS_SERVER_URL", Url);
         Environment.SetEnvironmentVariable("HTS_PUSH_PORT", _app.Configuration["HTS_PUSH_PORT"]);
+        Environment.SetEnvironmentVariable("HTS_RELAY_URL", Url);
     }
 
     public async Task DisposeAsync()
