@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using HtsClient.Enums;
 using HtsClient.Models.Strategy;
 
@@ -68,6 +70,8 @@ public partial class ConvertToSellWindow : Window
 
     private void Confirm_Click(object sender, RoutedEventArgs e)
     {
+        // Enter triggers the default button without moving focus, so the focused box is pushed first.
+        (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         // Only slots with a price or marked as market are passed on, as the main screen does when
         // it converts a self strategy.
         SellUpSlots = ToExecutionSlots(SellUpInputs, SplitType.SellUpSplit);

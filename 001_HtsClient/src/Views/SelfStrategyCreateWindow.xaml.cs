@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
 using HtsClient.Models;
 using HtsClient.Models.Strategy;
 using HtsClient.ViewModels;
@@ -63,6 +65,8 @@ public partial class SelfStrategyCreateWindow : Window
 
     private void Confirm_Click(object sender, RoutedEventArgs e)
     {
+        // Enter triggers the default button without moving focus, so the focused box is pushed first.
+        (Keyboard.FocusedElement as TextBox)?.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
         if (_stock == null)
         {
             AlertDialog.Show("종목을 선택하세요.", "자가전략 생성", AlertType.Warning);
