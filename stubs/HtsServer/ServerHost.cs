@@ -19,6 +19,7 @@ public static class ServerHost
             ?? Path.Combine(AppContext.BaseDirectory, "updates"));
         RelayEndpoints.Map(app);
         AccountEndpoints.Map(app);
+        CertEndpoints.Map(app);
         return app;
     }
 }

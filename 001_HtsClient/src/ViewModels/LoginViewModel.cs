@@ -40,7 +40,7 @@ namespace HtsClient.ViewModels
 
         // 유안타 직접 로그인 모드: false=공인인증서 로그인, true=계정 직접 로그인
         private bool _isBrokerDirectLogin;
-        private string _themeButtonText = "Dark";
+        private string _themeButtonText = ThemeService.CurrentTheme == ThemeService.AppTheme.Dark ? "Dark" : "Light";
 
         #endregion
 
@@ -236,6 +236,9 @@ namespace HtsClient.ViewModels
         {
             ThemeService.ToggleTheme();
             ThemeButtonText = ThemeService.CurrentTheme == ThemeService.AppTheme.Dark ? "Dark" : "Light";
+            // 다음 실행 때 App이 적용하도록 저장
+            SaveContext.Data.Theme = ThemeService.CurrentTheme.ToString();
+            SaveContext.Save();
         }
         private void ToggleBrokerLoginMode()
         {
@@ -322,6 +325,8 @@ namespace HtsClient.ViewModels
                     StatusMessage = "로그인 실패. 유안타 주식위탁계좌가 존재하지 않습니다.";
                     return;
                 }
+                // 생성자에서는 계좌 목록이 아직 비어 있으므로 여기서 첫 계좌를 선택해 둔다
+                SelectedAccount ??= AccountContext.Accounts[0];
 
                 await Task.Delay(250);
                 CurrentStep = 2;
