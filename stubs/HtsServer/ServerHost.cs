@@ -21,6 +21,7 @@ public static class ServerHost
         StrategyEndpoints.Map(app, int.TryParse(app.Configuration["HTS_PUSH_PORT"], out var pushPort) ? pushPort : 9090);
         RelayEndpoints.Map(app);
         AccountEndpoints.Map(app);
+        CertEndpoints.Map(app);
         return app;
     }
 }
