@@ -518,7 +518,7 @@ public partial class MainHtsViewModel : ObservableObject
                     exec.SellUpSlots,
                     exec.StopLossSlots,
                     exec.SellDnSlots,
-                    isSell: true);
+                    isSellStrategy: true);
             }
             else if (item.BidAsk == StrategyBidAsk.NewBid || item.BidAsk == StrategyBidAsk.ModBid)
             {
@@ -604,7 +604,7 @@ public partial class MainHtsViewModel : ObservableObject
                 if (pendingIsSell)
                     OrderLevelContext.LoadPendingFromPriceSlots(
                         pending.SellUpSlots, pending.StopLossSlots, pending.SellDnSlots,
-                        isSell: true, sideZero: isSideZero);
+                        isSellStrategy: true, crossType: isSideZero);
                 else
                     OrderLevelContext.LoadPendingFromPriceSlots(
                         pending.BuySlots, pending.StopLossSlots, pending.TakeProfitSlots,
@@ -617,7 +617,7 @@ public partial class MainHtsViewModel : ObservableObject
                 if (pendingIsSell)
                     OrderLevelContext.LoadPendingFromPriceSlots(
                         pending.SellUpSlots, pending.StopLossSlots, pending.SellDnSlots,
-                        isSell: true, sideZero: isSideZero);
+                        isSellStrategy: true, crossType: isSideZero);
                 else
                     OrderLevelContext.LoadPendingFromPriceSlots(
                         pending.BuySlots, pending.StopLossSlots, pending.TakeProfitSlots,

@@ -140,7 +140,7 @@ public partial class MainHtsViewModel : ObservableObject
                 // The right panel follows the selection only while the system strategy tab (index
                 // 3) is active.
                 if (_selectedBottomTabIndex == 3)
-                    ApplyRightPanelState(allowStockSwitch: true);
+                    ApplyRightPanelState(allowTabSwitch: true);
             }
         }
     }
@@ -190,7 +190,7 @@ public partial class MainHtsViewModel : ObservableObject
                 StockCode = value.Code;
 
                 if (_selectedBottomTabIndex == 5)
-                    ApplyRightPanelState(allowStockSwitch: true);
+                    ApplyRightPanelState(allowTabSwitch: true);
             }
         }
     }
@@ -208,7 +208,7 @@ public partial class MainHtsViewModel : ObservableObject
             if (SetProperty(ref _selectedSelfStrategy, value))
             {
                 if (_selectedBottomTabIndex == 4)
-                    ApplyRightPanelState(allowStockSwitch: true);
+                    ApplyRightPanelState(allowTabSwitch: true);
             }
         }
     }
@@ -401,7 +401,7 @@ public partial class MainHtsViewModel : ObservableObject
         if (_selectedBottomTabIndex == 1 || _selectedBottomTabIndex == 2) return;
         if (_isEditingStrategy) return;
 
-        ApplyRightPanelState(allowStockSwitch: false);
+        ApplyRightPanelState(allowTabSwitch: false);
     }
 
     /// <summary>
@@ -627,12 +627,12 @@ public partial class MainHtsViewModel : ObservableObject
         exec.CurrentPrice = item.CurrentPrice > 0 ? item.CurrentPrice : 0d;
 
         var result2 = Engine.StartStrategy(exec, exec.CurrentPrice);
-        if (result2.ok)
+        if (result2.Success)
         {
             StrategyStorageService.SaveAllStrategies(StrategyContext.AllStrategies);
             RefreshCurrentStrategy();
         }
         else
-            AlertDialog.Show("전략 실행 실패:\n" + result2.message, "전략 실행 오류", AlertType.Warning);
+            AlertDialog.Show("전략 실행 실패:\n" + result2.Message, "전략 실행 오류", AlertType.Warning);
     }
 }

@@ -37,7 +37,7 @@ namespace HtsClient.ViewModels
 
                 // 보유잔고 탭: 참고시트 표시를 위해 오른쪽 패널 갱신 (강제)
                 if (_selectedBottomTabIndex == 0)
-                    ApplyRightPanelState(force: true);
+                    ApplyRightPanelState();
             }
         }
 
@@ -346,7 +346,7 @@ namespace HtsClient.ViewModels
             HtsClient.Views.AlertDialog.Show(
                 $"[{item.StockName}] 구독이 완료되었습니다.\n감시가 도달 시 알림을 드립니다.",
                 "구독 완료", HtsClient.Views.AlertType.Info);
-            ApplySystemStrategyPanel(_selectedSystemStrategy, force: true);
+            ApplySystemStrategyPanel(_selectedSystemStrategy, allowStockSwitch: true);
         }
 
         // 탭 2: 시스템 전략 - 대체결재 반영

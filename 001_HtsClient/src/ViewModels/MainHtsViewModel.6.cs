@@ -81,12 +81,12 @@ public partial class MainHtsViewModel : ObservableObject
     public ObservableCollection<StockItem> RecentStocks { get; } = new ObservableCollection<StockItem>();
 
     private string _selfCorrOrderNo = string.Empty;
-    private int _portCount = PortfolioContext.PortMaxCount;
+    private int _portCount = PortfolioContext.DomesticPortMaxCount;
 
     /// <summary>종목수 목록 (1~30).</summary>
     public List<int> PortCountItems { get; } = Enumerable.Range(1, 30).ToList();
 
-    private int _cashRate = (int)(PortfolioContext.CashRatio * 100);
+    private int _cashRate = (int)(PortfolioContext.DomesticCashRatio * 100);
 
     /// <summary>현금비중 옵션 (0~100, 5단위). XAML 바인딩용.</summary>
     public List<int> CashRateItems { get; } = Enumerable.Range(0, 21).Select(i => i * 5).ToList();

@@ -113,7 +113,7 @@ public partial class MainHtsViewModel : ObservableObject
     /// <summary>
     /// This is async void, so an exception from either request is not returned to the caller.
     /// </summary>
-    private async void OnWatchlistItemUpdated(string code)
+    private async void SubscribeWatchlistPrice(string code)
     {
         // 이미 등록된 종목은 재등록하지 않는다.
         if (_watchlistPriceCallbacks.ContainsKey(code))

@@ -227,7 +227,4 @@ public class HogaViewModel : ObservableObject
             Trades.RemoveAt(Trades.Count() - 1);
         }
     }
-    public event PropertyChangedEventHandler? PropertyChanged;
-    private void OnPropertyChanged([CallerMemberName] string? n = null) =>
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
 }
