@@ -1,0 +1,104 @@
+using System.Text.Json;
+using HtsClient.Globals;
+using HtsClient.Operations;
+using HtsClient.Services;
+using Microsoft.AspNetCore.SignalR.Client;
+using RenlaTix.Shared.Enums;
+
+namespace HtsClient.Tests.Mobile;
+
+/// <summary>
+/// A phone (SignalR client) sends commands through the stand-in relay to MobileBridgeService, which runs them
+/// with MobileCommandHandler against YuantaService on the broker stand-in. No engine: the test host cannot build one.
+/// </summary>
+[Collection("server")]
+public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
+{
+    const string ClientId = "27012345601";
+    readonly YuantaService _yuanta = new();
+    readonly MobileBridgeService _bridge = new();
+    readonly List<(string method, JsonElement body)> _received = [];
+    HubConnection _phone = null!;
+
+    public async Task InitializeAsync()
+    {
+        AccountContext.Accounts.Clear();
+        StockContext.StockItems.Clear();
+        Assert.True((await _yuanta.Login(false, false, "user", "pw", "")).Item1);
+        await _yuanta.LoadAccountList();
+        AccountContext.Accounts.Single().AccountPassword = "1234";
+        AccountContext.Accounts.Single().IsLogin = true;
+        Assert.True(_yuanta.RegisterOrderNotification().Item1);
+        Assert.True(_yuanta.GetStockList(YuantaService.MARKET_TYPE_INTERNAL));
+
+        var phoneOnline = new TaskCompletionSource<bool>();
+        _bridge.MobileConnected += phoneOnline.SetResult;
+        // Order operations run on the WPF dispatcher, which the test host lacks: orders take the handler's direct path.
+        await _bridge.InitializeAsync(_yuanta, null, ClientId, null, null, null, null, new WatchlistOperations());
+        Assert.True(_bridge.IsConnected);
+
+        _phone = new HubConnectionBuilder().WithUrl(server.Url + "/hubs/relay").Build();
+        foreach (var method in new[] { "ReceiveEvent", "ReceiveSearchResult" })
+            _phone.On<JsonElement>(method, body => { lock (_received) _received.Add((method, body)); });
+        await _phone.StartAsync();
+        await _phone.InvokeAsync("JoinMobile", ClientId);
+        Assert.True(await phoneOnline.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _phone.DisposeAsync();
+        await _bridge.DisconnectAsync();
+        _yuanta.Shutdown();
+    }
+
+    async Task<JsonElement> Received(string method, Func<JsonElement, bool> match)
+    {
+        for (int i = 0; i < 250; i++)
+        {
+            lock (_received)
+                foreach (var (m, body) in _received)
+                    if (m == method && match(body)) return body;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException(method);
+    }
+
+    static bool IsEvent(JsonElement e, EventType type) => e.GetProperty("type").GetInt32() == (int)type;
+
+    /// <summary>Sends a command as the phone does and returns the desktop's CommandResult payload.</summary>
+    async Task<(bool success, string message)> Command(CommandType type, object data)
+    {
+        var id = Guid.NewGuid().ToString();
+        await _phone.InvokeAsync("SendCommand", ClientId, new { commandId = id, type, data });
+        var p = (await Received("ReceiveEvent", e => IsEvent(e, EventType.CommandResult)
+            && e.GetProperty("payload").GetProperty("commandId").GetString() == id)).GetProperty("payload");
+        return (p.GetProperty("success").GetBoolean(), p.GetProperty("message").GetString()!);
+    }
+
+    [Fact]
+    public async Task A_stock_search_sends_the_matches_to_the_phone()
+    {
+        var (ok, msg) = await Command(CommandType.SearchStock, new { query = "삼성" });
+        Assert.True(ok, msg);
+        var results = (await Received("ReceiveSearchResult", _ => true)).GetProperty("results");
+        Assert.Equal($"검색 결과 {results.GetArrayLength()}건", msg);
+        Assert.Contains(results.EnumerateArray(), r =>
+            r.GetProperty("code").GetString() == "005930" && r.GetProperty("market").GetString() == "KOSPI");
+    }
+
+    [Fact]
+    public async Task A_manual_buy_from_the_phone_fills_and_shows_in_the_holdings_it_requests()
+    {
+        var filled = new TaskCompletionSource();
+        _yuanta.OrderNotified += n => { if (n.IsFill && n.StockCode == "005930") filled.TrySetResult(); };
+
+        Assert.True((await Command(CommandType.ManualBuy, new { stockCode = "005930", isMarket = true, price = 0, quantity = 10 })).success);
+        await filled.Task.WaitAsync(TimeSpan.FromSeconds(5));
+
+        Assert.Equal((true, "보유종목 1건"), await Command(CommandType.RequestHoldings, new { }));
+        var holding = (await Received("ReceiveEvent", e => IsEvent(e, EventType.HoldingsData))).GetProperty("payload")[0];
+        Assert.Equal(("005930", 10, "domestic"),
+            (holding.GetProperty("code").GetString(), holding.GetProperty("qty").GetInt32(), holding.GetProperty("market").GetString()));
+    }
+}
