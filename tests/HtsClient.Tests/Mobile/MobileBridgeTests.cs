@@ -38,7 +38,7 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
         Assert.True(_bridge.IsConnected);
 
         _phone = new HubConnectionBuilder().WithUrl(server.Url + "/hubs/relay").Build();
-        foreach (var method in new[] { "ReceiveEvent", "ReceiveSearchResult" })
+        foreach (var method in new[] { "ReceiveEvent", "ReceiveSearchResult", "ReceivePriceTick" })
             _phone.On<JsonElement>(method, body => { lock (_received) _received.Add((method, body)); });
         await _phone.StartAsync();
         await _phone.InvokeAsync("JoinMobile", ClientId);
@@ -100,5 +100,22 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
         var holding = (await Received("ReceiveEvent", e => IsEvent(e, EventType.HoldingsData))).GetProperty("payload")[0];
         Assert.Equal(("005930", 10, "domestic"),
             (holding.GetProperty("code").GetString(), holding.GetProperty("qty").GetInt32(), holding.GetProperty("market").GetString()));
+    }
+
+    [Fact]
+    public async Task A_price_subscription_streams_ticks_to_the_phone()
+    {
+        Assert.Equal((true, "005930 시세 구독"), await Command(CommandType.SubscribePrice, new { stockCode = "005930" }));
+        var tick = await Received("ReceivePriceTick", _ => true);
+        Assert.Equal("005930", tick.GetProperty("stockCode").GetString());
+        Assert.True(tick.GetProperty("price").GetDecimal() > 0);
+    }
+
+    [Fact]
+    public async Task A_new_strategy_alert_reaches_the_phone_with_its_text()
+    {
+        await _bridge.SendTestEventAsync(EventType.StrategyNew, EventPriority.Normal, ("005930", "삼성전자", "신규 전략 수신: 단기 매수"));
+        var payload = (await Received("ReceiveEvent", e => IsEvent(e, EventType.StrategyNew))).GetProperty("payload");
+        Assert.Equal(("005930", "신규 전략 수신: 단기 매수"), (payload.GetProperty("item1").GetString(), payload.GetProperty("item3").GetString()));
     }
 }
