@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using HtsClient.Enums;
@@ -16,9 +15,6 @@ namespace HtsClient.Services
     /// </summary>
     public class MobileBridgeService
     {
-        // WPF 가 없는 환경(테스트)에서는 Dispatcher 를 건드리지 않고 바로 실행
-        private static readonly bool HasWpf = Type.GetType("System.Windows.Application, PresentationFramework") != null;
-
         private HubConnection? _hub;
         private YuantaService? _yuanta;
         private StrategyExecutionEngine? _engine;
@@ -103,18 +99,6 @@ namespace HtsClient.Services
         /// <summary>실행 슬롯 → 모바일 슬롯</summary>
         public static SlotDefinition MapSlot(ExecutionSlot slot) =>
             new() { Price = slot.Price, IsMarket = slot.ValueType == SplitValueType.Market };
-
-        /// <summary>UI 스레드에서 실행 (WPF 가 없으면 바로)</summary>
-        internal static Task RunOnUiAsync(Action action)
-        {
-            if (HasWpf) return RunOnDispatcherAsync(action);
-            action();
-            return Task.CompletedTask;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static Task RunOnDispatcherAsync(Action action) =>
-            System.Windows.Application.Current.Dispatcher.InvokeAsync(action).Task;
 
         private Task SendEventAsync(EventType type, EventPriority priority, object payload) =>
             IsConnected

@@ -942,7 +942,8 @@ namespace HtsClient.Services
             {
                 // LoadAccountBalance is marshalled to the WPF Dispatcher. On timeout the method
                 // returns anyway and the caller reads whatever balance is cached.
-                await MobileBridgeService.RunOnUiAsync(() => Yuanta.LoadAccountBalance(account));
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(
+                    () => Yuanta.LoadAccountBalance(account));
                 var winner = await Task.WhenAny(tcs.Task, Task.Delay(timeoutMs));
                 if (winner != tcs.Task)
                     AppLogger.Mobile($"[RefreshAccountBalance] TR timeout {timeoutMs}ms — 캐시 반환");
