@@ -34,7 +34,7 @@ namespace HtsClient.Operations
                 StrategyItemKind = StrategyKind.Self,
                 Market = (MarketType)request.Market,
                 BidAsk = StrategyBidAsk.NewAsk,
-                ExpiryAt = DateTime.Now.AddMinutes(request.ExpiryMinutes),
+                ExpiryAt = DateTime.UtcNow.AddMinutes(request.ExpiryMinutes),
                 Reason = request.Reason ?? string.Empty
             };
             AddSlots(item.BuySlots, request.BuySlots);
@@ -104,7 +104,7 @@ namespace HtsClient.Operations
             {
                 EditFirstSlot(exec.StopLossSlots, SplitType.Stop, request.StopLossPrice);
                 EditFirstSlot(exec.TakeProfitSlots, SplitType.Profit, request.TakeProfitPrice);
-                if (request.ExpiryMinutes != null) exec.ExpiryAt = DateTime.Now.AddMinutes(request.ExpiryMinutes.Value);
+                if (request.ExpiryMinutes != null) exec.ExpiryAt = DateTime.UtcNow.AddMinutes(request.ExpiryMinutes.Value);
             });
             return OperationResult.Ok($"{request.StockCode} 전략이 수정되었습니다");
         }
