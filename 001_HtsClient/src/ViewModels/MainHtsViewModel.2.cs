@@ -404,7 +404,7 @@ public partial class MainHtsViewModel : ObservableObject
             StockCode = selfItem.StockCode;
         }
 
-        // Both Ask and AskStopLoss count as sell strategies.
+        // Both NewBid and ModBid count as sell strategies.
         bool isSell = selfItem.BidAsk == StrategyBidAsk.NewBid
                     || selfItem.BidAsk == StrategyBidAsk.ModBid;
         SelfStrategyType = isSell ? "매도" : "매수";
@@ -683,8 +683,10 @@ public partial class MainHtsViewModel : ObservableObject
         get => _isSelectedSystemStrategyStockHeld;
         set
         {
-            if (SetProperty(ref _isSelectedSystemStrategyStockHeld, value))
-                OnPropertyChanged(nameof(ShowMiboyuWarning));
+            // ShowMiboyuWarning also follows the selection, which can change while this flag
+            // keeps its value, so it is raised on every set.
+            SetProperty(ref _isSelectedSystemStrategyStockHeld, value);
+            OnPropertyChanged(nameof(ShowMiboyuWarning));
         }
     }
 

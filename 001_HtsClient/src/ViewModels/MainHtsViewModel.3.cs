@@ -529,6 +529,7 @@ public partial class MainHtsViewModel : ObservableObject
             Reason = string.Empty,
             Status = StrategyStatus.Pending,
             StrategyItemKind = StrategyKind.Self,
+            CreatedAt = DateTime.UtcNow,
             ExpiryAt = DateTime.UtcNow.AddHours(6),
             Market = IsUSA ? MarketType.Overseas : MarketType.Domestic
         };

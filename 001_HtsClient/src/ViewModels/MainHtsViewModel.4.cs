@@ -368,7 +368,13 @@ namespace HtsClient.ViewModels
             // one of the two branches ever applies.
             if (hasNewVersion && StrategyDb != null)
             {
-                await StrategyDb.LoadVersionSlotsAsync(item, item.ServerVersion);
+                if (!await StrategyDb.LoadVersionSlotsAsync(item, item.ServerVersion))
+                {
+                    // 새 버전 슬롯을 받지 못하면 버전을 수락하지 않고 다시 적용할 수 있게 둔다.
+                    HtsClient.Views.AlertDialog.Show("새 버전의 전략을 불러오지 못했습니다.", "반영 실패",
+                        HtsClient.Views.AlertType.Warning);
+                    return;
+                }
                 item.Version = item.ServerVersion;
                 item.AcceptedVersion = item.ServerVersion;
                 item.LatestSeenVersion = item.ServerVersion;

@@ -357,15 +357,15 @@ public partial class MainHtsViewModel : ObservableObject
             Engine.DoAllSell(item.code);
         });
 
-        // 구독종료: 감시 구독 상태인 자가전략의 구독 해제
+        // 구독종료: 감시 구독 상태인 시스템전략의 구독 해제
         UnsubscribeWatchCommand = new RelayCommand<MyBalance>(item =>
         {
             if (item?.code == null) return;
-            // Only a self strategy in the Subscribed or AlertFired state can be unsubscribed. When
+            // Only a system strategy in the Subscribed or AlertFired state can be unsubscribed. When
             // none matches, the command returns before asking the user.
             var strategy = StrategyContext.AllStrategies.FirstOrDefault(s =>
                 s.StockCode == item.code
-                && s.StrategyItemKind == StrategyKind.Self
+                && s.StrategyItemKind == StrategyKind.System
                 && (s.Status == StrategyStatus.Subscribed || s.Status == StrategyStatus.AlertFired));
             if (strategy == null) return;
             if (!HtsClient.Views.ConfirmDialog.ShowConfirm(
@@ -507,7 +507,7 @@ public partial class MainHtsViewModel : ObservableObject
                 // strategy unchanged.
                 var tempItem = new StrategyItem
                 {
-                    BidAsk = SelfStrategyType == "매도" ? StrategyBidAsk.NewBid : _selectedSelfStrategy.BidAsk
+                    BidAsk = SelfStrategyType == "매도" ? StrategyBidAsk.NewBid : StrategyBidAsk.NewAsk
                 };
                 ApplyEditSlots(tempItem.BuySlots, EditBuySlots);
                 ApplyEditSlots(tempItem.StopLossSlots, EditStopLossSlots);
@@ -561,7 +561,7 @@ public partial class MainHtsViewModel : ObservableObject
                 if (SelfStrategyType == "매도")
                 {
                     // "매도" maps to NewBid and anything else to NewAsk. isSellType below treats
-                    // NewBid and ModifyBid as sell.
+                    // NewBid and ModBid as sell.
                     _selectedSelfStrategy.BidAsk = StrategyBidAsk.NewBid;
                 }
                 else
@@ -933,9 +933,9 @@ public partial class MainHtsViewModel : ObservableObject
                 {
                     foreach (var item in e.NewItems.OfType<StrategyItem>())
                     {
-                        // Only Self-kind items flagged IsNew in the broadcast list set
-                        // HasNewSystemStrategy.
-                        if (item.StrategyItemKind == StrategyKind.Self && item.IsNew)
+                        // Only System-kind items of this screen's market flagged IsNew in the
+                        // broadcast list set HasNewSystemStrategy.
+                        if (item.StrategyItemKind == StrategyKind.System && item.IsNew && MatchesCurrentMarket(item.StockCode))
                             HasNewSystemStrategy = true;
                     }
                 }

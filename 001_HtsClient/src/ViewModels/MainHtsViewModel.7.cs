@@ -153,9 +153,9 @@ public partial class MainHtsViewModel : ObservableObject
             {
                 SelfSellVolume = SelfHoldingVolume;
             }
-            else if (selfType == "C") // 정정
+            else if (selfType == "C") // 정정: 정정할 주문의 미체결 잔량
             {
-                SelfCorrVolume = SelfHoldingVolume;
+                SelfCorrVolume = AccountContext.NoChegyolBalance.FirstOrDefault(x => x.orderNo == SelfCorrOrderNo)?.micheCount ?? 0;
             }
         }
 
@@ -210,7 +210,7 @@ public partial class MainHtsViewModel : ObservableObject
             if (!confirmWin.Confirmed) return;
 
             var (success, message) = (false, string.Empty);
-            if (_orderOps != null)
+            if (_orderOps != null && route == MarketRoute.KRX)
             {
                 if (orderType == OrderType.Buy)
                 {
@@ -249,7 +249,7 @@ public partial class MainHtsViewModel : ObservableObject
                     (success, message) = (res.Success, res.Message);
                 }
             }
-            // 폴백: IOrderOperations 미주입 시 직접 호출
+            // 폴백: IOrderOperations 미주입 시 또는 KRX 외 경로(NXT/SOR) 주문은 경로를 실어 직접 호출
             else if (orderType == OrderType.Buy)
                 (success, message) = _yuantaService.BuyStock(StockCode, marketOrder, price, volume, BuyMarketRoute.ToString());
             else if (orderType == OrderType.Sell)

@@ -438,14 +438,16 @@ namespace HtsClient.ViewModels
                 : PortfolioContext.DomesticPerStockAmount;
             if (perStockAmount <= 0)
             {
-                long cash = (long)AccountContext.MyAccountBalance.d2_dpo; // 예수금(D+2)
+                long cash = (long)(isOverseas ? AccountContext.MyAccountBalance.UsdCashBalance : AccountContext.MyAccountBalance.d2_dpo); // 예수금(D+2), 해외는 USD
                 if (cash > 0)
                 {
                     // The remaining port count is floored at 1, which keeps the division nonzero
                     // even when used ports reach the maximum. With 10,000,000 cash, a ratio of 0.2
                     // and 4 ports left, this gives 2,000,000.
-                    int maxRemainPort = Math.Max(1, PortfolioContext.DomesticPortMaxCount - PortfolioContext.DomesticUsedPortCount);
-                    perStockAmount = (long)(cash * (1.0 - PortfolioContext.DomesticCashRatio)) / maxRemainPort;
+                    int maxRemainPort = Math.Max(1, isOverseas
+                        ? PortfolioContext.OverseasPortMaxCount - PortfolioContext.OverseasUsedPortCount
+                        : PortfolioContext.DomesticPortMaxCount - PortfolioContext.DomesticUsedPortCount);
+                    perStockAmount = (long)(cash * (1.0 - (isOverseas ? PortfolioContext.OverseasCashRatio : PortfolioContext.DomesticCashRatio))) / maxRemainPort;
                 }
             }
             // With no allocation and no cash, the check is skipped and passes.

@@ -649,6 +649,9 @@ public class StrategyAdminViewModel : ObservableObject
         var items = await _strategyDbService.LoadAdminStrategiesAsync();
         foreach (var item in items)
         {
+            // 재로드 시 이미 목록에 있는 전략은 DB 사본으로 교체 (중복 방지)
+            var listed = StrategyList.FirstOrDefault(s => s.StrategyId == item.StrategyId);
+            if (listed != null) StrategyList.Remove(listed);
             StrategyList.Add(item);
             SubscribeRealTimePrice(item);
         }
@@ -999,14 +1002,15 @@ public class StrategyAdminViewModel : ObservableObject
     {
         if (_selectedStrategy == null) return;
 
-        // 수정사항이 있으면 저장 후 송출
+        // 수정사항이 있으면 저장 후 송출 (검증 실패 시 송출하지 않음)
+        if (!ValidateSlots()) return;
         await SaveEditsAsync();
 
         _selectedStrategy.Status = StrategyStatus.Published;
         _selectedStrategy.StrategyItemKind = StrategyKind.System;
 
-        // Status is set to Published before the DB call and stays set even if the call fails. The
-        // reload below then adds the DB items to the list again.
+        // Status is set to Published before the DB call. If the call fails, the reload below puts
+        // the DB copies in place of the listed items.
         var (dbSaved, dbMessage) = await _strategyDbService.PublishStrategyAsync(_selectedStrategy);
         if (!dbSaved)
         {

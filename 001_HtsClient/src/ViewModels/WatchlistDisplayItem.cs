@@ -118,7 +118,8 @@ namespace HtsClient.ViewModels
             {
                 if (_buyPrice <= 0 || _buyQty <= 0) return "-";
                 var pl = (_currentPrice - _buyPrice) * _buyQty;
-                return pl >= 0 ? $"+{pl:#,0}" : $"{pl:#,0}";
+                var text = pl.ToString(IsOverseas ? "#,0.00" : "#,0"); // 해외는 센트까지
+                return pl >= 0 ? "+" + text : text;
             }
         }
 
