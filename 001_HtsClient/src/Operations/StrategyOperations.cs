@@ -35,6 +35,7 @@ namespace HtsClient.Operations
                 Market = (MarketType)request.Market,
                 BidAsk = StrategyBidAsk.NewAsk,
                 ExpiryAt = DateTime.Now.AddMinutes(request.ExpiryMinutes),
+                CreatedAt = DateTime.UtcNow,
                 Reason = request.Reason ?? string.Empty
             };
             AddSlots(item.BuySlots, request.BuySlots);
