@@ -298,8 +298,14 @@ public partial class MainHtsViewModel : ObservableObject
             AccountContext.NoChegyolBalance.Add(row);
         }
 
+        // 국내/해외 화면이 모두 같은 알림을 구독하므로, 공유 잔고와 엔진에는 한 번만 반영한다.
+        private static OrderNotification? _lastHandledNotification;
+
         private void OnOrderNotified(OrderNotification noti)
         {
+            if (ReferenceEquals(noti, _lastHandledNotification)) return;
+            _lastHandledNotification = noti;
+
             // Notifications for another account are ignored. A notification with no AccountNo, or
             // arriving when no account is logged in, is still processed.
             var account = AccountContext.Accounts.FirstOrDefault(x => x.IsLogin);
