@@ -123,6 +123,13 @@ namespace HtsClient.Services
                 new { commandId = cmd.CommandId, success = res.ok, message = res.msg });
         }
 
+        /// <summary>엔진을 직접 부르는 명령(시작, 청산)은 엔진 상태를 다루는 UI(Dispatcher) 스레드에서 실행</summary>
+        private static (bool, string) OnUi(Func<(bool, string)> run)
+        {
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            return dispatcher == null || dispatcher.CheckAccess() ? run() : dispatcher.Invoke(run);
+        }
+
         private async Task<(bool ok, string msg)> DispatchAsync(CommandType type, Dictionary<string, object>? data)
         {
             var h = _handler!;
@@ -130,13 +137,13 @@ namespace HtsClient.Services
             static (bool, string) R(OperationResult r) => (r.Success, r.Message);
             return type switch
             {
-                CommandType.StartStrategy => h.DoStartStrategy(data),
+                CommandType.StartStrategy => OnUi(() => h.DoStartStrategy(data)),
                 CommandType.StopStrategy => h.DoStopStrategy(data),
                 CommandType.ForceStopStrategy => h.DoForceStopStrategy(data),
                 CommandType.DeleteStrategy => h.DoDeleteStrategy(data),
                 CommandType.ApplyPendingUpdate => h.DoApplyPendingUpdate(data),
                 CommandType.RejectPendingUpdate => h.DoRejectPendingUpdate(data),
-                CommandType.Liquidate => h.DoLiquidate(data),
+                CommandType.Liquidate => OnUi(() => h.DoLiquidate(data)),
                 CommandType.ManualBuy => h.DoManualBuy(data),
                 CommandType.ManualSell => h.DoManualSell(data),
                 CommandType.CancelOrder => h.DoCancelOrder(data),

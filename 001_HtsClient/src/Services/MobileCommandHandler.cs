@@ -85,7 +85,7 @@ namespace HtsClient.Services
             if (data == null || !data.TryGetValue(key, out var val) || val == null) return def;
             // A non-numeric JsonElement falls back to def. A non-JSON value goes through Convert,
             // which can throw on text that does not parse.
-            if (val is JsonElement je) return je.TryGetDouble(out var d) ? d : def;
+            if (val is JsonElement je) return je.ValueKind == JsonValueKind.Number && je.TryGetDouble(out var d) ? d : def;
             return Convert.ToDouble(val);
         }
 
@@ -107,7 +107,7 @@ namespace HtsClient.Services
                 if (je.ValueKind == JsonValueKind.Null) return null;
                 // A non-numeric JSON value returns null rather than 0, so callers can tell
                 // "absent" from zero.
-                return je.TryGetDouble(out var d) ? d : null;
+                return je.ValueKind == JsonValueKind.Number && je.TryGetDouble(out var d) ? d : null;
             }
             return Convert.ToDouble(val);
         }
@@ -634,7 +634,7 @@ namespace HtsClient.Services
             {
                 StockCode = stockCode,
                 StockName = stockName,
-                Market = 0,
+                Market = Helpers.MarketHelper.IsOverseas(stockCode) ? (int)MarketType.Overseas : (int)MarketType.Domestic,
                 AllocatedMoneyKrw = (long)allocatedMoney,
                 ExpiryMinutes = expiryMinutes,
                 Method = method,

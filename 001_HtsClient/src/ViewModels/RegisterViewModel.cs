@@ -137,7 +137,7 @@ namespace HtsClient.ViewModels
         {
             // An empty local part yields "" rather than "@domain". The custom domain is used only
             // when the sentinel is selected.
-            get { return string.IsNullOrWhiteSpace(EmailLocal) ? "" : EmailLocal + "@" + (IsCustomDomain ? EmailDomainCustom : SelectedEmailDomain); }
+            get { return string.IsNullOrWhiteSpace(EmailLocal) ? "" : EmailLocal.Trim() + "@" + (IsCustomDomain ? EmailDomainCustom?.Trim() : SelectedEmailDomain); }
         }
 
         private bool _isIdChecked;
@@ -249,8 +249,6 @@ namespace HtsClient.ViewModels
                 return;
             }
 
-            // The local part is trimmed before matching, but Email uses the untrimmed EmailLocal.
-            // Surrounding spaces pass here yet reach the request.
             if (!Regex.IsMatch(local, @"^[a-zA-Z0-9._\-]+$"))
             {
                 IsEmailValid = false;

@@ -99,6 +99,13 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_market_buy_with_an_empty_price_field_is_sent_as_a_market_order()
+    {
+        var (ok, msg) = await Command(CommandType.ManualBuy, new { stockCode = "005930", isMarket = true, price = "", quantity = 1 });
+        Assert.True(ok, msg);
+    }
+
+    [Fact]
     public async Task A_price_subscription_streams_ticks_to_the_phone()
     {
         Assert.Equal((true, "005930 시세 구독"), await Command(CommandType.SubscribePrice, new { stockCode = "005930" }));
