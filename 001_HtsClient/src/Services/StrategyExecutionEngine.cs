@@ -223,6 +223,7 @@ public class StrategyExecutionEngine
         {
             exec.AllocatedMoneyKrw = PortfolioContext.DomesticPerStockAmount;
         }
+        if (exec.AllocatedMoney < exec.UsedMoney) exec.AllocatedMoney = exec.UsedMoney; // 보유금액 동기화분 유지
 
         // 첫 번째 슬롯부터 검토 시작
         if (exec.BuySlots.Count > 0 && exec.BuySlots[0].IsFilled)
@@ -357,11 +358,11 @@ public class StrategyExecutionEngine
                 if (!exec.HasPendingSellOrder)
                 {
                     // Stop-loss runs first and take-profit second, and each breaks out once it
-                    // moves the step, so one tick never fires both a stop and a take-profit.
+                    // places an order, so one tick never fires a stop and another sell together.
                     ProcessSellSlots(exec, exec.StopLossSlots, currentPrice, PriceDirection.Down, StrategyStep.Stop);
-                    if (exec.Step == StrategyStep.Stop) break;
+                    if (exec.HasPendingSellOrder) break;
                     ProcessSellSlots(exec, exec.TakeProfitSlots, currentPrice, PriceDirection.Up, StrategyStep.Profit);
-                    if (exec.Step == StrategyStep.Profit) break;
+                    if (exec.HasPendingSellOrder) break;
                     // Split sells may fire several slots on one tick (singleTrigger false), unlike
                     // stop and profit which fire at most one.
                     ProcessSellSlots(exec, exec.SellUpSlots, currentPrice, PriceDirection.Up, singleTrigger: false);
@@ -377,7 +378,7 @@ public class StrategyExecutionEngine
                     if (exec.AvgBuyPrice > 0)
                     {
                         ProcessSellSlots(exec, exec.StopLossSlots, currentPrice, PriceDirection.Down, StrategyStep.Stop);
-                        if (exec.Step == StrategyStep.Stop) break;
+                        if (exec.HasPendingSellOrder) break;
                     }
                     ProcessSellSlots(exec, exec.SellUpSlots, currentPrice, PriceDirection.Up, singleTrigger: false);
                     ProcessSellSlots(exec, exec.SellDnSlots, currentPrice, PriceDirection.Down, singleTrigger: false);
@@ -546,7 +547,7 @@ public class StrategyExecutionEngine
         // 기존 보유 종목이 있으면 해당 보유금액을 기준으로 분할수 검증
         var existingBalance = AccountContext.MyAccountBalance.MyBalances
             .FirstOrDefault(b => b.code == exec.StockCode && b.hasCount > 0);
-        if (existingBalance != null)
+        if (existingBalance != null && !exec.BuySlots.Any(s => s.IsFilled))
         {
             long holdingAmt = (long)(existingBalance.hasCount * existingBalance.avgPrice);
             long remainingBudget = allocatedAmt - holdingAmt;
@@ -741,6 +742,9 @@ public class StrategyExecutionEngine
         var exec = StrategyContext.GetExecution(stockCode);
         if (exec == null) return;
 
+        // 미체결 슬롯 주문을 먼저 취소해야 묶인 수량까지 전량 매도할 수 있다
+        CancelAllPendingSlots(exec);
+
         var bal = AccountContext.MyAccountBalance.MyBalances.FirstOrDefault(b => b.code == stockCode);
         // Uses the broker balance when it shows shares, otherwise filled buys minus filled sells.
         int totalQty = (bal != null && bal.hasCount > 0)
@@ -761,8 +765,6 @@ public class StrategyExecutionEngine
                 if (ok) { AppendLog(exec, false, true, exec.CurrentPrice, totalQty, "전량 청산 매도"); }
             });
         }
-
-        CancelAllPendingSlots(exec);
 
         exec.Step = StrategyStep.End;
         FinalizeStrategy(exec, "전량 청산");
@@ -989,6 +991,10 @@ public class StrategyExecutionEngine
     /// </summary>
     public void RestoreExecutions()
     {
+        // 주문 로그 복원 (최신 200건, 최신순)
+        foreach (var log in StrategyStorageService.LoadOrderLogs().TakeLast(200).Reverse())
+            StrategyContext.OrderLogs.Add(log);
+
         var saved = StrategyStorageService.LoadExecutions();
         if (saved.Count == 0) return;
 
