@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using HtsClient.Enums;
 using HtsClient.Globals;
+using HtsClient.Models.Order;
 using HtsClient.Models.Strategy;
 using HtsClient.Operations;
 using RenlaTix.Shared.Protocol;
@@ -70,6 +71,10 @@ namespace HtsClient.Services
             await hub.InvokeAsync("JoinDesktop", _clientId);
             AppLogger.Mobile($"릴레이 연결: {ServerConfig.RelayUrl} clientId={_clientId}");
             ConnectionChanged?.Invoke(true);
+
+            // 체결 통보와 감시 알림을 폰으로 전달
+            _yuanta.OrderNotified += OnOrderNotified;
+            if (StrategyWatchAlertService.Current != null) StrategyWatchAlertService.Current.AlertFired += OnWatchAlertFired;
         }
 
         /// <summary>이벤트 1건을 폰으로 보낸다</summary>
@@ -92,6 +97,8 @@ namespace HtsClient.Services
         {
             var hub = _hub;
             if (hub == null) return;
+            if (_yuanta != null) _yuanta.OrderNotified -= OnOrderNotified;
+            if (StrategyWatchAlertService.Current != null) StrategyWatchAlertService.Current.AlertFired -= OnWatchAlertFired;
             await hub.StopAsync();
             await hub.DisposeAsync();
         }
@@ -104,6 +111,38 @@ namespace HtsClient.Services
             IsConnected
                 ? _hub!.SendAsync("SendEvent", _clientId, new { type, priority, payload, timestamp = DateTime.UtcNow })
                 : Task.CompletedTask;
+
+        /// <summary>체결 통보 → OrderFill</summary>
+        private async void OnOrderNotified(OrderNotification noti)
+        {
+            if (!noti.IsFill) return;
+            await SendSafeAsync(EventType.OrderFill, new
+            {
+                stockCode = noti.StockCode, stockName = noti.StockName, isBuy = noti.IsBuy,
+                price = noti.ChePrice, quantity = noti.CheQty
+            });
+        }
+
+        /// <summary>감시 슬롯 도달 → WatchAlert (data 에 NotificationMeta 키)</summary>
+        private async void OnWatchAlertFired(WatchAlertFiredEvent e) =>
+            await SendSafeAsync(EventType.WatchAlert, new
+            {
+                stockCode = e.Item.StockCode, stockName = e.Item.StockName,
+                data = new Dictionary<string, object>
+                {
+                    [NotificationMeta.SeverityKey] = e.Severity,
+                    [NotificationMeta.TitleOverrideKey] = e.Title,
+                    [NotificationMeta.BodyOverrideKey] = e.Body,
+                    [NotificationMeta.SlotIndexKey] = e.SlotIndex,
+                    [NotificationMeta.SlotTypeKey] = e.SlotType
+                }
+            });
+
+        private async Task SendSafeAsync(EventType type, object payload)
+        {
+            try { await SendEventAsync(type, EventPriority.Normal, payload); }
+            catch (Exception ex) { AppLogger.Mobile($"{type} 전송 실패: {ex.Message}"); }
+        }
 
         /// <summary>폰 명령: {commandId, type, data}</summary>
         private class MobileCommand

@@ -183,9 +183,9 @@ public class YuantaService
                 ApplyHoldings(rows, overseas: true);
                 b.UsdTotalEvalAmt = rows.Sum(r => r.profitMoney);
                 b.UsdTotalBookAmt = rows.Sum(r => r.useMoney);
-                OverseasBalanceLoaded?.Invoke();
                 b.UsdBal2 = deposit;
                 b.UsdCashBalance = orderable;
+                OverseasBalanceLoaded?.Invoke();
                 OverseasCashLoaded?.Invoke();
             };
         }, nextReqId);

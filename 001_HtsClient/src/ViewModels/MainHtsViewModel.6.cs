@@ -885,14 +885,14 @@ public partial class MainHtsViewModel : ObservableObject
 
         // 관심종목 시작 시 로드 (저장된 등록 시각 복원)
         var wlItems = StrategyStorageService.LoadWatchlist();
-        // Every code is added first, and the saved AddedAt times are put back in a second pass,
-        // once the context entries exist.
+        // Every code is added first, and the saved AddedAt times and buy info are put back in a
+        // second pass, once the context entries exist.
         foreach (var saved in wlItems)
             WatchlistContext.Add(saved.Code);
         foreach (var saved in wlItems)
         {
             var ctx = WatchlistContext.Codes.FirstOrDefault(c => c.Code == saved.Code);
-            if (ctx != null) ctx.AddedAt = saved.AddedAt;
+            if (ctx != null) { ctx.AddedAt = saved.AddedAt; ctx.BuyPrice = saved.BuyPrice; ctx.BuyQty = saved.BuyQty; }
         }
         RefreshWatchlistDisplayItems();
 

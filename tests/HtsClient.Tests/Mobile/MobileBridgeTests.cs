@@ -99,6 +99,16 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_desktop_fill_reaches_the_phone()
+    {
+        Assert.True(_yuanta.BuyStock("005930", true, 0, 2).Item1);
+        var p = (await Received("ReceiveEvent", e => IsEvent(e, EventType.OrderFill))).GetProperty("payload");
+        Assert.Equal(("005930", "삼성전자", true, 2L), (p.GetProperty("stockCode").GetString(), p.GetProperty("stockName").GetString(),
+            p.GetProperty("isBuy").GetBoolean(), p.GetProperty("quantity").GetInt64()));
+        Assert.True(p.GetProperty("price").GetDouble() > 0);
+    }
+
+    [Fact]
     public async Task A_market_buy_with_an_empty_price_field_is_sent_as_a_market_order()
     {
         var (ok, msg) = await Command(CommandType.ManualBuy, new { stockCode = "005930", isMarket = true, price = "", quantity = 1 });

@@ -110,6 +110,22 @@ public class YuantaServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task The_overseas_balance_event_sees_the_new_dollar_cash()
+    {
+        await LogIn();
+        Assert.True(_yuanta.BuyStock("AAPL", true, 0, 5).Item1);
+        await Until(() => _notices.Any(n => n.IsFill));
+
+        double seen = -1;
+        _yuanta.OverseasBalanceLoaded += () => seen = AccountContext.MyAccountBalance.UsdCashBalance;
+        var loaded = Raised(h => _yuanta.OverseasCashLoaded += h);
+        Assert.True(_yuanta.LoadOverseasBalance(Account, -1).Item1);
+        await loaded;
+        Assert.Equal(AccountContext.MyAccountBalance.UsdCashBalance, seen);
+        Assert.True(seen < 10_000);
+    }
+
+    [Fact]
     public async Task A_limit_order_below_the_price_stays_unfilled_until_cancelled()
     {
         await LogIn();

@@ -6,8 +6,9 @@ namespace HtsClient.Models.Account
     public class NoChegyolBalance : ObservableObject
     {
         private long _micheCount;
+        private string _orderNo = string.Empty;
 
-        public string orderNo { get; set; } = string.Empty;
+        public string orderNo { get => _orderNo; set => SetProperty(ref _orderNo, value); }
         public string code { get; set; } = string.Empty;
         public string codename { get; set; } = string.Empty;
         /// <summary>1 = 매도, 2 = 매수</summary>
