@@ -20,6 +20,10 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
     private double _prevFastEma;
     private double _prevSlowEma;
     private double _prevSignalEma;
+    // 마지막 봉 직전까지의 EMA (마지막 봉을 다시 받을 때 여기서 재계산)
+    private double _baseFastEma;
+    private double _baseSlowEma;
+    private double _baseSignalEma;
 
     private readonly List<StockPriceTickItem> _priceTicks = [];
     private readonly List<double> _macdValues = [];
@@ -108,6 +112,8 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
             // MACD 라인 계산 (slowPeriod 인덱스부터)
             for (int i = _slowPeriod; i < ticks.Count; i++)
             {
+                _baseFastEma = _prevFastEma;
+                _baseSlowEma = _prevSlowEma;
                 _prevFastEma = CalcEma(_prevFastEma, ticks[i].Close, _fastPeriod);
                 _prevSlowEma = CalcEma(_prevSlowEma, ticks[i].Close, _slowPeriod);
 
@@ -131,6 +137,7 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
             // line.
             for (int i = _signalPeriod; i < _macdValues.Count; i++)
             {
+                _baseSignalEma = _prevSignalEma;
                 _prevSignalEma = CalcEma(_prevSignalEma, _macdValues[i], _signalPeriod);
                 double histogram = _macdValues[i] - _prevSignalEma;
 
@@ -161,14 +168,25 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
                 DateTime = tick.DateTime,
                 Close = tick.Close
             });
+            // The bar that first gives a MACD value or a signal value is seeded exactly as the
+            // full load does it, from the stored bars.
+            if (_priceTicks.Count == _slowPeriod + 1 || _priceTicks.Count == _slowPeriod + _signalPeriod + 1)
+            {
+                OnFullUpdateTicks(new List<StockPriceTickItem>(_priceTicks));
+                return;
+            }
+            // 직전 봉이 확정되었으므로 그 봉까지의 EMA가 새 봉의 기준이 된다
+            _baseFastEma = _prevFastEma;
+            _baseSlowEma = _prevSlowEma;
+            _baseSignalEma = _prevSignalEma;
         }
 
         if (_priceTicks.Count <= _slowPeriod) return;
 
-        // The stored EMAs describe the state before the newest bar. A repeated tick for the same
+        // The base EMAs describe the state before the newest bar. A repeated tick for the same
         // time is recomputed from that state, so the bar's earlier close does not count twice.
-        double newFastEma = CalcEma(_prevFastEma, tick.Close, _fastPeriod);
-        double newSlowEma = CalcEma(_prevSlowEma, tick.Close, _slowPeriod);
+        double newFastEma = CalcEma(_baseFastEma, tick.Close, _fastPeriod);
+        double newSlowEma = CalcEma(_baseSlowEma, tick.Close, _slowPeriod);
         double newMacd = newFastEma - newSlowEma;
         DateTime time = tick.DateTime;
 
@@ -179,16 +197,19 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
                 _macdSeries.XValues[_macdSeries.Count - 1] == time)
             {
                 _macdSeries.Update(time, newMacd);
+                _prevFastEma = newFastEma;
+                _prevSlowEma = newSlowEma;
                 if (_macdValues.Count > 0)
                 {
                     _macdValues[^1] = newMacd;
 
-                    double newSignal = CalcEma(_prevSignalEma, newMacd, _signalPeriod);
+                    double newSignal = CalcEma(_baseSignalEma, newMacd, _signalPeriod);
                     if (_signalSeries.Count > 0 &&
                         _signalSeries.XValues[_signalSeries.Count - 1] == time)
                     {
                         _signalSeries.Update(time, newSignal);
                         _histogramSeries.Update(time, newMacd - newSignal);
+                        _prevSignalEma = newSignal;
                     }
                 }
             }
@@ -196,14 +217,12 @@ public class MacdPaneViewModel : BaseChartPaneViewModel
             {
                 _macdSeries.Append(time, newMacd);
                 _macdValues.Add(newMacd);
-                // The EMA state advances only when a new bar time is appended, never on an
-                // in-place update.
                 _prevFastEma = newFastEma;
                 _prevSlowEma = newSlowEma;
 
                 if (_macdValues.Count > _signalPeriod)
                 {
-                    _prevSignalEma = CalcEma(_prevSignalEma, newMacd, _signalPeriod);
+                    _prevSignalEma = CalcEma(_baseSignalEma, newMacd, _signalPeriod);
                     _signalSeries.Append(time, _prevSignalEma);
                     _histogramSeries.Append(time, newMacd - _prevSignalEma);
                 }

@@ -223,8 +223,8 @@ namespace HtsClient.ViewModels.Chart
                         }
                         double oldHigh = (double)OhlcSeries.HighValues[idx];
                         double oldLow = (double)OhlcSeries.LowValues[idx];
-                        // 캔들 OHLC와 틱 close, HL이 모두 동일하면 스킵
-                        if (oldClose == tick.Close && high == oldHigh && low == oldLow) return;
+                        // 캔들 OHLC와 틱 close, HL이 모두 동일하고 체결량도 없으면 스킵
+                        if (oldClose == tick.Close && high == oldHigh && low == oldLow && tick.NowVol == 0) return;
 
                         using (OhlcSeries.SuspendUpdates())
                         {
@@ -246,6 +246,7 @@ namespace HtsClient.ViewModels.Chart
                         }
                         UpdateSmaAtIndex(idx);
                         UpdateBollingerAtIndex(idx);
+                        RebuildSarSeries(_priceTicks);
                         // The axes are recomputed only when the candle's range grew or moved. A
                         // close inside the old range cannot change them.
                         if (high != oldHigh || low != oldLow)
@@ -294,12 +295,15 @@ namespace HtsClient.ViewModels.Chart
             // append must come first.
             UpdateSmaAtIndex(OhlcSeries.Count - 1);
             UpdateBollingerAtIndex(OhlcSeries.Count - 1);
+            RebuildSarSeries(_priceTicks);
             ExpandYAxisLimitIfNeeded(tick.Close, tick.Close);
             ExtendRangeForNewCandle(tick.DateTime);
             CurrentPriceValue = tick.Close;
             // Must run after the append, so the new candle counts when finding today's first
-            // candle. A candle on a new date also changes the previous close.
+            // candle. A candle on a new date also changes the previous close. A PreviousClose
+            // supplied by the feed wins over the inferred one, as in the full load.
             UpdateDayOpenPrice();
+            if (tick.PreviousClose > 0) _previousClose = tick.PreviousClose;
             CurrentPriceIsUp = tick.Close >= _previousClose;
             CurrentDayRate = _previousClose > 0 ? (tick.Close - _previousClose) / _previousClose * 100.0 : 0d;
         }

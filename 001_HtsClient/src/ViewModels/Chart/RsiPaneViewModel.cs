@@ -30,6 +30,9 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
     /// <summary>Wilder 스무딩으로 사용하는 이전 평균이익/평균손실</summary>
     private double _prevAvgGain;
     private double _prevAvgLoss;
+    /// <summary>마지막 봉 직전까지의 평균이익/평균손실 (마지막 봉을 다시 받을 때 여기서 재계산)</summary>
+    private double _baseAvgGain;
+    private double _baseAvgLoss;
 
     /// <summary>
     /// Own copy of the closes, so SetParams can recompute and live ticks can extend the history
@@ -71,7 +74,7 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
     {
         _period = period;
         if (_priceTicks.Count > 0)
-            OnFullUpdateTicks(_priceTicks);
+            OnFullUpdateTicks(new List<StockPriceTickItem>(_priceTicks));
     }
 
     public void OnFullUpdateTicks(List<StockPriceTickItem> ticks)
@@ -122,6 +125,8 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
 
                 // Wilder smoothing keeps (period - 1)/period of the old average; with period 14,
                 // an average of 1.0 and a gain of 2.8 this gives (13 + 2.8) / 14 ≈ 1.13.
+                _baseAvgGain = _prevAvgGain;
+                _baseAvgLoss = _prevAvgLoss;
                 _prevAvgGain = (_prevAvgGain * (_period - 1) + gain) / _period;
                 _prevAvgLoss = (_prevAvgLoss * (_period - 1) + loss) / _period;
 
@@ -140,7 +145,7 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
     }
 
     /// <summary>
-    /// The stored averages only move forward when a new bar is appended, so repeated updates to the
+    /// The base averages only move forward when a new bar is appended, so repeated updates to the
     /// last bar are each computed from the averages as they stood before that bar.
     /// </summary>
     public void OnPartialUpdateTicks(StockPriceTickItem tick)
@@ -158,19 +163,29 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
             if (_priceTicks.Count > 0 && tick.DateTime <= _priceTicks[_priceTicks.Count - 1].DateTime)
                 return;
             _priceTicks.Add(new StockPriceTickItem { DateTime = tick.DateTime, Close = tick.Close });
+            // 직전 봉이 확정되었으므로 그 봉까지의 평균이 새 봉의 기준이 된다
+            _baseAvgGain = _prevAvgGain;
+            _baseAvgLoss = _prevAvgLoss;
         }
 
         int i = _priceTicks.Count - 1;
         // The same ticks.Count <= _period rule as the full rebuild: below it there is no seeded
         // average to smooth from.
         if (i < _period) return; // 아직 RSI 계산 불가
+        // The first RSI bar is the seed itself, so it is seeded exactly as the full load does it,
+        // from the stored closes.
+        if (i == _period)
+        {
+            OnFullUpdateTicks(new List<StockPriceTickItem>(_priceTicks));
+            return;
+        }
 
         double change = _priceTicks[i].Close - _priceTicks[i - 1].Close;
         double gain   = change > 0 ?  change : 0;
         double loss   = change < 0 ? -change : 0;
 
-        double newGain = (_prevAvgGain * (_period - 1) + gain) / _period;
-        double newLoss = (_prevAvgLoss * (_period - 1) + loss) / _period;
+        double newGain = (_baseAvgGain * (_period - 1) + gain) / _period;
+        double newLoss = (_baseAvgLoss * (_period - 1) + loss) / _period;
 
         double rs  = newLoss == 0 ? 100.0 : newGain / newLoss;
         double rsi = 100.0 - (100.0 / (1.0 + rs));
@@ -179,18 +194,19 @@ public class RsiPaneViewModel : BaseChartPaneViewModel
         using (_rsiSeries.SuspendUpdates())
         {
             // If the last RSI point has the same time as this tick, it is overwritten and the
-            // averages stay as they were, so a bar that keeps changing is not counted more than
-            // once.
+            // base averages stay as they were, so a bar that keeps changing is not counted more
+            // than once.
             if (_rsiSeries.Count > 0 && _rsiSeries.XValues[_rsiSeries.Count - 1] == tickDateTime)
             {
                 _rsiSeries.Update(tickDateTime, rsi);
+                _prevAvgGain = newGain;
+                _prevAvgLoss = newLoss;
             }
             else if (_rsiSeries.Count == 0 || tickDateTime > _rsiSeries.XValues[_rsiSeries.Count - 1])
             {
                 _rsiSeries.Append(tickDateTime, rsi);
                 _overboughtSeries.Append(tickDateTime, 70);
                 _oversoldSeries.Append(tickDateTime, 30);
-                // The new averages are committed only here, when a new bar gets its own point.
                 _prevAvgGain = newGain;
                 _prevAvgLoss = newLoss;
             }

@@ -98,11 +98,11 @@ namespace HtsClient.ViewModels.Chart;
                         if (UseDailyVolume && tick.Volume > 0)
                             newVol = tick.Volume;                          // 당일 누적값 직접 사용
                         else
-                            newVol = _priceTicks[currentIndex].Volume + Math.Abs(tick.NowVol);  // NowVol 누적(fallback)
+                            newVol = _priceTicks[currentIndex].Volume * (IsOverseas ? 1000 : 1) + Math.Abs(tick.NowVol);  // NowVol 누적(fallback)
 
                         // Overseas volume is stored in thousands, so 4,200 becomes 4.2. The stored
-                        // bar already holds the scaled value, and in the fallback branch the sum
-                        // is divided again on every tick.
+                        // bar already holds the scaled value, so the fallback branch scales it back
+                        // before adding the tick and dividing once.
                         volume = IsOverseas ? newVol / 1000 : newVol;
 
                         _priceTicks[currentIndex].Volume = volume;
@@ -139,9 +139,9 @@ namespace HtsClient.ViewModels.Chart;
             }
             else
             {
-                // The first bar of an empty pane is not divided by 1000, even when IsOverseas is
-                // set.
-                double newVol = Math.Abs(tick.NowVol);
+                // The first bar of an empty pane is scaled like every later bar: overseas volume
+                // is stored in thousands.
+                double newVol = IsOverseas ? Math.Abs(tick.NowVol) / 1000 : Math.Abs(tick.NowVol);
 
                 
                 lock (_tickLocker)
