@@ -578,7 +578,7 @@ public partial class MainHtsViewModel : ObservableObject
 
         // Fires a background database load only when an update is flagged, not yet loaded, and
         // newer than the accepted version. When the load finishes, this method runs again with
-        // PendingUpdate set.
+        // PendingUpdate set if the item is still the one shown.
         if (item.HasPendingUpdate && item.PendingUpdate == null && item.ServerVersion > item.AcceptedVersion && StrategyDb != null)
             _ = LoadPendingUpdateFromDbAsync(item);
 
@@ -645,7 +645,8 @@ public partial class MainHtsViewModel : ObservableObject
             var broadcast = StrategyContext.BroadcastStrategies.FirstOrDefault(s => s.StrategyId == item.StrategyId);
             if (broadcast != null) pending.BidAsk = broadcast.BidAsk;
             item.PendingUpdate = pending;
-            LoadStrategyFromItem(item);
+            // 로드 중 다른 종목/전략으로 바뀌었으면 패널은 그대로 둔다.
+            if (CurrentStrategyItem == item) LoadStrategyFromItem(item);
         }
     }
 

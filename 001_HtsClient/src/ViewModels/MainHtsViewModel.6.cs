@@ -597,6 +597,13 @@ public partial class MainHtsViewModel : ObservableObject
                             .Select(s => ExecutionSlot.FromPriceSlot(s, SplitType.Stop)).ToList();
                         var (converted, convertMessage) = Engine.ConvertToSellStrategy(
                             execAfter.StockCode, sellUp, sellDn, stop.Count > 0 ? stop : null);
+                        // 전환 실패: 알리고, 실행 중인 매수 전략과 맞게 매수로 저장
+                        if (!converted)
+                        {
+                            HtsClient.Views.AlertDialog.Show(convertMessage, "매도 전환 실패", HtsClient.Views.AlertType.Warning);
+                            _selectedSelfStrategy.BidAsk = StrategyBidAsk.NewAsk;
+                            SelfStrategyType = "매수";
+                        }
                     }
                 }
 

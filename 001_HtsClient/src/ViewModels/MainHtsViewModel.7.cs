@@ -178,8 +178,13 @@ public partial class MainHtsViewModel : ObservableObject
                 return;
             }
 
-            // This throws if no account is logged in.
-            string accountNumber = AccountContext.Accounts.First(x => x.IsLogin).AccountNumber ?? string.Empty;
+            var account = AccountContext.Accounts.FirstOrDefault(x => x.IsLogin);
+            if (account == null)
+            {
+                AlertDialog.Show("로그인된 계좌가 없어 주문을 진행할 수 없습니다.", "주문 불가", AlertType.Error);
+                return;
+            }
+            string accountNumber = account.AccountNumber ?? string.Empty;
 
             double price = orderType == OrderType.Revise ? SelfCorrPrice
                           : orderType == OrderType.Sell ? SelfSellPrice

@@ -154,8 +154,9 @@ namespace HtsClient.ViewModels
                 if (gen != _stockChangeGeneration) return;
                 if (code.Contains(StockCode))
                 {
-                    // 마지막 bar 시각을 봉 단위로 정렬
-                    ticks.Last().DateTime = NormalizeCandleTime(ticks.Last().DateTime, ChartTimeFrame);
+                    // 마지막 bar 시각을 봉 단위로 정렬 (빈 목록이면 건너뜀)
+                    if (ticks.Count > 0)
+                        ticks.Last().DateTime = NormalizeCandleTime(ticks.Last().DateTime, ChartTimeFrame);
 
                     // 마지막 bar 시각이 이전 bar 이하 → 겹치는 bar 제거
                     if (ticks.Count >= 2 && ticks.Last().DateTime <= ticks[ticks.Count - 2].DateTime)
@@ -202,7 +203,7 @@ namespace HtsClient.ViewModels
                     }
 
                     StockChartVM.OnFullUpdateTicks(ticks);
-                    if (!res.Item1) _simulator?.Start(ticks.Last().Close); // 실시간 시세 등록 실패 시: 마지막 종가에서 틱 시뮬레이터
+                    if (!res.Item1 && ticks.Count > 0) _simulator?.Start(ticks.Last().Close); // 실시간 시세 등록 실패 시: 마지막 종가에서 틱 시뮬레이터
                 }
             })).Item1)
             {
@@ -222,8 +223,9 @@ namespace HtsClient.ViewModels
                             if (gen != _stockChangeGeneration) return;
                             if (code.Contains(StockCode))
                             {
-                                // 마지막 bar 시각을 봉 단위로 정렬
-                                ticks.Last().DateTime = NormalizeCandleTime(ticks.Last().DateTime, ChartTimeFrame);
+                                // 마지막 bar 시각을 봉 단위로 정렬 (빈 목록이면 건너뜀)
+                                if (ticks.Count > 0)
+                                    ticks.Last().DateTime = NormalizeCandleTime(ticks.Last().DateTime, ChartTimeFrame);
 
                                 // 마지막 bar 시각이 이전 bar 이하 → 겹치는 bar 제거
                                 if (ticks.Count >= 2 && ticks.Last().DateTime <= ticks[ticks.Count - 2].DateTime)

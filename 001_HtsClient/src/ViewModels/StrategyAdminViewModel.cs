@@ -508,6 +508,8 @@ public class StrategyAdminViewModel : ObservableObject
 
         ModifyCommand = new RelayCommand(async _ =>
         {
+            // 검증 실패 시 저장되지 않았으므로 편집 모드 유지
+            if (!ValidateSlots()) return;
             await SaveEditsAsync();
             IsEditMode = false;
         });
@@ -521,7 +523,7 @@ public class StrategyAdminViewModel : ObservableObject
 
         ConvertStrategyTypeCommand = new RelayCommand(async _ =>
         {
-            // 테스트용: 반대 타입으로 설정 + 더미 가격 채우기
+            // 반대 타입으로 설정 + 빈 가격 슬롯 구성
             if (StrategyType == "매수")
             {
                 // 매수 → 매도 전환
@@ -552,11 +554,11 @@ public class StrategyAdminViewModel : ObservableObject
                 bool isOverseas = currentItem?.Market == MarketType.Overseas;
                 if (!isOverseas)
                 {
-                    // These are fixed sample prices for domestic buy mode only, and they are then
-                    // saved like any other edit.
-                    if (BuySlots.Count > 1) BuySlots[1].Price = 135000;
-                    if (TakeProfitSlots.Count > 0) TakeProfitSlots[0].Price = 150000;
-                    if (TakeProfitSlots.Count > 1) TakeProfitSlots[1].Price = 160000;
+                    // Domestic buy mode starts with no prices (0, which validation treats as
+                    // empty), so no made-up price is saved with the edit below.
+                    if (BuySlots.Count > 1) BuySlots[1].Price = 0;
+                    if (TakeProfitSlots.Count > 0) TakeProfitSlots[0].Price = 0;
+                    if (TakeProfitSlots.Count > 1) TakeProfitSlots[1].Price = 0;
                 }
             }
 
@@ -1006,14 +1008,18 @@ public class StrategyAdminViewModel : ObservableObject
         if (!ValidateSlots()) return;
         await SaveEditsAsync();
 
+        // 송출 실패 시 되돌릴 항목과 상태 (대기 중 선택이 바뀔 수 있음)
+        var publishing = _selectedStrategy;
+        var previousStatus = publishing.Status;
         _selectedStrategy.Status = StrategyStatus.Published;
         _selectedStrategy.StrategyItemKind = StrategyKind.System;
 
-        // Status is set to Published before the DB call. If the call fails, the reload below puts
-        // the DB copies in place of the listed items.
+        // Status is set to Published before the DB call, which sends it. If the call fails, the
+        // status goes back and the reload below puts the DB copies in place of the listed items.
         var (dbSaved, dbMessage) = await _strategyDbService.PublishStrategyAsync(_selectedStrategy);
         if (!dbSaved)
         {
+            publishing.Status = previousStatus;
             AlertDialog.Show(
                 dbMessage,
                 $"송출 실패",

@@ -315,13 +315,14 @@ namespace HtsClient.ViewModels
             if (!item.CanSubscribe) return;
 
             // 서버에서 슬롯 로드 후 구독 상태로 변경
-            await _strategyDbService.LoadVersionSlotsAsync(item, item.ServerVersion > 0 ? item.ServerVersion : item.Version);
+            var targetVersion = item.ServerVersion > 0 ? item.ServerVersion : item.Version;
+            if (await _strategyDbService.LoadVersionSlotsAsync(item, targetVersion)) item.Version = targetVersion;
             // The status changes only after the slot load completes. If the load throws, the item
             // stays unsubscribed and nothing is saved.
             item.Status = StrategyStatus.Subscribed;
             item.SubscribedAt = DateTime.Now;
-            // Accepted and seen versions take the local Version, which may differ from the version
-            // whose slots were loaded on the line above.
+            // Accepted and seen versions take the local Version, which is the loaded version when
+            // the load above succeeded and the version of the slots kept when it failed.
             item.AcceptedVersion = item.Version;
             item.LatestSeenVersion = item.Version;
             StrategyStorageService.SaveAllStrategies(StrategyContext.AllStrategies);
@@ -341,8 +342,12 @@ namespace HtsClient.ViewModels
         private async Task OnAcceptVersionAsync(StrategyItem item)
         {
             if (item == null) return;
-            // 서버 최신 버전 슬롯 로드
-            await _strategyDbService.LoadVersionSlotsAsync(item, item.ServerVersion);
+            // 서버 최신 버전 슬롯 로드 (실패 시 버전을 수락하지 않음)
+            if (!await _strategyDbService.LoadVersionSlotsAsync(item, item.ServerVersion))
+            {
+                AlertDialog.Show("새 버전의 전략을 불러오지 못했습니다.", "반영 실패", AlertType.Warning);
+                return;
+            }
             // All three version fields are aligned to the server version, so no update remains
             // pending for this version.
             item.Version = item.ServerVersion;
