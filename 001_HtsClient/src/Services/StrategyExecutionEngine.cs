@@ -779,6 +779,7 @@ public class StrategyExecutionEngine
         var exec = StrategyContext.GetExecution(stockCode);
         if (exec == null) return;
         StopStrategy(stockCode);
+        CancelAllPendingSlots(exec); // 미체결 주문은 브로커에서 취소한 뒤 초기화
         exec.Step = StrategyStep.None;
         exec.AllocatedMoney = 0;
         exec.UsedMoney = 0;
@@ -800,8 +801,14 @@ public class StrategyExecutionEngine
         var exec = StrategyContext.GetExecutionById(strategyItem.StrategyId);
         if (exec == null || !exec.IsRunning) return (false, "실행 중인 전략 없음");
 
-        // UI 슬롯 수정 시 분할수 실행 가능성 검증
-        var (isValid, validMsg) = ValidateSplitFeasibility(exec, exec.CurrentPrice, exec.AllocatedMoney);
+        // UI 슬롯 수정 시 분할수 실행 가능성 검증 (수정 후 매수 슬롯 기준)
+        var edited = new StrategyExecution
+        {
+            StockCode = exec.StockCode, StockName = exec.StockName, Market = exec.Market, BidAsk = exec.BidAsk,
+            BuySlots = new(exec.BuySlots)
+        };
+        SyncBuySlotCollection(edited.BuySlots, strategyItem.BuySlots);
+        var (isValid, validMsg) = ValidateSplitFeasibility(edited, exec.CurrentPrice, exec.AllocatedMoney);
         if (!isValid) return (false, validMsg);
 
         if (exec.IsSellStrategy)
@@ -1372,6 +1379,8 @@ public class StrategyExecutionEngine
 
         SubmitOrder(() =>
         {
+            // 대기열에 있는 동안 취소(Cancelled)되거나 초기화(Waiting)된 슬롯은 주문하지 않음
+            if (slot.Status is SplitStatus.Cancelled or SplitStatus.Waiting) return;
             if (!IsMarketOpen(exec.Market))
             {
                 // If the market is closed when the queued order runs, the slot is put back to

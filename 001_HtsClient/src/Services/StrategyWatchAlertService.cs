@@ -51,8 +51,8 @@ public class StrategyWatchAlertService
         if (_callbacks.TryGetValue(item.StockCode, out var cb))
         {
             _callbacks.Remove(item.StockCode);
-            if (!StrategyContext.IsRunning(item.StockCode))
-                _yuanta.UnRegisterRealTimePrice(item.StockCode, cb);
+            // 콜백별 해제라 실행 중인 전략 엔진의 시세 콜백은 그대로 남는다
+            _yuanta.UnRegisterRealTimePrice(item.StockCode, cb);
         }
     }
 
