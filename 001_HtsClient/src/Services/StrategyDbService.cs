@@ -94,6 +94,9 @@ public class StrategyDbService : IDisposable
             // Withdrawn rows never enter BroadcastStrategies.
             if (row.Status == "Withdrawn")
                 continue;
+            // 이미 수신된 전략(로드 중 도착한 push)은 다시 넣지 않는다
+            if (StrategyContext.BroadcastStrategies.Any(s => s.StrategyId == row.Id))
+                continue;
 
             var item = RowToStrategyItem(row);
             item.IsNew = false; // 초기 로드는 열어본 것으로 취급

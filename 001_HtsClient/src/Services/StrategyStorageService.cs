@@ -217,6 +217,8 @@ namespace HtsClient.Services
                 {
                     var domestic = ReadFile<List<StrategyItem>>(DomesticSelfStrategiesFile) ?? [];
                     var overseas = ReadFile<List<StrategyItem>>(OverseasSelfStrategiesFile) ?? [];
+                    StrategyContext.DomesticSelfStrategies.Clear();
+                    StrategyContext.OverseasSelfStrategies.Clear();
                     foreach (var item in domestic)
                     {
                         EnsureMarket(item);
@@ -257,8 +259,8 @@ namespace HtsClient.Services
         /// <summary>하위 호환 — 국내+해외 자체전략 합산 로드</summary>
         public static List<StrategyItem> LoadSelfStrategies()
         {
-            // Every call appends the files' contents to the shared collections again, so repeated
-            // calls return duplicates. For example, two calls with 3 stored items return 6.
+            // The shared collections are refilled from the files, so repeated calls return the
+            // stored items once. For example, two calls with 3 stored items return 3.
             LoadAllSelfStrategies();
             return [.. StrategyContext.DomesticSelfStrategies, .. StrategyContext.OverseasSelfStrategies];
         }
@@ -332,6 +334,8 @@ namespace HtsClient.Services
                 {
                     var domestic = ReadFile<List<StrategyExecution>>(DomesticExecutionsFile) ?? [];
                     var overseas = ReadFile<List<StrategyExecution>>(OverseasExecutionsFile) ?? [];
+                    StrategyContext.DomesticExecutions.Clear();
+                    StrategyContext.OverseasExecutions.Clear();
                     foreach (var exec in domestic)
                     {
                         EnsureExecMarket(exec);
@@ -352,8 +356,8 @@ namespace HtsClient.Services
         /// <summary>하위 호환 — 국내+해외 합산 실행 내역 로드</summary>
         public static List<StrategyExecution> LoadExecutions()
         {
-            // Like LoadSelfStrategies, each call appends to the shared collections, so a second
-            // call returns every stored execution twice.
+            // Like LoadSelfStrategies, each call refills the shared collections, so a second call
+            // returns every stored execution once.
             LoadAllExecutions();
             return [.. StrategyContext.DomesticExecutions, .. StrategyContext.OverseasExecutions];
         }

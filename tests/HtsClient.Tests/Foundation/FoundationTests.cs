@@ -148,4 +148,22 @@ public class FoundationTests
         Assert.Equal(2, loaded.Count);
         StrategyContext.Initialize();
     }
+
+    [Fact]
+    public void Loading_stored_self_strategies_and_executions_again_lists_each_once()
+    {
+        StrategyContext.Initialize();
+        StrategyStorageService.SaveSelfStrategies([new StrategyItem { StrategyId = "k1", StockCode = "005930", StrategyItemKind = StrategyKind.Self }]);
+        StrategyStorageService.SaveExecutions([Running("005930", MarketType.Domestic), Running("AAPL", MarketType.Overseas)]);
+
+        StrategyStorageService.LoadSelfStrategies();
+        Assert.Single(StrategyStorageService.LoadSelfStrategies());
+        Assert.Single(StrategyContext.DomesticSelfStrategies);
+        StrategyStorageService.LoadExecutions();
+        Assert.Equal(2, StrategyStorageService.LoadExecutions().Count);
+        Assert.Single(StrategyContext.OverseasExecutions);
+        StrategyStorageService.SaveSelfStrategies([]);
+        StrategyStorageService.SaveExecutions([]);
+        StrategyContext.Initialize();
+    }
 }
