@@ -212,14 +212,14 @@ namespace HtsClient.Services
                 return (res.Success, res.Message);
             }
 
-            var execution = StrategyContext.ActiveExecutions.FirstOrDefault(e => e.StockCode == idOrCode);
+            var execution = StrategyContext.ActiveExecutions.FirstOrDefault(e => e.StrategyId == idOrCode || e.StockCode == idOrCode);
             if (execution != null)
             {
-                if (execution.IsRunning) Engine.StopStrategy(idOrCode);
+                if (execution.IsRunning) Engine.StopStrategy(execution.StockCode);
                 StrategyContext.ActiveExecutions.Remove(execution);
             }
 
-            var allItem = StrategyContext.AllStrategies.FirstOrDefault(s => s.StockCode == idOrCode);
+            var allItem = StrategyContext.AllStrategies.FirstOrDefault(s => s.StrategyId == idOrCode || s.StockCode == idOrCode);
             if (allItem != null) StrategyContext.AllStrategies.Remove(allItem);
 
             if (execution == null && allItem == null)
@@ -414,10 +414,11 @@ namespace HtsClient.Services
             var newPrice = GetDouble(data, "newPrice", 0);
             var newQty = GetDouble(data, "newQty", 0);
 
-            // At least one of the new price or quantity must be positive. A price of 0 or less is
-            // sent to ReviseOrder as a market revision.
+            // At least one of the new price or quantity must be positive. Without a new price the
+            // original order's price in the unfilled list is kept; a market order (0) stays market.
             if (newPrice <= 0 && newQty <= 0)
                 return (false, "새 가격 또는 수량을 입력해주세요");
+            if (newPrice <= 0) newPrice = AccountContext.NoChegyolBalance.FirstOrDefault(o => o.orderNo == orderNo)?.orderPrice ?? 0;
 
             if (_orderOps != null)
             {
@@ -505,9 +506,9 @@ namespace HtsClient.Services
                 {
                     // When percent and price are both given, the explicit price wins. The percent
                     // is applied to the plain mean of the buy prices. For example, with buys at
-                    // 10,000 and 12,000 and -5%, the average is 11,000 and the stop is 10,450. A
-                    // market slot with price 0 pulls the average down.
-                    var avgBuy = buySlots.Average(s => s.Price);
+                    // 10,000 and 12,000 and -5%, the average is 11,000 and the stop is 10,450. Market
+                    // and unpriced slots are left out of the mean (0 when no slot is priced).
+                    var avgBuy = buySlots.Where(s => !s.IsMarket && s.Price > 0).Select(s => s.Price).DefaultIfEmpty().Average();
                     var calcPrice = slPrice ?? (avgBuy * (1 + slPercent!.Value / 100.0));
                     strategyItem.StopLossSlots.Add(new PriceSlot { Index = 1, Price = calcPrice });
                 }
@@ -526,7 +527,7 @@ namespace HtsClient.Services
                 var tpPrice = GetNullableDouble(data, "takeProfitPrice");
                 if (tpPrice != null || tpPercent != null)
                 {
-                    var avgBuy = buySlots.Average(s => s.Price);
+                    var avgBuy = buySlots.Where(s => !s.IsMarket && s.Price > 0).Select(s => s.Price).DefaultIfEmpty().Average();
                     var calcPrice = tpPrice ?? (avgBuy * (1 + tpPercent!.Value / 100.0));
                     strategyItem.TakeProfitSlots.Add(new PriceSlot { Index = 1, Price = calcPrice });
                 }
@@ -566,13 +567,14 @@ namespace HtsClient.Services
 
             // 3. AllStrategies에 추가 (versioning/banner 등록)
             strategyItem.StrategyItemKind = StrategyKind.Self;
-            // The item is added before the start is attempted and stays in AllStrategies even if
-            // the start fails. It is only persisted on success.
+            // The item is added before the start is attempted and removed again if the start
+            // fails. It is only persisted on success.
             StrategyContext.AllStrategies.Add(strategyItem);
 
             // 4. 전략 시작
             var (ok, msg) = Engine.StartStrategy(execution, execution.CurrentPrice);
             if (ok) StrategyStorageService.SaveAllStrategies(StrategyContext.AllStrategies);
+            else StrategyContext.AllStrategies.Remove(strategyItem);
             return (ok, msg);
         }
 
@@ -606,7 +608,7 @@ namespace HtsClient.Services
                 var slPrice = GetNullableDouble(data, "stopLossPrice");
                 if (slPrice != null || slPercent != null)
                 {
-                    var avgBuy = buySlots.Average(s => s.Price);
+                    var avgBuy = buySlots.Where(s => !s.IsMarket && s.Price > 0).Select(s => s.Price).DefaultIfEmpty().Average();
                     var calcPrice = slPrice ?? (avgBuy * (1 + slPercent!.Value / 100.0));
                     stopLossSpecs.Add(new Contracts.SlotSpec(1, calcPrice));
                 }
@@ -624,7 +626,7 @@ namespace HtsClient.Services
                 var tpPrice = GetNullableDouble(data, "takeProfitPrice");
                 if (tpPrice != null || tpPercent != null)
                 {
-                    var avgBuy = buySlots.Average(s => s.Price);
+                    var avgBuy = buySlots.Where(s => !s.IsMarket && s.Price > 0).Select(s => s.Price).DefaultIfEmpty().Average();
                     var calcPrice = tpPrice ?? (avgBuy * (1 + tpPercent!.Value / 100.0));
                     takeProfitSpecs.Add(new Contracts.SlotSpec(1, calcPrice));
                 }

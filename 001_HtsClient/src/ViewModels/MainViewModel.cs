@@ -335,6 +335,11 @@ namespace HtsClient.ViewModels
                 }
                 catch (Exception)
                 {
+                    // 연결 실패: 반쯤 초기화된 브릿지는 버리고 끊김으로 표시
+                    _mobileBridge?.DisconnectAsync();
+                    _mobileBridge = null;
+                    MobileStatusText = "📱 서버 끊김";
+                    MobileStatusColor = System.Windows.Media.Brushes.OrangeRed;
                 }
             }
 
@@ -565,6 +570,8 @@ namespace HtsClient.ViewModels
                         });
                         return;
                     }
+                    // 사용자가 권한 상승(UAC)을 거부함: 설치되지 않은 것이 아니다
+                    catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { return; }
                     catch { }
                 }
             }

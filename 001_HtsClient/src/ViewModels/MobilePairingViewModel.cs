@@ -208,12 +208,14 @@ namespace HtsClient.ViewModels
 
         private async Task PollStatusAsync()
         {
-            if (string.IsNullOrEmpty(PairingCode)) return;
+            var code = PairingCode;
+            if (string.IsNullOrEmpty(code)) return;
 
             try
             {
-                var result = await _pairingService.CheckPendingStatusAsync(PairingCode);
-                if (result == null) return;
+                var result = await _pairingService.CheckPendingStatusAsync(code);
+                // 응답 전에 승인/거부/새 코드로 바뀌었으면 지난 코드의 결과는 버린다
+                if (result == null || code != PairingCode) return;
 
                 // A successful status ends this poll with no state change. Waiting, pending and
                 // invalid states arrive as failures, distinguished by their exact Message text.

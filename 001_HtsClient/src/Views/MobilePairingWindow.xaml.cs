@@ -12,6 +12,7 @@ public partial class MobilePairingWindow : Window
     {
         InitializeComponent();
         DataContext = new MobilePairingViewModel(pairingService);
+        Closed += (_, _) => (DataContext as MobilePairingViewModel)?.Dispose();
     }
 
     private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -22,7 +23,7 @@ public partial class MobilePairingWindow : Window
     }
 
     /// <summary>
-    /// Only this button disposes the view model; closing the window any other way skips it.
+    /// Disposes the view model at once; closing the window any other way disposes it on Closed.
     /// </summary>
     private void Close_Click(object sender, RoutedEventArgs e)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using HtsClient.Globals;
+using HtsClient.Models.Order;
 using HtsClient.Operations;
 using HtsClient.Services;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -24,6 +25,7 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
     {
         AccountContext.Accounts.Clear();
         StockContext.StockItems.Clear();
+        AccountContext.NoChegyolBalance.Clear();
         Assert.True((await _yuanta.Login(false, false, "user", "pw", "")).Item1);
         await _yuanta.LoadAccountList();
         AccountContext.Accounts.Single().AccountPassword = "1234";
@@ -113,6 +115,30 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
     {
         var (ok, msg) = await Command(CommandType.ManualBuy, new { stockCode = "005930", isMarket = true, price = "", quantity = 1 });
         Assert.True(ok, msg);
+    }
+
+    [Fact]
+    public async Task A_quantity_only_correction_keeps_the_limit_price()
+    {
+        var notices = new List<OrderNotification>();
+        _yuanta.OrderNotified += n => { lock (notices) notices.Add(n); };
+        Assert.True(_yuanta.BuyStock("005930", false, 1_000, 2).Item1);
+        async Task<OrderNotification> Notice(int modCan)
+        {
+            for (int i = 0; i < 250; i++)
+            {
+                lock (notices) if (notices.FirstOrDefault(n => n.ModCan == modCan) is { } n) return n;
+                await Task.Delay(20);
+            }
+            throw new TimeoutException();
+        }
+        var orderNo = (await Notice(1)).OrderNo.ToString();
+        // 데스크톱 미체결 목록에 원주문이 있다
+        AccountContext.NoChegyolBalance.Add(new() { orderNo = orderNo, code = "005930", bidask = 2, orderPrice = 1_000, orderCount = 2, micheCount = 2 });
+
+        var (ok, msg) = await Command(CommandType.CorrectOrder, new { stockCode = "005930", orderNo, newQty = 1 });
+        Assert.True(ok, msg);
+        Assert.Equal(1_000, (await Notice(2)).OrderPrice);
     }
 
     [Fact]
