@@ -336,7 +336,7 @@ namespace HtsClient.ViewModels
                 catch (Exception)
                 {
                     // 연결 실패: 반쯤 초기화된 브릿지는 버리고 끊김으로 표시
-                    _mobileBridge?.DisconnectAsync();
+                    _ = _mobileBridge?.DisconnectAsync();
                     _mobileBridge = null;
                     MobileStatusText = "📱 서버 끊김";
                     MobileStatusColor = System.Windows.Media.Brushes.OrangeRed;
