@@ -64,9 +64,18 @@ public partial class DonutChartControl : UserControl
     }
 
     /// <summary>
-    /// Any property change on any item redraws the whole chart.
+    /// Any property change on any item redraws the whole chart. A reset (Clear) lists no old
+    /// items, so an item no longer in the source drops its handler here instead of redrawing.
     /// </summary>
-    private void OnItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Render();
+    private void OnItemPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is PortfolioDonutItem item && ItemsSource?.Contains(item) != true)
+        {
+            item.PropertyChanged -= OnItemPropertyChanged;
+            return;
+        }
+        Render();
+    }
 
     public double InnerRadiusRatio
     {
@@ -115,7 +124,10 @@ public partial class DonutChartControl : UserControl
         // Takes a snapshot so the source is enumerated once and the last item can be indexed.
         var items = ItemsSource?.ToList();
         if (items is null || items.Count == 0)
+        {
+            PART_CenterPercent.Text = string.Empty;
             return;
+        }
 
         double cw = PART_Canvas.ActualWidth;
         double ch = PART_Canvas.ActualHeight;

@@ -155,12 +155,11 @@ namespace HtsClient.Globals
             for (int i = 0; i < uiItems.Count && i < slots.Count; i++)
             {
                 if (uiItems[i].IsPlaceholder) continue;
-                // Watch mode has only two states here: a slot whose alert has fired is Reached,
-                // and every other slot is Waiting. Watching is never produced by this path, unlike
-                // LoadFromPriceSlots.
+                // Same watch-mode rule as LoadFromPriceSlots: a slot whose alert has fired is
+                // Reached, and every other slot is still Watching.
                 var newStatus = slots[i].AlertFiredAt.HasValue
                     ? OrderStatus.Reached
-                    : OrderStatus.Waiting;
+                    : OrderStatus.Watching;
                 if (uiItems[i].Status != newStatus) uiItems[i].Status = newStatus;
             }
         }

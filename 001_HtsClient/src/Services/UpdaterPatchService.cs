@@ -48,6 +48,12 @@ public static class UpdaterPatchService
                 response.EnsureSuccessStatusCode();
                 using (var fs = File.Create(tmpPath))
                     await response.Content.CopyToAsync(fs);
+                // 받은 내용이 매니페스트의 CRC와 다르면 설치된 파일을 바꾸지 않음
+                if (!ComputeCrc32(tmpPath).Equals(fi.Crc32, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(tmpPath);
+                    throw new InvalidDataException($"받은 파일이 업데이트 정보와 다릅니다: {fi.Path}");
+                }
 
                 if (File.Exists(localPath)) File.Delete(localPath);
                 File.Move(tmpPath, localPath);

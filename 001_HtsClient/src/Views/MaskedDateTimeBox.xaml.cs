@@ -23,7 +23,8 @@ public partial class MaskedDateTimeBox : UserControl
 
     /// <summary>
     /// Set while TryCommit writes Value, so OnValueChanged does not rewrite the segments being
-    /// typed in.
+    /// typed in, and while FillSegments writes the segments, so OnTextChanged neither commits a
+    /// half-filled date nor moves focus.
     /// </summary>
     private bool _suppressUpdate;
 
@@ -52,12 +53,14 @@ public partial class MaskedDateTimeBox : UserControl
 
     private void FillSegments(DateTime dt)
     {
+        _suppressUpdate = true;
         TbYear.Text   = dt.Year.ToString("D4");
         TbMonth.Text  = dt.Month.ToString("D2");
         TbDay.Text    = dt.Day.ToString("D2");
         TbHour.Text   = dt.Hour.ToString("D2");
         TbMinute.Text = dt.Minute.ToString("D2");
         TbSecond.Text = dt.Second.ToString("D2");
+        _suppressUpdate = false;
     }
 
     private void TryCommit()
@@ -99,7 +102,7 @@ public partial class MaskedDateTimeBox : UserControl
 
     private void OnTextChanged(object sender, TextChangedEventArgs e)
     {
-        if (sender is not TextBox tb) return;
+        if (sender is not TextBox tb || _suppressUpdate) return;
         // A segment commits and advances only once it holds MaxLength digits, so "7" in the month
         // waits for a second digit or Enter.
         if (tb.Text.Length == tb.MaxLength)

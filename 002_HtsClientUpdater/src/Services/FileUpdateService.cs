@@ -30,6 +30,14 @@ public static class FileUpdateService
         return false;
     }
 
+    /// <summary>매니페스트 경로가 설치 폴더 밖(절대 경로, ..)을 가리키면 받지 않음</summary>
+    static bool IsInsideDirectory(string baseDir, string fullPath)
+    {
+        var root = Path.GetFullPath(baseDir);
+        if (!root.EndsWith(Path.DirectorySeparatorChar)) root += Path.DirectorySeparatorChar;
+        return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
+    }
+
     /// <summary>CRC 비교 결과: 변경된 파일 목록 반환 (비교 진행률 콜백 포함)</summary>
     public static async Task<List<FileEntry>> GetChangedFilesAsync(
         UpdateManifest manifest,
@@ -86,7 +94,8 @@ public static class FileUpdateService
             ct.ThrowIfCancellationRequested();
 
             var entry     = files[i];
-            var localPath = Path.Combine(baseDir, entry.Path);
+            var localPath = Path.GetFullPath(Path.Combine(baseDir, entry.Path));
+            if (!IsInsideDirectory(baseDir, localPath)) continue;
             var tmpPath   = localPath + ".tmp";
 
             progress.Report((entry.Path, i, total));
@@ -101,6 +110,13 @@ public static class FileUpdateService
 
             await using (var fs = File.Create(tmpPath))
                 await response.Content.CopyToAsync(fs, ct);
+
+            // 받은 내용이 매니페스트의 CRC와 다르면 설치된 파일을 바꾸지 않음
+            if (!Crc32Helper.ComputeFile(tmpPath).Equals(entry.Crc32, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(tmpPath);
+                throw new InvalidDataException($"받은 파일이 업데이트 정보와 다릅니다: {entry.Path}");
+            }
 
             if (File.Exists(localPath))
                 File.Delete(localPath);

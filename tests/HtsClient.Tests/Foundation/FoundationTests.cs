@@ -64,6 +64,15 @@ public class FoundationTests
     }
 
     [Fact]
+    public void A_new_strategy_shows_its_creation_time_in_korean_time()
+    {
+        var item = new StrategyItem();
+        Assert.Equal(DateTimeKind.Utc, item.CreatedAt.Kind);   // the texts add nine hours to UTC
+        var shown = DateTime.ParseExact(item.CreatedAtText, "yyyy-MM-dd HH:mm:ss", null);
+        Assert.InRange(DateTime.UtcNow.AddHours(9) - shown, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+    }
+
+    [Fact]
     public void Watchlist_holds_ten_distinct_codes_and_survives_a_save()
     {
         foreach (var c in WatchlistContext.Codes.ToList()) WatchlistContext.Remove(c.Code);

@@ -66,6 +66,32 @@ public class UpdaterTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task A_file_that_differs_from_its_manifest_is_not_installed()
+    {
+        var served = Publish("hts", "0.7.0", ("app.dll", "new"));
+        var local = Directory.CreateTempSubdirectory("hts-local-").FullName;
+        File.WriteAllText(Path.Combine(local, "app.dll"), "old");
+        var manifest = await ManifestService.FetchManifestAsync("hts", "0.7.0");
+        File.WriteAllText(Path.Combine(served, "app.dll"), "republished");   // changed after the manifest was read
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            FileUpdateService.DownloadFilesAsync(manifest!.Files, local, "hts", "0.7.0", NoProgress));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(local, "app.dll")));
+        Assert.Empty(Directory.GetFiles(local, "*.tmp"));
+    }
+
+    [Fact]
+    public async Task A_manifest_path_outside_the_install_folder_is_not_written()
+    {
+        var local = Directory.CreateTempSubdirectory("hts-local-").FullName;
+        var outside = local + "-shared";
+        var entries = new List<FileEntry> { new() { Path = $"../{Path.GetFileName(outside)}/app.dll" } };
+
+        await FileUpdateService.DownloadFilesAsync(entries, local, "hts", "0.5.0", NoProgress);
+        Assert.False(Directory.Exists(outside));
+    }
+
+    [Fact]
     public async Task Download_of_a_file_the_server_lacks_throws()
     {
         var local = Directory.CreateTempSubdirectory("hts-local-").FullName;

@@ -26,7 +26,7 @@ namespace HtsClient.Models.Order
                 if (_price.Equals(value)) return;
                 _price = value;
                 OnPropertyChanged(nameof(Price));
-                OnPropertyChanged(nameof(Price));
+                OnPropertyChanged(nameof(HasPriceChange));
             }
         }
 

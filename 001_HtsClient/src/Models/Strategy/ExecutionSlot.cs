@@ -33,9 +33,9 @@ namespace HtsClient.Models.Strategy
         public SplitStatus Status
         {
             get => _status;
-            // StatusText and IsFilled are computed from Status, so both are re-raised whenever it
-            // changes.
-            set { if (SetProperty(ref _status, value)) { OnPropertyChanged(nameof(StatusText)); OnPropertyChanged(nameof(IsFilled)); } }
+            // StatusText, IsFilled and IsOrderedOrFilled are computed from Status, so all are
+            // re-raised whenever it changes.
+            set { if (SetProperty(ref _status, value)) { OnPropertyChanged(nameof(StatusText)); OnPropertyChanged(nameof(IsFilled)); OnPropertyChanged(nameof(IsOrderedOrFilled)); } }
         }
         public int Quantity { get => _quantity; set => SetProperty(ref _quantity, value); }
         public double FilledPrice { get => _filledPrice; set => SetProperty(ref _filledPrice, value); }

@@ -13,13 +13,12 @@ namespace HtsClient.Models.Strategy
     public class StrategyItem : ObservableObject
     {
         private string _strategyId = Guid.NewGuid().ToString();
-        private DateTime _createdAt = DateTime.Now;
+        private DateTime _createdAt = DateTime.UtcNow;
         /// <summary>
-        /// Expiry defaults to five days after creation, but CanSubscribe compares it with
-        /// DateTime.UtcNow, so this local-time default is offset from the check by the machine's
-        /// UTC offset.
+        /// Expiry defaults to five days after creation, in UTC like CreatedAt, as CanSubscribe
+        /// compares it with DateTime.UtcNow.
         /// </summary>
-        private DateTime _expiryAt = DateTime.Now.AddDays(5);
+        private DateTime _expiryAt = DateTime.UtcNow.AddDays(5);
         private double _currentPrice;
         private double _rate;
         private bool _isNew;
@@ -183,7 +182,7 @@ namespace HtsClient.Models.Strategy
         public int Version
         {
             get => _version;
-            set { if (SetProperty(ref _version, value)) { OnPropertyChanged(nameof(CanSubscribe)); OnPropertyChanged(nameof(IsModifiedStrategy)); } }
+            set { if (SetProperty(ref _version, value)) { OnPropertyChanged(nameof(CanSubscribe)); OnPropertyChanged(nameof(IsModifiedStrategy)); OnPropertyChanged(nameof(VersionLabel)); } }
         }
 
         /// <summary>
@@ -222,7 +221,7 @@ namespace HtsClient.Models.Strategy
 
         [JsonIgnore] public int ServerVersion { get => _serverVersion; set { if (SetProperty(ref _serverVersion, value)) OnPropertyChanged(nameof(HasVersionUpdate)); } }
         public int AcceptedVersion { get => _acceptedVersion; set { if (SetProperty(ref _acceptedVersion, value)) OnPropertyChanged(nameof(HasVersionUpdate)); } }
-        public int LatestSeenVersion { get => _latestSeenVersion; set => SetProperty(ref _latestSeenVersion, value); }
+        public int LatestSeenVersion { get => _latestSeenVersion; set { if (SetProperty(ref _latestSeenVersion, value)) OnPropertyChanged(nameof(HasVersionUpdate)); } }
         /// <summary>
         /// An update is shown only when the server version is ahead of both the accepted version
         /// and the last one already shown, so a seen version does not prompt again.
