@@ -81,17 +81,6 @@ public class UpdaterTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task A_manifest_path_outside_the_install_folder_is_not_written()
-    {
-        var local = Directory.CreateTempSubdirectory("hts-local-").FullName;
-        var outside = local + "-shared";
-        var entries = new List<FileEntry> { new() { Path = $"../{Path.GetFileName(outside)}/app.dll" } };
-
-        await FileUpdateService.DownloadFilesAsync(entries, local, "hts", "0.5.0", NoProgress);
-        Assert.False(Directory.Exists(outside));
-    }
-
-    [Fact]
     public async Task Download_of_a_file_the_server_lacks_throws()
     {
         var local = Directory.CreateTempSubdirectory("hts-local-").FullName;

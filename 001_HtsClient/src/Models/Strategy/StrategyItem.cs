@@ -15,10 +15,11 @@ namespace HtsClient.Models.Strategy
         private string _strategyId = Guid.NewGuid().ToString();
         private DateTime _createdAt = DateTime.UtcNow;
         /// <summary>
-        /// Expiry defaults to five days after creation, in UTC like CreatedAt, as CanSubscribe
-        /// compares it with DateTime.UtcNow.
+        /// Expiry defaults to five days after creation, but CanSubscribe compares it with
+        /// DateTime.UtcNow, so this local-time default is offset from the check by the machine's
+        /// UTC offset.
         /// </summary>
-        private DateTime _expiryAt = DateTime.UtcNow.AddDays(5);
+        private DateTime _expiryAt = DateTime.Now.AddDays(5);
         private double _currentPrice;
         private double _rate;
         private bool _isNew;
