@@ -1,3 +1,5 @@
+using RenlaTix.Shared.Enums;
+
 namespace RenlaTix.Shared.Contracts;
 
 /// <summary>
@@ -35,7 +37,7 @@ public record SelfStrategyCreateRequest
     /// When the JSON omits this field, the initializer value applies: 360 minutes, i.e. 6 hours.
     /// </summary>
     public int    ExpiryMinutes      { get; init; } = 360;
-    public int    Method             { get; init; } = 3;
+    public int    Method             { get; init; } = (int)StrategyMethod.PriceWatch;
 
     public IReadOnlyList<SlotSpec> BuySlots       { get; init; } = [];
     public IReadOnlyList<SlotSpec> StopLossSlots  { get; init; } = [];
