@@ -11,6 +11,6 @@ public static class Crc32Helper
         var crc = new Crc32();
         using var stream = File.OpenRead(filePath);
         crc.Append(stream);
-        return Convert.ToHexString(crc.GetCurrentHash()).ToUpper();
+        return Convert.ToHexString(crc.GetCurrentHash());
     }
 }
