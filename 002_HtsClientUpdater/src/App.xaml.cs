@@ -50,10 +50,10 @@ public partial class App : Application
         window.SetVersionInfo(latest.AppVersion, latest.UpdaterVersion);
         window.Show();
 
-        var checkProgress = new Progress<(string FileName, int Downloaded, int Total)>(p =>
+        var checkProgress = new Progress<(string FileName, int Done, int Total)>(p =>
         {
             window.SetStatus("파일을 확인하고 있습니다...");
-            window.SetProgress(p.FileName, p.Downloaded, p.Total);
+            window.SetProgress(p.FileName, p.Done, p.Total);
         });
 
         var changedFiles = await FileUpdateService.GetChangedFilesAsync(manifest, baseDir, checkProgress);
@@ -67,10 +67,10 @@ public partial class App : Application
             return;
         }
 
-        var downloadProgress = new Progress<(string FileName, int Downloaded, int Total)>(p =>
+        var downloadProgress = new Progress<(string FileName, int Done, int Total)>(p =>
         {
-            window.SetStatus(p.Downloaded < p.Total ? "업데이트 중입니다..." : "업데이트 완료!");
-            window.SetProgress(p.FileName, p.Downloaded, p.Total);
+            window.SetStatus(p.Done < p.Total ? "업데이트 중입니다..." : "업데이트 완료!");
+            window.SetProgress(p.FileName, p.Done, p.Total);
         });
 
         try

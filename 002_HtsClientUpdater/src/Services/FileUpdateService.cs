@@ -42,7 +42,7 @@ public static class FileUpdateService
     public static async Task<List<FileEntry>> GetChangedFilesAsync(
         UpdateManifest manifest,
         string baseDir,
-        IProgress<(string FileName, int Downloaded, int Total)> progress)
+        IProgress<(string FileName, int Done, int Total)> progress)
     {
         var files = manifest.Files
             .Where(e => !IsExcluded(e.Path))
@@ -84,7 +84,7 @@ public static class FileUpdateService
         string baseDir,
         string product,
         string version,
-        IProgress<(string FileName, int Downloaded, int Total)> progress,
+        IProgress<(string FileName, int Done, int Total)> progress,
         CancellationToken ct = default)
     {
         var total = files.Count;
