@@ -627,13 +627,13 @@ public partial class MainHtsViewModel : ObservableObject
         // A non-positive current price is passed to the engine as 0.
         exec.CurrentPrice = item.CurrentPrice > 0 ? item.CurrentPrice : 0d;
 
-        var result2 = Engine.StartStrategy(exec, exec.CurrentPrice);
-        if (result2.Success)
+        var startResult = Engine.StartStrategy(exec, exec.CurrentPrice);
+        if (startResult.Success)
         {
             StrategyStorageService.SaveAllStrategies(StrategyContext.AllStrategies);
             RefreshCurrentStrategy();
         }
         else
-            AlertDialog.Show("전략 실행 실패:\n" + result2.Message, "전략 실행 오류", AlertType.Warning);
+            AlertDialog.Show("전략 실행 실패:\n" + startResult.Message, "전략 실행 오류", AlertType.Warning);
     }
 }
