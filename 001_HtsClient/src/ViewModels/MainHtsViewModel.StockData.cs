@@ -235,21 +235,21 @@ namespace HtsClient.ViewModels
 
                                 // 국내 KRX 분봉(30분 이하): 15:20 이후 bar를 마지막 종가의 15:30 단일 캔들로 대체
                                 if (!IsUSA && _chartMarketRoute == MarketRoute.KRX
-                                    && int.TryParse(ChartTimeFrame, out int krxBar2) && krxBar2 <= 30
+                                    && int.TryParse(ChartTimeFrame, out int krxBar) && krxBar <= 30
                                     && ticks.Count > 0)
                                 {
-                                    var lastBarTime2 = ticks.Last().DateTime;
-                                    DateTime marketEnd2 = lastBarTime2.Date.AddHours(15).AddMinutes(20);
-                                    DateTime betweenCandle2 = lastBarTime2.Date.AddHours(15).AddMinutes(30);
-                                    int eodIdx2 = ticks.FindIndex(t => t.DateTime > marketEnd2);
-                                    if (eodIdx2 >= 0)
+                                    var lastBarTime = ticks.Last().DateTime;
+                                    DateTime marketEnd = lastBarTime.Date.AddHours(15).AddMinutes(20);
+                                    DateTime betweenCandle = lastBarTime.Date.AddHours(15).AddMinutes(30);
+                                    int eodIdx = ticks.FindIndex(t => t.DateTime > marketEnd);
+                                    if (eodIdx >= 0)
                                     {
-                                        var eodClose2 = ticks.Last().Close;
-                                        ticks.RemoveRange(eodIdx2, ticks.Count - eodIdx2);
+                                        var eodClose = ticks.Last().Close;
+                                        ticks.RemoveRange(eodIdx, ticks.Count - eodIdx);
                                         ticks.Add(new StockPriceTickItem
                                         {
-                                            DateTime = betweenCandle2,
-                                            Open = eodClose2, High = eodClose2, Low = eodClose2, Close = eodClose2,
+                                            DateTime = betweenCandle,
+                                            Open = eodClose, High = eodClose, Low = eodClose, Close = eodClose,
                                             Volume = 0, Money = 0
                                         });
                                     }
@@ -258,10 +258,10 @@ namespace HtsClient.ViewModels
                                 // 해외주식 D/W/M 차트: 마지막 bar가 마켓 오늘 날짜 이후면 마켓 날짜로 보정
                                 if (IsUSA && ChartTimeFrame is "D" or "W" or "M" && ticks.Count > 0)
                                 {
-                                    var usaMarketToday2  = MarketHelper.GetMarketToday(isOverseas: true);
-                                    var usaMarketNow2    = NormalizeCandleTime(usaMarketToday2, ChartTimeFrame);
-                                    if (ticks.Last().DateTime > usaMarketNow2)
-                                        ticks.Last().DateTime = usaMarketNow2;
+                                    var usaMarketToday    = MarketHelper.GetMarketToday(isOverseas: true);
+                                    var usaMarketNowBar   = NormalizeCandleTime(usaMarketToday, ChartTimeFrame);
+                                    if (ticks.Last().DateTime > usaMarketNowBar)
+                                        ticks.Last().DateTime = usaMarketNowBar;
                                 }
 
                                 StockChartVM.OnFullUpdateTicks(ticks);
