@@ -460,8 +460,8 @@ namespace HtsClient.ViewModels
             // otherwise the badge on those views would stay lit after the revision was applied.
             var broadcast = StrategyContext.BroadcastStrategies.FirstOrDefault(s => s.StrategyId == item.StrategyId);
             if (broadcast != null) broadcast.HasPendingUpdate = false;
-            var balBroadcast = AccountContext.MyAccountBalance.MyBalances.FirstOrDefault(b => b.code == item.StockCode);
-            if (balBroadcast != null) balBroadcast.HasPendingUpdate = false;
+            var holdingRow = AccountContext.MyAccountBalance.MyBalances.FirstOrDefault(b => b.code == item.StockCode);
+            if (holdingRow != null) holdingRow.HasPendingUpdate = false;
 
             StrategyStorageService.SaveAllStrategies(StrategyContext.AllStrategies);
             LoadStrategyFromItem(item);
@@ -483,8 +483,8 @@ namespace HtsClient.ViewModels
 
             var broadcast = StrategyContext.BroadcastStrategies.FirstOrDefault(s => s.StrategyId == item.StrategyId);
             if (broadcast != null) broadcast.HasPendingUpdate = false;
-            var balReject = AccountContext.MyAccountBalance.MyBalances.FirstOrDefault(b => b.code == item.StockCode);
-            if (balReject != null) balReject.HasPendingUpdate = false;
+            var holdingRow = AccountContext.MyAccountBalance.MyBalances.FirstOrDefault(b => b.code == item.StockCode);
+            if (holdingRow != null) holdingRow.HasPendingUpdate = false;
 
             PendingUpdateLabel = string.Empty;
             LoadStrategyFromItem(item);
