@@ -836,7 +836,7 @@ public partial class MainHtsViewModel : ObservableObject
             // failure returns without a message.
             if (!WatchlistContext.Add(code))
             {
-                if (WatchlistContext.Codes.Count >= 10)
+                if (WatchlistContext.Codes.Count >= WatchlistContext.MaxCount)
                     AlertDialog.Show("관심종목은 최대 10개까지 등록할 수 있습니다.", "관심종목", AlertType.Warning);
                 return;
             }

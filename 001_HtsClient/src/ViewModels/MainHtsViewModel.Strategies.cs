@@ -441,11 +441,11 @@ public partial class MainHtsViewModel : ObservableObject
             OrderLevelContext.SyncFromExecution(exec);
 
         // Every balance row for this stock is updated. The buy type is SystemStrategy only when
-        // Kind equals 0, and every other kind maps to COW.
+        // Kind is System, and every other kind maps to COW.
         foreach (var balance in AccountContext.MyAccountBalance.MyBalances.Where(b => b.code == stockCode))
         {
             balance.byStrategy = exec.IsRunning;
-            balance.StockBuyType = exec.Kind == 0 ? StockBuyType.SystemStrategy : StockBuyType.COW;
+            balance.StockBuyType = exec.Kind == StrategyKind.System ? StockBuyType.SystemStrategy : StockBuyType.COW;
             balance.StrategyStepText = step == StrategyStep.None ? string.Empty : exec.StepText;
         }
 
