@@ -72,8 +72,7 @@ public partial class MainHtsViewModel : ObservableObject
             // so the limit check below only applies to amounts the user typed in.
             if (!IsManualBuyAmount)
             {
-                double autoAmt = AutoPerStockAmount;
-                ManualBuyAmount = autoAmt;
+                ManualBuyAmount = AutoPerStockAmount;
             }
 
             if (IsManualBuyAmount && ManualBuyAmount > 0)
@@ -422,8 +421,7 @@ public partial class MainHtsViewModel : ObservableObject
                 // each time balances load.
                 if (!IsManualBuyAmount)
                 {
-                    double autoAmt = AutoPerStockAmount;
-                    ManualBuyAmount = autoAmt;
+                    ManualBuyAmount = AutoPerStockAmount;
                 }
             });
         }
