@@ -150,12 +150,12 @@ public class StrategyExecutionEngine
         if (!exec.IsSellStrategy && !hasBudget)
         {
             string currencyUnit = isOverseas ? "USD" : "원";
-            string hasManualZero = isOverseas && PortfolioContext.OverseasIsManualAmount && PortfolioContext.OverseasManualAmount <= 0
+            string noBudgetMsg = isOverseas && PortfolioContext.OverseasIsManualAmount && PortfolioContext.OverseasManualAmount <= 0
                 ? $"수동 매수금액이 0{currencyUnit}입니다. 포트설정에서 금액을 입력해주세요."
                 : (!isOverseas && PortfolioContext.DomesticIsManualAmount && PortfolioContext.DomesticManualAmount <= 0
                     ? $"수동 매수금액이 0{currencyUnit}입니다. 포트설정에서 금액을 입력해주세요."
                     : $"매수 가능 금액이 부족합니다. ({currencyUnit} 잔고 부족 또는 포트 한도 초과)");
-            return (false, hasManualZero);
+            return (false, noBudgetMsg);
         }
 
         // Only one running strategy per stock code is allowed. ReplaceOrInsertExecution relies on
@@ -1159,8 +1159,8 @@ public class StrategyExecutionEngine
         else
         {
             await Task.Delay(1000);
-            var (success2, _) = await _yuanta.RequestRealTimePrice(stockCode, OnPriceTick);
-            if (success2) 
+            var (retrySuccess, _) = await _yuanta.RequestRealTimePrice(stockCode, OnPriceTick);
+            if (retrySuccess) 
                 _subscribedCodes.Add(stockCode);
         }
     }
