@@ -456,7 +456,7 @@ public class StrategyDbService : IDisposable
 
             foreach (var s in serverData)
             {
-                // Unknown Market or BidAsk text falls back to KOSPI or HighBreak, so one bad row
+                // Unknown Market or BidAsk text falls back to Domestic or NewAsk, so one bad row
                 // does not drop the list.
                 if (!Enum.TryParse<MarketType>(s.Market, out var market)) market = MarketType.Domestic;
                 if (!Enum.TryParse<StrategyBidAsk>(s.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.NewAsk;
@@ -623,7 +623,7 @@ public class StrategyDbService : IDisposable
     private static StrategyItem RowToStrategyItem(ServerStrategyRow row)
     {
         // An unparsed Market leaves the enum's default value, unlike BidAsk, which falls back to
-        // HighBreak.
+        // NewAsk.
         Enum.TryParse<MarketType>(row.Market, out var market);
         if (!Enum.TryParse<StrategyBidAsk>(row.BidAsk, out var bidAsk)) bidAsk = StrategyBidAsk.NewAsk;
         var item = new StrategyItem
