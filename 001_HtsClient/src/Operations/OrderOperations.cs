@@ -67,7 +67,7 @@ namespace HtsClient.Operations
                 // unchanged.
                 var (ok, msg) = Yuanta.CancelOrder(req.StockCode, req.OrderNo, 0d, req.Quantity);
                 return new OperationResult(ok, msg);
-            }); ;
+            });
         }
 
         public OperationResult CorrectOrder(CorrectOrderRequest req)
