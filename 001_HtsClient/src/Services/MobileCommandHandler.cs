@@ -29,7 +29,7 @@ namespace HtsClient.Services
         // ─── 시세 관리자 ───
         private MobilePriceManager? _priceManager;
 
-        // ─── 서비스 (Step 2-5) ───
+        // ─── 서비스 ───
         private Operations.IStrategyOperations? _strategyOps;
         private Operations.IOrderOperations? _orderOps;
         private Operations.IWatchlistOperations? _watchlistOps;
@@ -58,13 +58,13 @@ namespace HtsClient.Services
         /// <summary>MobilePriceManager 설정</summary>
         internal void SetPriceManager(MobilePriceManager priceManager) => _priceManager = priceManager;
 
-        /// <summary>StrategyOperations 설정 (Step 2)</summary>
+        /// <summary>StrategyOperations 설정</summary>
         internal void SetStrategyOperations(Operations.IStrategyOperations ops) => _strategyOps = ops;
 
-        /// <summary>OrderOperations 설정 (Step 3)</summary>
+        /// <summary>OrderOperations 설정</summary>
         internal void SetOrderOperations(Operations.IOrderOperations ops) => _orderOps = ops;
 
-        /// <summary>WatchlistOperations 설정 (Step 4)</summary>
+        /// <summary>WatchlistOperations 설정</summary>
         internal void SetWatchlistOperations(Operations.IWatchlistOperations ops) => _watchlistOps = ops;
 
         // ═══════════════════════════════════════════
@@ -173,7 +173,7 @@ namespace HtsClient.Services
             return Engine.StartStrategy(execution, currentPrice);
         }
 
-        /// <summary>전략 중지 — Step 2 이후 서비스에 위임</summary>
+        /// <summary>전략 중지 — 서비스에 위임</summary>
         internal (bool ok, string msg) DoStopStrategy(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -187,7 +187,7 @@ namespace HtsClient.Services
             return (true, $"{stockCode} 전략 중지");
         }
 
-        /// <summary>강제 중지 (only-stop 경로가 아닌 일반 강제 중지) — Step 2 이후 서비스에 위임</summary>
+        /// <summary>강제 중지 (only-stop 경로가 아닌 일반 강제 중지) — 서비스에 위임</summary>
         internal (bool ok, string msg) DoForceStopStrategy(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -201,7 +201,7 @@ namespace HtsClient.Services
             return (true, $"{stockCode} 전략 강제 중지");
         }
 
-        /// <summary>전략 삭제 — Step 2 이후 서비스에 위임</summary>
+        /// <summary>전략 삭제 — 서비스에 위임</summary>
         internal (bool ok, string msg) DoDeleteStrategy(Dictionary<string, object>? data)
         {
             var idOrCode = GetString(data, "strategyId") ?? GetString(data, "stockCode");
@@ -228,7 +228,7 @@ namespace HtsClient.Services
             return (true, "전략이 삭제되었습니다");
         }
 
-        /// <summary>보류 중인 방송 업데이트 적용 — Step 2 이후 서비스에 위임</summary>
+        /// <summary>보류 중인 방송 업데이트 적용 — 서비스에 위임</summary>
         internal (bool ok, string msg) DoApplyPendingUpdate(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -264,7 +264,7 @@ namespace HtsClient.Services
             return (true, "업데이트를 적용했습니다");
         }
 
-        /// <summary>보류 중인 방송 업데이트 거절 — Step 2 이후 서비스에 위임</summary>
+        /// <summary>보류 중인 방송 업데이트 거절 — 서비스에 위임</summary>
         internal (bool ok, string msg) DoRejectPendingUpdate(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -293,7 +293,7 @@ namespace HtsClient.Services
         //  주문 명령
         // ═══════════════════════════════════════════
 
-        /// <summary>강제 청산 — Step 3 이후 OrderService에 위임</summary>
+        /// <summary>강제 청산 — OrderService에 위임</summary>
         internal (bool ok, string msg) DoLiquidate(Dictionary<string, object>? data)
         {
             var code = GetString(data, "stockCode");
@@ -321,7 +321,7 @@ namespace HtsClient.Services
             return Yuanta.SellStock(code, true, 0, holding.hasCount);
         }
 
-        /// <summary>수동 매수 (지정가/시장가) — Step 3 이후 OrderService에 위임</summary>
+        /// <summary>수동 매수 (지정가/시장가) — OrderService에 위임</summary>
         internal (bool ok, string msg) DoManualBuy(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -350,7 +350,7 @@ namespace HtsClient.Services
             return Yuanta.BuyStock(stockCode, isMarket, price, qty);
         }
 
-        /// <summary>수동 매도 — Step 3 이후 OrderService에 위임</summary>
+        /// <summary>수동 매도 — OrderService에 위임</summary>
         internal (bool ok, string msg) DoManualSell(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -377,7 +377,7 @@ namespace HtsClient.Services
             return Yuanta.SellStock(stockCode, isMarket, price, qty);
         }
 
-        /// <summary>주문 취소 — Step 3 이후 OrderService에 위임</summary>
+        /// <summary>주문 취소 — OrderService에 위임</summary>
         internal (bool ok, string msg) DoCancelOrder(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
@@ -578,7 +578,7 @@ namespace HtsClient.Services
             return (ok, msg);
         }
 
-        /// <summary>Step 2+: StrategyService 경유 (검증 + persist).</summary>
+        /// <summary>StrategyService 경유 (검증 + persist).</summary>
         private (bool ok, string msg) DoCreateSelfStrategyViaOps(
             Dictionary<string, object>? data,
             string stockCode, string stockName, double allocatedMoney,
@@ -666,7 +666,7 @@ namespace HtsClient.Services
             return (true, $"{stockName} 전략 생성 및 실행");
         }
 
-        /// <summary>전략 편집 (실행 중인 전략의 슬롯/만료 수정) — Step 2 이후 서비스에 위임</summary>
+        /// <summary>전략 편집 (실행 중인 전략의 슬롯/만료 수정) — 서비스에 위임</summary>
         internal (bool ok, string msg) DoEditStrategy(Dictionary<string, object>? data)
         {
             var stockCode = GetString(data, "stockCode");
