@@ -146,8 +146,8 @@ namespace HtsClient.Services
                 {
                     // Accepts either {price: n} objects or bare numbers. Other element kinds are
                     // skipped, which can shift the 1-based indexes assigned by callers.
-                    if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("price", out var p2))
-                        result.Add(p2.GetDouble());
+                    if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("price", out var p))
+                        result.Add(p.GetDouble());
                     else if (item.ValueKind == JsonValueKind.Number)
                         result.Add(item.GetDouble());
                 }
@@ -447,7 +447,7 @@ namespace HtsClient.Services
             var allocatedMoney = GetDouble(data, "allocatedMoney");
             // splitCount is read but unused. The split count comes from the number of buy slots.
             var splitCount = GetDouble(data, "splitCount", 1);
-            var method = (int)GetDouble(data, "method", 3);
+            var method = (int)GetDouble(data, "method", (int)StrategyMethod.PriceWatch);
             var expiryMinutes = (int)GetDouble(data, "expiryMinutes", 360);
 
             if (string.IsNullOrEmpty(stockCode)) return (false, "종목코드가 필요합니다");
