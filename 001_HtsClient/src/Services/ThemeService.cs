@@ -17,10 +17,10 @@ public static class ThemeService
 
     public static void ApplyTheme(AppTheme theme)
     {
-        var resources = Application.Current;
-        if (resources == null) return;
+        var app = Application.Current;
+        if (app == null) return;
 
-        var merged = resources.Resources.MergedDictionaries;
+        var merged = app.Resources.MergedDictionaries;
         var existing = merged.FirstOrDefault(x =>
             x.Source != null &&
             x.Source.OriginalString.Contains("Themes/Colors.", StringComparison.OrdinalIgnoreCase));
