@@ -29,7 +29,7 @@ public static class UpdaterPatchService
             // manifest 가져오기
             var json = await _http.GetStringAsync($"/updates/updater/{serverUpdaterVersion}/manifest");
             var manifest = JsonConvert.DeserializeObject<JObject>(json);
-            var files = manifest?["files"]?.ToObject<List<FileInfo_>>() ?? new();
+            var files = manifest?["files"]?.ToObject<List<FileEntry>>() ?? new();
 
             foreach (var fi in files)
             {
@@ -93,7 +93,7 @@ public static class UpdaterPatchService
         return Convert.ToHexString(crc.GetCurrentHash());
     }
 
-    private class FileInfo_
+    private class FileEntry
     {
         [JsonProperty("path")] public string Path { get; set; } = "";
         [JsonProperty("crc32")] public string Crc32 { get; set; } = "";
