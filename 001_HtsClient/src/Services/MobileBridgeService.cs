@@ -51,7 +51,7 @@ namespace HtsClient.Services
 
             var hub = new HubConnectionBuilder()
                 .WithUrl(ServerConfig.RelayUrl + "/hubs/relay")
-                // 튜플 페이로드(SendTestEventAsync)도 필드(item1..)로 직렬화
+                // 튜플 페이로드(SendMobileEventAsync)도 필드(item1..)로 직렬화
                 .AddJsonProtocol(o => o.PayloadSerializerOptions.IncludeFields = true)
                 .WithAutomaticReconnect()
                 .Build();
@@ -78,7 +78,7 @@ namespace HtsClient.Services
         }
 
         /// <summary>이벤트 1건을 폰으로 보낸다</summary>
-        public Task SendTestEventAsync(EventType type, EventPriority priority, object payload) =>
+        public Task SendMobileEventAsync(EventType type, EventPriority priority, object payload) =>
             SendEventAsync(type, priority, payload);
 
         /// <summary>현재 상태(계좌, 보유, 전략, 미체결, 관심, 방송 전략)를 각 이벤트로 보낸다</summary>

@@ -370,7 +370,7 @@ namespace HtsClient.ViewModels
 
                     if (_mobileBridge != null && _mobileBridge.IsConnected)
                     {
-                        await _mobileBridge.SendTestEventAsync(
+                        await _mobileBridge.SendMobileEventAsync(
                             RenlaTix.Shared.Enums.EventType.StrategyNew,
                             RenlaTix.Shared.Enums.EventPriority.Normal,
                             (item.StockCode, item.StockName, $"신규 전략 수신: {item.Kind} {dir}"));
@@ -396,7 +396,7 @@ namespace HtsClient.ViewModels
 
                     if (_mobileBridge != null && _mobileBridge.IsConnected)
                     {
-                        await _mobileBridge.SendTestEventAsync(
+                        await _mobileBridge.SendMobileEventAsync(
                             RenlaTix.Shared.Enums.EventType.StrategyUpdated,
                             RenlaTix.Shared.Enums.EventPriority.Low,
                             (item.StockCode, item.StockName, summary ?? "전략이 수정되었습니다"));
@@ -420,7 +420,7 @@ namespace HtsClient.ViewModels
 
                     if (_mobileBridge != null && _mobileBridge.IsConnected)
                     {
-                        await _mobileBridge.SendTestEventAsync(
+                        await _mobileBridge.SendMobileEventAsync(
                             RenlaTix.Shared.Enums.EventType.StrategyWithdrawn,
                             RenlaTix.Shared.Enums.EventPriority.Normal,
                             (item.StockCode, item.StockName, "관리자가 전략을 철회했습니다"));

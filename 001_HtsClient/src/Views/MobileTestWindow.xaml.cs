@@ -24,7 +24,7 @@ public partial class MobileTestWindow : Window
         if (EventTypeCombo.SelectedItem is not EventType type || PriorityCombo.SelectedItem is not EventPriority priority) return;
         try
         {
-            await _bridge.SendTestEventAsync(type, priority,
+            await _bridge.SendMobileEventAsync(type, priority,
                 new { StockCode = StockCodeBox.Text, StockName = StockNameBox.Text, Message = MessageTextBox.Text });
             ShowStatus($"{type} 전송 완료");
         }

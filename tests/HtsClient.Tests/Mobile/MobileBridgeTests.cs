@@ -153,7 +153,7 @@ public class MobileBridgeTests(ServerFixture server) : IAsyncLifetime
     [Fact]
     public async Task A_new_strategy_alert_reaches_the_phone_with_its_text()
     {
-        await _bridge.SendTestEventAsync(EventType.StrategyNew, EventPriority.Normal, ("005930", "삼성전자", "신규 전략 수신: 단기 매수"));
+        await _bridge.SendMobileEventAsync(EventType.StrategyNew, EventPriority.Normal, ("005930", "삼성전자", "신규 전략 수신: 단기 매수"));
         var payload = (await Received("ReceiveEvent", e => IsEvent(e, EventType.StrategyNew))).GetProperty("payload");
         Assert.Equal(("005930", "신규 전략 수신: 단기 매수"), (payload.GetProperty("item1").GetString(), payload.GetProperty("item3").GetString()));
     }
