@@ -149,9 +149,9 @@ namespace HtsClient.ViewModels.Chart
                 if (OhlcSeries.XValues[i].Date == lastDate) dayStartIdx = i;
                 else break;
             }
-            _dayOpenPrice = (double)OhlcSeries.OpenValues[dayStartIdx];
+            _dayOpenPrice = OhlcSeries.OpenValues[dayStartIdx];
             // 전날 종가: 오늘 첫 캔들의 직전 캔들 종가
-            _previousClose = dayStartIdx > 0 ? (double)OhlcSeries.CloseValues[dayStartIdx - 1] : _dayOpenPrice;
+            _previousClose = dayStartIdx > 0 ? OhlcSeries.CloseValues[dayStartIdx - 1] : _dayOpenPrice;
         }
 
         public void Clear()
@@ -202,7 +202,7 @@ namespace HtsClient.ViewModels.Chart
                     if (tick.DateTime == lastCandleTime)
                     {
                         int idx = lastIdx;
-                        double oldClose = (double)OhlcSeries.CloseValues[idx];
+                        double oldClose = OhlcSeries.CloseValues[idx];
                         // A candle stamped 15:30 is rebuilt from this tick alone. Open, high, low
                         // and close all become tick.Close instead of widening the existing range.
                         bool isAuctionCandle = lastCandleTime.Hour == 15 && lastCandleTime.Minute == 30;
@@ -217,12 +217,12 @@ namespace HtsClient.ViewModels.Chart
                         }
                         else
                         {
-                            open = (double)OhlcSeries.OpenValues[idx];
-                            high = Math.Max((double)OhlcSeries.HighValues[idx], tick.Close);
-                            low  = Math.Min((double)OhlcSeries.LowValues[idx], tick.Close);
+                            open = OhlcSeries.OpenValues[idx];
+                            high = Math.Max(OhlcSeries.HighValues[idx], tick.Close);
+                            low  = Math.Min(OhlcSeries.LowValues[idx], tick.Close);
                         }
-                        double oldHigh = (double)OhlcSeries.HighValues[idx];
-                        double oldLow = (double)OhlcSeries.LowValues[idx];
+                        double oldHigh = OhlcSeries.HighValues[idx];
+                        double oldLow = OhlcSeries.LowValues[idx];
                         // 캔들 OHLC와 틱 close, HL이 모두 동일하고 체결량도 없으면 스킵
                         if (oldClose == tick.Close && high == oldHigh && low == oldLow && tick.NowVol == 0) return;
 
@@ -823,7 +823,7 @@ namespace HtsClient.ViewModels.Chart
                 var x = xVals[i];
                 // Only candles inside the visible time window count toward the Y range.
                 if (x < xRange.Min || x > xRange.Max) continue;
-                var l = (double)lows[i]; var h = (double)highs[i];
+                var l = lows[i]; var h = highs[i];
                 if (l < lo) lo = l;
                 if (h > hi) hi = h;
                 any = true;
