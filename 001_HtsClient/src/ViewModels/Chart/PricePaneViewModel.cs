@@ -351,7 +351,7 @@ namespace HtsClient.ViewModels.Chart
             YAxisVIsualRangeLimit = new DoubleRange(defaultMin - defaultPad, defaultMax + defaultPad);
 
             // 초기 표시 범위: 최근 60개, 그 범위에 맞게 Y축 표시 범위도 초기화
-            int visibleCandles = Math.Min(60, ticks.Count);
+            int visibleCandles = Math.Min(StockChartViewModel.DEFAULT_VISIBLE_CANDLES, ticks.Count);
             // Start the view at the 60th candle from the end, or at the first candle when there
             // are fewer. visibleCandles is never 0 here because the empty case returned above.
             var xMin = ticks[ticks.Count - visibleCandles].DateTime - _padding;
