@@ -538,11 +538,11 @@ namespace HtsClient.ViewModels.Chart
             if (_ticks.Count <= period) return;
 
             var wrSeries = _series[0];
-            var midline = _series[1];
+            var overbought = _series[1];
             var oversold = _series[2];
 
             using var r1 = wrSeries.SuspendUpdates();
-            using var r2 = midline.SuspendUpdates();
+            using var r2 = overbought.SuspendUpdates();
             using var r3 = oversold.SuspendUpdates();
 
             for (int i = period - 1; i < _ticks.Count; i++)
@@ -557,7 +557,7 @@ namespace HtsClient.ViewModels.Chart
                 // window is given -50.
                 double wr = highest == lowest ? -50 : ((highest - _ticks[i].Close) / (highest - lowest)) * -100;
                 wrSeries.Append(_ticks[i].DateTime, wr);
-                midline.Append(_ticks[i].DateTime, -20);
+                overbought.Append(_ticks[i].DateTime, -20);
                 oversold.Append(_ticks[i].DateTime, -80);
             }
         }
