@@ -388,10 +388,10 @@ namespace HtsClient.ViewModels
                         ToastType.Warning);
 
                     var page = item.StockCode.Any(char.IsLetter) ? AppPage.MainUSA : AppPage.Main;
-                    if (_cache.TryGetValue(page, out var vmObj2) && vmObj2 is MainHtsViewModel mh2)
+                    if (_cache.TryGetValue(page, out var vmObj) && vmObj is MainHtsViewModel mh)
                     {
-                        mh2.HasNewSystemStrategy = true;
-                        mh2.RefreshFocusedStrategyPanel(item.StrategyId);
+                        mh.HasNewSystemStrategy = true;
+                        mh.RefreshFocusedStrategyPanel(item.StrategyId);
                     }
 
                     if (_mobileBridge != null && _mobileBridge.IsConnected)
@@ -413,10 +413,10 @@ namespace HtsClient.ViewModels
 
                     // A withdrawal is not routed by code, so both market pages are refreshed if
                     // they exist.
-                    if (_cache.TryGetValue(AppPage.Main, out var vmObj) && vmObj is MainHtsViewModel mh)
-                        mh.RefreshFocusedStrategyPanel(item.StrategyId);
-                    if (_cache.TryGetValue(AppPage.MainUSA, out var vmObj2) && vmObj2 is MainHtsViewModel mh2)
-                        mh2.RefreshFocusedStrategyPanel(item.StrategyId);
+                    if (_cache.TryGetValue(AppPage.Main, out var mainObj) && mainObj is MainHtsViewModel mainVm)
+                        mainVm.RefreshFocusedStrategyPanel(item.StrategyId);
+                    if (_cache.TryGetValue(AppPage.MainUSA, out var mainUsaObj) && mainUsaObj is MainHtsViewModel mainUsaVm)
+                        mainUsaVm.RefreshFocusedStrategyPanel(item.StrategyId);
 
                     if (_mobileBridge != null && _mobileBridge.IsConnected)
                     {
