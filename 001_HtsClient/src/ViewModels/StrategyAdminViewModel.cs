@@ -919,11 +919,11 @@ public class StrategyAdminViewModel : ObservableObject
             // 손절 1차 < 매수 최하단 가격
             if (buyPrices.Count > 0 && slPrices.Count > 0)
             {
-                double maxBuy = buyPrices[^1];
+                double lowestBuy = buyPrices[^1];
                 double firstStop = slPrices[0];
-                if (firstStop >= maxBuy)
+                if (firstStop >= lowestBuy)
                 {
-                    CrossFieldError = $"손절 1차 가격({firstStop:N0})이 매수 최하단 가격({maxBuy:N0})보다 높거나 같습니다.";
+                    CrossFieldError = $"손절 1차 가격({firstStop:N0})이 매수 최하단 가격({lowestBuy:N0})보다 높거나 같습니다.";
                     valid = false;
                 }
             }
