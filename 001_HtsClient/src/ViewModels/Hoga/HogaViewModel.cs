@@ -144,21 +144,21 @@ public class HogaViewModel : ObservableObject
         Summary.ServerTime = hogaFullData.summary.time.ToString("HH:mm:ss");
     }
 
-    public void UpdatePartialHoga((List<AskBidRowModel> ask, List<AskBidRowModel> bid, (double totalAsk, double totalBid, double totalAskChange, double totalBidChange, DateTime time) summary) hogaFullData)
+    public void UpdatePartialHoga((List<AskBidRowModel> ask, List<AskBidRowModel> bid, (double totalAsk, double totalBid, double totalAskChange, double totalBidChange, DateTime time) summary) hogaPartialData)
     {
-        hogaFullData.ask.Reverse();
-        hogaFullData.bid.Reverse();
+        hogaPartialData.ask.Reverse();
+        hogaPartialData.bid.Reverse();
 
         // With no levels at all, only the summary is refreshed.
-        if (hogaFullData.ask.Count > 0 || hogaFullData.bid.Count > 0)
+        if (hogaPartialData.ask.Count > 0 || hogaPartialData.bid.Count > 0)
         {
             // If either side has more incoming levels than rows, both sides are rebuilt as in a
             // snapshot, but trades are kept.
-            if (AskRows.Count < hogaFullData.ask.Count || BidRows.Count < hogaFullData.bid.Count)
+            if (AskRows.Count < hogaPartialData.ask.Count || BidRows.Count < hogaPartialData.bid.Count)
             {
                 AskRows.Clear();
                 BidRows.Clear();
-                foreach (var ask in hogaFullData.ask)
+                foreach (var ask in hogaPartialData.ask)
                 {
                     ask.IsOverseas = _isOverseas;
                     AskRows.Add(ask);
@@ -169,7 +169,7 @@ public class HogaViewModel : ObservableObject
                     AskRows.Insert(0, new AskBidRowModel() { IsOverseas = _isOverseas });
                 }
 
-                foreach (var bid in hogaFullData.bid)
+                foreach (var bid in hogaPartialData.bid)
                 {
                     bid.IsOverseas = _isOverseas;
                     BidRows.Add(bid);
@@ -183,20 +183,20 @@ public class HogaViewModel : ObservableObject
             {
                 // Ask updates go onto the bottom rows. With 10 rows and 3 updates, rows 7 to 9 are
                 // written.
-                int askStartIndex = AskRows.Count - hogaFullData.ask.Count;
-                for (int i = 0; i < hogaFullData.ask.Count; i++)
+                int askStartIndex = AskRows.Count - hogaPartialData.ask.Count;
+                for (int i = 0; i < hogaPartialData.ask.Count; i++)
                 {
                     // Only change, quantity and price are copied, so the existing row objects and
                     // their IsOverseas flag stay.
-                    AskRows[askStartIndex + i].Change = hogaFullData.ask[i].Change;
-                    AskRows[askStartIndex + i].Qty = hogaFullData.ask[i].Qty;
-                    AskRows[askStartIndex + i].Price = hogaFullData.ask[i].Price;
+                    AskRows[askStartIndex + i].Change = hogaPartialData.ask[i].Change;
+                    AskRows[askStartIndex + i].Qty = hogaPartialData.ask[i].Qty;
+                    AskRows[askStartIndex + i].Price = hogaPartialData.ask[i].Price;
                 }
-                for (int i = 0; i < hogaFullData.bid.Count; i++)
+                for (int i = 0; i < hogaPartialData.bid.Count; i++)
                 {
-                    BidRows[i].Change = hogaFullData.bid[i].Change;
-                    BidRows[i].Qty = hogaFullData.bid[i].Qty;
-                    BidRows[i].Price = hogaFullData.bid[i].Price;
+                    BidRows[i].Change = hogaPartialData.bid[i].Change;
+                    BidRows[i].Qty = hogaPartialData.bid[i].Qty;
+                    BidRows[i].Price = hogaPartialData.bid[i].Price;
                 }
             }
 
@@ -205,11 +205,11 @@ public class HogaViewModel : ObservableObject
 
         }
 
-        Summary.TotalAskQty = hogaFullData.summary.totalAsk;
-        Summary.TotalBidQty = hogaFullData.summary.totalBid;
-        Summary.TotalAskChange = hogaFullData.summary.totalAskChange;
-        Summary.TotalBidChange = hogaFullData.summary.totalBidChange;
-        Summary.ServerTime = hogaFullData.summary.time.ToString("HH:mm:ss");
+        Summary.TotalAskQty = hogaPartialData.summary.totalAsk;
+        Summary.TotalBidQty = hogaPartialData.summary.totalBid;
+        Summary.TotalAskChange = hogaPartialData.summary.totalAskChange;
+        Summary.TotalBidChange = hogaPartialData.summary.totalBidChange;
+        Summary.ServerTime = hogaPartialData.summary.time.ToString("HH:mm:ss");
     }
 
     public void PushTrade(double price, double quantity, bool isUp)
