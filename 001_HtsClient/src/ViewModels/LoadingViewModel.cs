@@ -50,7 +50,7 @@ namespace HtsClient.ViewModels
             {
                 StatusMessage = step.Message;
                 // This is integer division: with 7 steps, 100 / 7 = 14, so progress reaches 98 and
-                // line 554 sets the final 100.
+                // the assignment after the loop sets the final 100.
                 Progress += 100 / steps.Count();
 
                 // 실제 로직 실행
@@ -70,7 +70,7 @@ namespace HtsClient.ViewModels
         /// <summary>
         /// This method is not among the loading steps.
         /// </summary>
-        private bool AccountValidationAsync()
+        private bool AccountValidation()
         {
             AlertDialog.Show("메세지 확인", "알림", AlertType.Info);
 
@@ -78,8 +78,7 @@ namespace HtsClient.ViewModels
             if (account == null) return false;
 
             // 유안타 시세 구독 VTS 대체서비스 이용 약정 체결 체크
-            var appaaaResult = _yuantaService.IsSubscribeContents(account.AccountNumber);
-            return appaaaResult.Item1;
+            return _yuantaService.IsSubscribeContents(account.AccountNumber).Item1;
         }
 
         private bool LoadingYuantaKoreaStock()
