@@ -56,7 +56,7 @@ namespace HtsClient.Services
         /// 동작 원리:
         ///  1) 새 창은 오른쪽 하단 화면 밖에서 Show 후 Loaded 이벤트에서 수직 위치 계산
         ///  2) _active 배열 앞(가장 오래된 토스트)부터 순서대로 ActualHeight를 누적해 위로 쌓음
-        ///  3) 창이 닫히면(Closed2) 즉시 RepositionAll을 호출해 남은 창을 재배치
+        ///  3) 창이 닫히면(Dismissed) 즉시 RepositionAll을 호출해 남은 창을 재배치
         /// </summary>
         public static void Show(string title, string body, Views.ToastType type = Views.ToastType.Info)
         {
@@ -84,7 +84,7 @@ namespace HtsClient.Services
 
                 // Removing before repositioning lets the remaining toasts close the gap left by
                 // this one.
-                window.Closed2 += () =>
+                window.Dismissed += () =>
                 {
                     _active.Remove(window);
                     RepositionAll();

@@ -26,7 +26,7 @@ namespace HtsClient.Views
         ];
  
         /// <summary>뷰모델에 닫힘을 알리는 콜백</summary>
-        public event Action? Closed2;
+        public event Action? Dismissed;
  
         /// <summary>
         /// The type picks a row of _config by its integer value, so each ToastType value must have
@@ -108,7 +108,7 @@ namespace HtsClient.Views
             var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250));
             fadeOut.Completed += (_, _) => {
                 // The view model is told before Close runs, while the window still exists.
-                Closed2 ?.Invoke();
+                Dismissed?.Invoke();
                 Close();
             };
 
