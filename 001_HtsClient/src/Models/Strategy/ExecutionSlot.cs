@@ -62,7 +62,7 @@ namespace HtsClient.Models.Strategy
 
         /// <summary>
         /// Builds a Waiting slot from a price slot. Index shifts down by one, so PriceSlot Index 1
-        /// becomes 0. A market slot gets Mkt but still copies Price.
+        /// becomes 0. A market slot gets Market but still copies Price.
         /// </summary>
         public static ExecutionSlot FromPriceSlot(PriceSlot slot, SplitType splitType) => new()
         {
