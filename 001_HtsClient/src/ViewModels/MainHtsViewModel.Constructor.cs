@@ -107,8 +107,8 @@ public partial class MainHtsViewModel : ObservableObject
 
     private string _selfStrategyType = "매수";
 
-    /// <summary>1초 주기 테스트 타이머.</summary>
-    private readonly DispatcherTimer _testTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+    /// <summary>1초 주기 화면 갱신 타이머 (포트폴리오, 추정자산, 실행 중 전략 금액).</summary>
+    private readonly DispatcherTimer _refreshTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 
     /// <summary>랜덤 생성기.</summary>
     private readonly Random _random = new Random();
@@ -869,9 +869,9 @@ public partial class MainHtsViewModel : ObservableObject
         RefreshCurrentStrategy();
         OrderLevelContext.Initialize();
 
-        // The one-second test timer starts together with the view model.
-        _testTimer.Tick += OnTestTimerTick;
-        _testTimer.Start();
+        // The one-second refresh timer starts together with the view model.
+        _refreshTimer.Tick += OnRefreshTimerTick;
+        _refreshTimer.Start();
 
         // 틱 수신 시뮬레이터
         _simulator = new ChartRealtimeSimulator(tick =>

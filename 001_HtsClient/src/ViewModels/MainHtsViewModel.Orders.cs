@@ -41,7 +41,7 @@ public partial class MainHtsViewModel : ObservableObject
             _portfolioSegments[2].Value = Math.Max(0, orderable);
         }
 
-        private void OnTestTimerTick(object? sender, EventArgs e)
+        private void OnRefreshTimerTick(object? sender, EventArgs e)
         {
             RefreshPortfolioSegments();
             OnPropertyChanged(nameof(EstimatedAsset));
