@@ -25,7 +25,7 @@ namespace HtsClient.Views
             (Color.FromRgb(239,  68,  68), Color.FromRgb(127, 29, 29), Color.FromRgb(252, 165, 165), "!",  "손절"),
         ];
  
-        /// <summary>뷰모델에 닫힘을 알리는 콜백</summary>
+        /// <summary>NotificationService에 닫힘을 알리는 콜백</summary>
         public event Action? Dismissed;
  
         /// <summary>
@@ -107,7 +107,7 @@ namespace HtsClient.Views
             // FadeOut 후 닫기
             var fadeOut = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(250));
             fadeOut.Completed += (_, _) => {
-                // The view model is told before Close runs, while the window still exists.
+                // NotificationService is told before Close runs, while the window still exists.
                 Dismissed?.Invoke();
                 Close();
             };
